@@ -12,7 +12,6 @@ using BrireNex.Core.Types;
 
 using BrireNex.SSCCore.Types;
 using BrireNex.Properties;
-using BrireNex.Core.Types.ProxyServices;
 
 namespace BrireNex.Models
 {

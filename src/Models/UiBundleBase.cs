@@ -2,7 +2,6 @@
  * Common base for the UI bundle models; it adds nothing to ViewModelBase.
  */
 using BrireNex.Core.Classes;
-using Hardcodet.Wpf.TaskbarNotification;
 using BrireNex.Core.Types;
 using BrireNex.ViewModels;
 using BrireNex.Commands;

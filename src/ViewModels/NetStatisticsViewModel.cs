@@ -10,7 +10,6 @@ using BrireNex.Commands;
 using BrireNex.Core.Classes;
 using BrireNex.Core.Types;
 using BrireNex.Core.Interfaces;
-using BrireNex.Forms;
 
 using SSCCore = BrireNex.SSCCore;
 

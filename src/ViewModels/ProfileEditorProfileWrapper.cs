@@ -11,9 +11,7 @@ using Microsoft.Win32;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using WPFControls;
 using System.Windows.Input;
-using CoreLanguage;
 using TKageyu.Utils;
 
 namespace BrireNex.ViewModels

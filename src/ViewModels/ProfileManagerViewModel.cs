@@ -2,7 +2,6 @@
 
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using CoreLanguage;
 using BrireNex.Commands;
 namespace BrireNex.ViewModels
 {

@@ -8,7 +8,7 @@ using SystemIO = System.IO;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Reflection;
-using DataGridLength = Microsoft.Windows.Controls.DataGridLength;
+using DataGridLength = System.Windows.Controls.DataGridLength;
 
 using BrireNex.Models;
 using BrireNex.Controls;
@@ -292,7 +292,7 @@ namespace BrireNex.Views
             // Mirrors the grid's selection into the view model's SelectedItems. The Contains
             // checks keep the list free of duplicates. Items that are not LeecherItem make the
             // cast throw, and they are skipped.
-            var proxyLeecher = (ProxyLeecherViewModel)((Microsoft.Windows.Controls.DataGrid)sender).DataContext;
+            var proxyLeecher = (ProxyLeecherViewModel)((System.Windows.Controls.DataGrid)sender).DataContext;
             foreach (object removedItem in e.RemovedItems)
             {
                 try { if (proxyLeecher.SelectedItems.Contains((LeecherItem)removedItem)) { proxyLeecher.SelectedItems.Remove((LeecherItem)removedItem); } }
@@ -308,7 +308,7 @@ namespace BrireNex.Views
         // For ownproxie overview
         private void OwnDisplay_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            var ownProxies = (OwnProxyViewModel)((Microsoft.Windows.Controls.DataGrid)sender).DataContext;
+            var ownProxies = (OwnProxyViewModel)((System.Windows.Controls.DataGrid)sender).DataContext;
             foreach (object removedItem in e.RemovedItems)
             {
                 // If the item is not in Items, IndexOf returns -1 and the indexer throws. That

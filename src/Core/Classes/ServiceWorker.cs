@@ -4,14 +4,11 @@ using System.Windows;
 using System.Net;
 using System.Threading;
 using System.Collections.Generic;
-using SharpFellows.Toolkit;
-using SharpFellows.Toolkit.Lang;
 using Newtonsoft.Json;
 using BrireNex;
 using BrireNex.Models;
 using BrireNex.SSCCore;
 using BrireNex.SSCCore.Types;
-using BrireNex.SSCCore.Exceptions;
 using BrireNex.Core.Types;
 using Newtonsoft.Json.Linq;
 
