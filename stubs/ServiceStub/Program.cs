@@ -35,7 +35,7 @@ namespace ServiceStub
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Prefixes.Add("http://*:" + port + "/"); // any Host header: the program names its service by domain
             listener.Start();
             Console.WriteLine("listening on " + port);
             while (true)
