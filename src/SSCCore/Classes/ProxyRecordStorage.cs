@@ -1,0 +1,181 @@
+/*
+ * The tree of countries and regions that holds every proxy record: the service's list and the own
+ * proxies. Changes to the tree are made while holding the lock on Countries.
+ */
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+
+using BrireNex.Core.Types;
+using BrireNex.Models;
+
+namespace BrireNex.SSCCore.Classes
+{
+    public class ProxyRecordStorage : INotifyPropertyChanged
+    {
+        static ProxyRecordStorage _instance;
+
+        List<Country> countries = new List<Country>();
+
+        private ProxyRecordStorage()
+        {
+        }
+
+        public static ProxyRecordStorage DefaultInstance()
+        {
+            if (_instance == null)
+            {
+                _instance = new ProxyRecordStorage();
+            }
+
+            return _instance;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void OnPropertyChanged(string propName)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(propName));
+            }
+        }
+
+        /// <summary>
+        /// The live list of countries, also the lock for every change to the tree.
+        /// </summary>
+        public List<Country> Countries { get { return countries; } }
+
+        /// <summary>
+        /// Drops regions without records and then countries without regions.
+        /// </summary>
+        public void ReduceTree()
+        {
+            lock (countries)
+            {
+                foreach (var country in countries)
+                {
+                    if (country.Items.RemoveAll(r => r.Items.Count == 0) > 0)
+                    {
+                        country.OnPropertyChanged("Items");
+                    }
+                }
+
+                if (countries.RemoveAll(c => c.Items.Count == 0) > 0)
+                {
+                    OnPropertyChanged("Countries");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds one line of the service's proxy list,
+        /// id#kind#ip#hostname#countryCode#region#city#ping#uptime#favorite, to the tree. Kind
+        /// internal gives a ProxyRecordInternal, device a ProxyRecordInternalDevice, external a
+        /// ProxyRecordExternal. Returns the record, or null for a line that is not a proxy.
+        /// </summary>
+        public ProxyRecordBase AddServiceRecord(string line)
+        {
+            string[] f = line.Trim().Split('#');
+            if (f.Length < 10) return null;
+
+            ProxyRecordBase rec;
+            switch (f[1])
+            {
+                case "internal":
+                    rec = new ProxyRecordInternal { Type = PROXY_TYPE.PROXY_BACKCONNECT };
+                    break;
+                case "device":
+                    rec = new ProxyRecordInternalDevice { Type = PROXY_TYPE.PROXY_DEVICE };
+                    break;
+                case "external":
+                    rec = new ProxyRecordExternal { Type = PROXY_TYPE.PROXY_ESCORT };
+                    break;
+                default:
+                    return null;
+            }
+
+            uint id;
+            int ping;
+            if (!uint.TryParse(f[0], out id) || !int.TryParse(f[7], out ping)) return null;
+
+            rec.Id = id;
+            rec.IPAddress = f[2];
+            rec.HostName = f[3];
+            rec.City = f[6];
+            rec.Ping = ping;
+            rec.Uptime = f[8];
+            rec.IsFavorite = f[9] == "1";
+
+            lock (countries)
+            {
+                rec.HostCountry = GetOrCreateCountry(f[4]);
+                rec.CountryName = rec.HostCountry.Name;
+                rec.CountryCode = rec.HostCountry.CountryCode;
+                rec.HostRegion = GetOrCreateRegion(rec.HostCountry, f[5]);
+                rec.RegionName = rec.HostRegion.Name;
+                rec.HostRegion.Items.Add(rec);
+            }
+            rec.HostRegion.OnPropertyChanged("Items");
+
+            return rec;
+        }
+
+        /// <summary>
+        /// Takes every service record out of the tree (own proxies stay), so that a new list
+        /// replaces the previous one, and reduces the tree.
+        /// </summary>
+        public void ClearServiceRecords()
+        {
+            lock (countries)
+            {
+                foreach (var region in countries.SelectMany(c => c.Items))
+                {
+                    if (region.Items.RemoveAll(p => !(p is ProxyRecordOwn)) > 0)
+                    {
+                        region.OnPropertyChanged("Items");
+                    }
+                }
+
+                ReduceTree();
+            }
+        }
+
+        /// <summary>
+        /// The country of the code (an unknown code gives the fallback country).
+        /// </summary>
+        Country GetOrCreateCountry(string code)
+        {
+            code = Classes.Countries.IsCountryCodeValid(code) ? code.ToUpperInvariant() : Classes.Countries.GetFallbackCode();
+
+            Country country = countries.FirstOrDefault(c => c.CountryCode == code);
+            if (country == null)
+            {
+                country = new Country { Name = Classes.Countries.GetNameByCode(code), CountryCode = code };
+                countries.Add(country);
+                OnPropertyChanged("Countries");
+            }
+
+            return country;
+        }
+
+        /// <summary>
+        /// The region of the name in the country; an empty name is "N/A", as for own proxies.
+        /// </summary>
+        static Region GetOrCreateRegion(Country host, string name)
+        {
+            if (name == string.Empty) name = "N/A";
+
+            Region region = host.Items.FirstOrDefault(r => r.Name == name);
+            if (region == null)
+            {
+                region = new Region { Name = name, HostCountry = host };
+                host.Items.Add(region);
+                host.OnPropertyChanged("Items");
+            }
+
+            return region;
+        }
+    }
+}
