@@ -58,6 +58,14 @@ namespace BrireNex.Properties
         }
 
         [UserScopedSetting]
+        [DefaultSettingValue("127.0.0.1:8080")]
+        public string ServiceDomain
+        {
+            get { return (string)this["ServiceDomain"]; }
+            set { this["ServiceDomain"] = value; }
+        }
+
+        [UserScopedSetting]
         [DefaultSettingValue("True")]
         public bool isFullBarNeeded
         {
