@@ -1,0 +1,269 @@
+/*
+ * Network core: the profile gate, the SOCKS connectors' checks, HttpParser, InetWorker, ProxyStorage
+ * and AsyncResult. The fixture starts Debian's microsocks (SOCKS5, plain and with a password) and
+ * danted (SOCKS4) on free loopback ports, an echo target and the check page on 127.0.0.1:80.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BrireNex.Core.Classes;
+using BrireNex.Core.Types;
+using Xunit;
+
+namespace TalriLix.Tests
+{
+    public sealed class NetFixture : IDisposable
+    {
+        public readonly int Socks5Port = FreePort(), Socks5AuthPort = FreePort(), Socks4Port = FreePort();
+        public readonly TcpListener Echo = new TcpListener(IPAddress.Loopback, 0);
+        readonly TcpListener checkPage;
+        readonly Process[] servers;
+        readonly string danteConf = Path.Combine(Path.GetTempPath(), "talrilix-danted-" + Guid.NewGuid() + ".conf");
+
+        public NetFixture()
+        {
+            // The plain microsocks goes out from 127.0.0.2, so the echo shows that a connection came through it.
+            File.WriteAllText(danteConf, "logoutput: /dev/null\ninternal: 127.0.0.1 port = " + Socks4Port +
+                "\nexternal: 127.0.0.1\nclientmethod: none\nsocksmethod: none\nuser.privileged: root\nuser.unprivileged: nobody\n" +
+                "client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\nsocks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\n");
+            servers = new[]
+            {
+                Process.Start("microsocks", "-i 127.0.0.1 -p " + Socks5Port + " -b 127.0.0.2"),
+                Process.Start("microsocks", "-i 127.0.0.1 -p " + Socks5AuthPort + " -u user -P secret"),
+                Process.Start("danted", "-f " + danteConf),
+            };
+
+            Echo.Start();
+            Serve(Echo, (c, s) =>
+            {
+                byte[] buf = new byte[256];
+                int n = s.Read(buf, 0, buf.Length);
+                s.Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address + "|" + Encoding.ASCII.GetString(buf, 0, n)));
+            });
+
+            // Another test run may hold port 80 for a while.
+            for (DateTime end = DateTime.Now.AddSeconds(30); ; Thread.Sleep(200))
+            {
+                try { checkPage = new TcpListener(IPAddress.Loopback, 80); checkPage.Start(); break; }
+                catch (SocketException) when (DateTime.Now < end) { }
+            }
+            Serve(checkPage, (c, s) =>
+            {
+                StreamReader rd = new StreamReader(s);
+                string path = rd.ReadLine().Split(' ')[1];
+                while (rd.ReadLine() != "") { }
+                string body = "ResultOK#" + path;
+                s.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body));
+            });
+
+            foreach (int port in new[] { Socks5Port, Socks5AuthPort, Socks4Port })
+                Assert.True(SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 10000));
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static void Serve(TcpListener listener, Action<TcpClient, NetworkStream> handle)
+        {
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    TcpClient c;
+                    try { c = listener.AcceptTcpClient(); } catch (Exception) { return; }
+                    Task.Run(() => { using (c) try { handle(c, c.GetStream()); } catch (Exception) { } });
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            foreach (Process p in servers) { p.Kill(true); p.WaitForExit(5000); }
+            Echo.Stop();
+            checkPage.Stop();
+            File.Delete(danteConf);
+        }
+    }
+
+    public class NetworkCoreTests : IClassFixture<NetFixture>
+    {
+        readonly NetFixture f;
+
+        public NetworkCoreTests(NetFixture fixture)
+        {
+            f = fixture;
+        }
+
+        /// <summary>
+        /// Sends the SOCKS request to the gate, then "ping"; the echo target's answer, or null when refused.
+        /// </summary>
+        static string GateExchange(int gatePort, byte[] request, int replyLen, Func<byte[], bool> granted)
+        {
+            using (TcpClient c = new TcpClient("127.0.0.1", gatePort))
+            {
+                c.ReceiveTimeout = 10000;
+                NetworkStream s = c.GetStream();
+                s.Write(request, 0, request.Length);
+                byte[] reply = new byte[replyLen];
+                for (int n = 0; n < replyLen; n += s.Read(reply, n, replyLen - n)) { }
+                if (!granted(reply)) return null;
+                s.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
+                return new StreamReader(s).ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void Gate_RelaysThroughProxy_Directly_AndBlocks()
+        {
+            int port = ((IPEndPoint)f.Echo.LocalEndpoint).Port;
+            byte[] socks5 = { 5, 1, 0, 5, 1, 0, 1, 127, 0, 0, 1, (byte)(port >> 8), (byte)port };
+            byte[] socks4 = { 4, 1, (byte)(port >> 8), (byte)port, 127, 0, 0, 1, 0 };
+            DNSDistributor dns = new DNSDistributor();
+            ProfileGate gate = new ProfileGate(NetFixture.FreePort(), ref dns, "test");
+            gate.StartServer();
+            try
+            {
+                gate.Proxy = new ProxySocks5("127.0.0.1", f.Socks5Port, 0);
+                Assert.Equal("127.0.0.2|ping", GateExchange(gate.GetServerPort, socks5, 12, r => r[3] == 0));
+                Assert.True(SpinWait.SpinUntil(() => gate.Statistics.SendedInPeriod == 4 && gate.Statistics.ReceivedInPeriod == 14, 5000));
+
+                gate.Proxy = null;
+                Assert.Equal("127.0.0.1|ping", GateExchange(gate.GetServerPort, socks4, 8, r => r[1] == 90));
+
+                gate.IsBlockNoProxyConnections = true;
+                Assert.Null(GateExchange(gate.GetServerPort, socks5, 12, r => r[3] == 0));
+            }
+            finally
+            {
+                gate.StopServer();
+            }
+        }
+
+        static (string content, int ping, PROXY_CHECK_RESULT result) Check(ProxyServer proxy)
+        {
+            var done = new TaskCompletionSource<(string, int, PROXY_CHECK_RESULT)>();
+            proxy.OnProxyReady = (cb, content, ping) => done.SetResult((content, ping, PROXY_CHECK_RESULT.RESULT_OK));
+            proxy.OnCheckFail = (cb, msg, result) => done.SetResult((msg, -1, result));
+            proxy.CheckProxy(null);
+            Assert.True(done.Task.Wait(30000));
+            return done.Task.Result;
+        }
+
+        [Fact]
+        public void Socks5Check_ReturnsCheckPage_OrTheFailure()
+        {
+            var plain = Check(new ProxySocks5("127.0.0.1", f.Socks5Port, 0));
+            Assert.Equal(("ResultOK#/check/" + f.Socks5Port, PROXY_CHECK_RESULT.RESULT_OK), (plain.content, plain.result));
+            Assert.True(plain.ping >= 0);
+
+            Assert.Equal("ResultOK#/check/" + f.Socks5AuthPort, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "secret")).content);
+            Assert.Equal(PROXY_CHECK_RESULT.RESULT_AUTH_FAILED, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "wrong")).result);
+            Assert.Equal(PROXY_CHECK_RESULT.RESULT_TIMEOUT, Check(new ProxySocks5("127.0.0.1", NetFixture.FreePort(), 0)).result);
+        }
+
+        [Fact]
+        public void Socks4Check_ReturnsCheckPage()
+        {
+            Assert.Equal("ResultOK#/check/" + f.Socks4Port, Check(new ProxySocks4("127.0.0.1", f.Socks4Port, 0)).content);
+        }
+
+        [Fact]
+        public void InetWorker_GetPost_AndFailure()
+        {
+            int port = NetFixture.FreePort();
+            string host = "127.0.0.1:" + port;
+            HttpListener http = new HttpListener();
+            http.Prefixes.Add("http://" + host + "/");
+            http.Start();
+            Task.Run(() =>
+            {
+                while (http.IsListening)
+                {
+                    HttpListenerContext ctx = http.GetContext();
+                    string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                    if (ctx.Request.RawUrl == "/missing") ctx.Response.StatusCode = 404;
+                    byte[] answer = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + " " + ctx.Request.RawUrl + " " + body + "\nResultOK#ü");
+                    ctx.Response.OutputStream.Write(answer, 0, answer.Length);     // chunked: no length is set
+                    ctx.Response.Close();
+                }
+            });
+            try
+            {
+                Func<string, string, InetWorker.HTTP_QUERY_TYPE, string> query = (path, q, type) =>
+                {
+                    var done = new TaskCompletionSource<string>();
+                    StringBuilder lines = new StringBuilder();
+                    InetWorker w = new InetWorker(d => done.SetResult(lines + "ok:" + d), (e, d) => done.SetResult("fail:" + e + ":" + d), (l, d) => lines.Append(l + "|"), "data");
+                    w.HttpQuery(host, host, path, q, type);
+                    Assert.True(done.Task.Wait(30000));
+                    return done.Task.Result;
+                };
+
+                Assert.Equal("GET /dnbl/own?1.2.3.4 |ResultOK#ü|ok:data", query("/dnbl/own", "1.2.3.4", InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_GET));
+                Assert.Equal("POST /login u=a&p=b|ResultOK#ü|ok:data", query("/login", "u=a&p=b", InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST));
+                Assert.Equal("fail:Service answered: 404 Not Found:data", query("/missing", "", InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_GET));
+            }
+            finally
+            {
+                http.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhello")]
+        [InlineData("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n2\r\nhe\r\n3;ext=1\r\nllo\r\n0\r\n\r\n")]
+        public void HttpParser_ReadsPlainAndChunkedAnswers(string raw)
+        {
+            HttpParser http = new HttpParser(raw);
+            Assert.Equal(HttpParser.HTTP_RESPONSE_CODE.HTTP_OK, http.nResponseCode);
+            Assert.Equal("OK", http.sResponseDescription);
+            Assert.Single(http.headers);
+            Assert.Equal("hello", http.sContentData);
+        }
+
+        [Fact]
+        public void ProxyStorage_NewGate_RefusesTakenPorts()
+        {
+            ProxyStorage storage = ProxyStorage.DefaultInstance();
+            ProfileGate gate = storage.NewGate(NetFixture.FreePort(), "a");
+            Assert.ThrowsAny<Exception>(() => storage.NewGate(gate.GetServerPort, "b"));
+            Assert.ThrowsAny<Exception>(() => storage.NewGate(storage.DEF_GATE_PORT, "c"));
+            storage.RemoveGate(gate);
+
+            // a port that another program holds cannot be started on
+            TcpListener other = new TcpListener(IPAddress.Loopback, 0);
+            other.Start();
+            DNSDistributor dns = new DNSDistributor();
+            Assert.ThrowsAny<Exception>(() => new ProfileGate(((IPEndPoint)other.LocalEndpoint).Port, ref dns, "d").StartServer());
+            other.Stop();
+        }
+
+        [Fact]
+        public void AsyncResult_WaitsForSuccess_Error_OrTimeout()
+        {
+            AsyncResult r = new AsyncResult();
+            ThreadPool.QueueUserWorkItem(_ => r.Success());
+            Assert.True(r.Wait(10));
+
+            r.Reset();
+            ThreadPool.QueueUserWorkItem(_ => r.Error("bad"));
+            Assert.False(r.Wait(10));
+            Assert.Equal("bad", r.ErrorDescription);
+
+            r.Reset();
+            Assert.False(r.Wait(1));
+            Assert.Equal("Timeout occured.", r.ErrorDescription);
+        }
+    }
+}
