@@ -248,13 +248,18 @@ namespace BrireNex.Core.Classes
                     // removed, so a merge never stops halfway.
                     try
                     {
-                        source.Gate.StopServer();
+                        if (source.Gate != ProxyStorage.DefaultInstance().DefaultGate) // a profile whose gate failed shares the default one
+                        {
+                            source.Gate.StopServer();
+                            ProxyStorage.DefaultInstance().RemoveGate(source.Gate);
+                        }
                     }
                     catch (Exception badgateException)
                     {
                         string.Format("[PROFILE STORAGE] Something wrong with MergeProfiles, while stopping gate. Message: {0}", badgateException.Message).ToLog();
                     }
 
+                    source.AutochangeNeeded -= this.Profile_AutochangeNeeded; // a removed profile asks for no proxy
                     this.profiles.Remove(source); // delete source
                 }
             }

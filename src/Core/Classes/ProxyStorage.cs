@@ -179,7 +179,7 @@ namespace BrireNex.Core.Classes
         {
             lock (gates)
             {
-                gates.Remove(gate);
+                if (gates.Remove(gate)) unavailablePorts.Remove(gate.GetServerPort);   // the port is free again
             }
         }
 
