@@ -1,7 +1,7 @@
 /*
  * Program-wide state of the service connection: the service address (from the ServiceDomain
  * setting), the service's paths, the session key, the check page and the program's identity, plus
- * the main window's dispatcher (set at start-up).
+ * the main window's dispatcher (set at start-up), and the region servers (serverManager).
  */
 using System;
 using System.Reflection;
@@ -35,16 +35,35 @@ namespace BrireNex
         public static string sServiceCheckEscortDbDNBL = "/dnbl/db";
         public static string sServiceProxyCheckPath = "/check";
 
+        /// <summary>
+        /// The region servers; choosing one sets the Host header and paths above.
+        /// </summary>
+        public static Core.Classes.ServerManager serverManager = new Core.Classes.ServerManager();
+
         public static string sAccounteSessionKey = string.Empty;
         public static bool bIsLocalRedirectAvailible = false;
 
         /// <summary>
-        /// "host/path" of the check page, without scheme: the service's host without its port
-        /// ("127.0.0.1:8080" gives "127.0.0.1/check"); the checker asks it on port 80.
+        /// "host/path" of the check page, without scheme: the host of the connect address without its
+        /// port ("127.0.0.1:8080" gives "127.0.0.1/check"); the checker asks it on port 80.
         /// </summary>
         public static string GetProxyCheckUrl()
         {
-            return sServiceHostname.Split(':')[0] + sServiceProxyCheckPath;
+            return sServiceDomain.Split(':')[0] + sServiceProxyCheckPath;
+        }
+
+        /// <summary>
+        /// Selects the region server whose domain is given (as MainView's server combo names them)
+        /// and tells ServerChanged's subscribers; an unknown domain changes nothing.
+        /// </summary>
+        public static void ChangeServerDomain(string domain)
+        {
+            Core.Types.RegionServerModel model = serverManager.RegionServers.Find(s => s.ServiceDomain == domain);
+            if (model != null)
+            {
+                serverManager.setSelectedServerById(model.Id);
+                serverManager.OnServerChanged();
+            }
         }
 
         public static string GetAppVersion()

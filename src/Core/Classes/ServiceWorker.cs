@@ -647,6 +647,17 @@ namespace BrireNex.Core.Classes
           IDs.Append(delimiter);
         }
       }
+      if (IDs.Length == 0)
+      {
+        return;
+      }
+      queryResult.inetWorker.HttpQuery(
+        CommonStorage.sServiceDomain,
+        CommonStorage.sServiceHostname,
+        CommonStorage.sServiceBlocked,
+        string.Format("u={0}&s={1}&c={2}&i={3}", Username, SessionId, isAdd == true ? "a" : "r", IDs.ToString()),
+        InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST
+      );
     }
 
     public void PrivateStatistics(WorkerResult OnComplete)
