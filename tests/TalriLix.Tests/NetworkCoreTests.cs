@@ -1,7 +1,7 @@
 /*
  * Network core: the profile gate, the SOCKS connectors' checks, HttpParser, InetWorker, ProxyStorage
  * and AsyncResult. The fixture starts Debian's microsocks (SOCKS5, plain and with a password) and
- * danted (SOCKS4) on free loopback ports, an echo target and the check page on 127.0.0.1:80.
+ * danted (SOCKS4) on free loopback ports, an echo target and the service stand-in on port 80 (the check page).
  */
 using System;
 using System.Diagnostics;
@@ -21,7 +21,7 @@ namespace TalriLix.Tests
     {
         public readonly int Socks5Port = FreePort(), Socks5AuthPort = FreePort(), Socks4Port = FreePort();
         public readonly TcpListener Echo = new TcpListener(IPAddress.Loopback, 0);
-        readonly TcpListener checkPage;
+        readonly ServiceStubFixture checkPage;
         readonly Process[] servers;
         readonly string danteConf = Path.Combine(Path.GetTempPath(), "talrilix-danted-" + Guid.NewGuid() + ".conf");
 
@@ -46,20 +46,7 @@ namespace TalriLix.Tests
                 s.Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address + "|" + Encoding.ASCII.GetString(buf, 0, n)));
             });
 
-            // Another test run may hold port 80 for a while.
-            for (DateTime end = DateTime.Now.AddSeconds(30); ; Thread.Sleep(200))
-            {
-                try { checkPage = new TcpListener(IPAddress.Loopback, 80); checkPage.Start(); break; }
-                catch (SocketException) when (DateTime.Now < end) { }
-            }
-            Serve(checkPage, (c, s) =>
-            {
-                StreamReader rd = new StreamReader(s);
-                string path = rd.ReadLine().Split(' ')[1];
-                while (rd.ReadLine() != "") { }
-                string body = "ResultOK#" + path;
-                s.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body));
-            });
+            checkPage = new ServiceStubFixture(80);
 
             foreach (int port in new[] { Socks5Port, Socks5AuthPort, Socks4Port })
                 Assert.True(SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 10000));
@@ -91,7 +78,7 @@ namespace TalriLix.Tests
         {
             foreach (Process p in servers) { p.Kill(true); p.WaitForExit(5000); }
             Echo.Stop();
-            checkPage.Stop();
+            checkPage.Dispose();
             File.Delete(danteConf);
         }
     }
@@ -160,14 +147,19 @@ namespace TalriLix.Tests
             return done.Task.Result;
         }
 
+        /// <summary>
+        /// The stand-in's check page answers the caller's address and its place from the data file.
+        /// </summary>
+        const string FromLocalhost = "ResultOK#127.0.0.1#localhost#US#New York#New York#-5", FromAddress2 = "ResultOK#127.0.0.2#127.0.0.2#DE#Berlin#Berlin#1";
+
         [Fact]
         public void Socks5Check_ReturnsCheckPage_OrTheFailure()
         {
             var plain = Check(new ProxySocks5("127.0.0.1", f.Socks5Port, 0));
-            Assert.Equal(("ResultOK#/check/" + f.Socks5Port, PROXY_CHECK_RESULT.RESULT_OK), (plain.content, plain.result));
+            Assert.Equal((FromAddress2, PROXY_CHECK_RESULT.RESULT_OK), (plain.content, plain.result));
             Assert.True(plain.ping >= 0);
 
-            Assert.Equal("ResultOK#/check/" + f.Socks5AuthPort, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "secret")).content);
+            Assert.Equal(FromLocalhost, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "secret")).content);
             Assert.Equal(PROXY_CHECK_RESULT.RESULT_AUTH_FAILED, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "wrong")).result);
             Assert.Equal(PROXY_CHECK_RESULT.RESULT_TIMEOUT, Check(new ProxySocks5("127.0.0.1", NetFixture.FreePort(), 0)).result);
         }
@@ -175,7 +167,7 @@ namespace TalriLix.Tests
         [Fact]
         public void Socks4Check_ReturnsCheckPage()
         {
-            Assert.Equal("ResultOK#/check/" + f.Socks4Port, Check(new ProxySocks4("127.0.0.1", f.Socks4Port, 0)).content);
+            Assert.Equal(FromLocalhost, Check(new ProxySocks4("127.0.0.1", f.Socks4Port, 0)).content);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace TalriLix.Tests
 {
+    [Collection("ProxyRecordStorage")]
     public class RecordsTests
     {
         static ProxyRecordStorage EmptyTree()
