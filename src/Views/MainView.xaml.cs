@@ -70,6 +70,8 @@ namespace BrireNex.Views
 
             ContentRendered += MainView_ContentRendered;
             StateChanged += MainView_StateChanged;
+            AccountDataProvider.DefaultInstance().CredentialsData.LoginCompleted += (s, url) =>
+                Dispatcher.BeginInvoke(new Action(() => UpdateURLBrowser(url)));
 
         }
 
@@ -190,6 +192,27 @@ namespace BrireNex.Views
         {
             System.Uri Uri = new Uri(url);
             webBrowser.Source = Uri;
+            StartInfo.Visibility = Visibility.Visible;
+        }
+
+        private void btnCloseStartInfo_Click(object sender, RoutedEventArgs e)
+        {
+            StartInfo.Visibility = Visibility.Collapsed;
+        }
+
+        private void btnShowPane_Click(object sender, RoutedEventArgs e)
+        {
+            LeftPane.Visibility = LeftPane.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        private void ProfileCard_MouseEnter(object sender, MouseEventArgs e)
+        {
+            ((ProfileUiBundle)((FrameworkElement)sender).DataContext).ShowInfo();
+        }
+
+        private void ProfileCard_MouseLeave(object sender, MouseEventArgs e)
+        {
+            ((ProfileUiBundle)((FrameworkElement)sender).DataContext).CloseInfo();
         }
         
         private void MainView_Closing(object sender, System.ComponentModel.CancelEventArgs e)

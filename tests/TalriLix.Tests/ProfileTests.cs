@@ -22,6 +22,7 @@ using Xunit;
 
 namespace TalriLix.Tests
 {
+    [Collection("ProxyRecordStorage")]
     public class ProfileTests
     {
         readonly ProfileStorage storage = ProfileStorage.DefaultInstance();
@@ -46,7 +47,7 @@ namespace TalriLix.Tests
         /// A loopback server that answers each client's first byte with the client's address (the
         /// client speaks first: the SOCKS5 connector drops data that comes with the proxy's reply).
         /// </summary>
-        static TcpListener Echo(string address)
+        internal static TcpListener Echo(string address)
         {
             TcpListener l = new TcpListener(IPAddress.Parse(address), 0);
             l.Start();
@@ -64,7 +65,7 @@ namespace TalriLix.Tests
         /// <summary>
         /// SOCKS5 CONNECT through the gate, then one byte; the target's answer, or null when the gate refuses.
         /// </summary>
-        static string ThroughGate(int gatePort, string ip, int port)
+        internal static string ThroughGate(int gatePort, string ip, int port)
         {
             using (TcpClient c = new TcpClient("127.0.0.1", gatePort))
             {
@@ -80,7 +81,7 @@ namespace TalriLix.Tests
             }
         }
 
-        static Process Microsocks(int port, string args)
+        internal static Process Microsocks(int port, string args)
         {
             Process p = Process.Start("microsocks", "-i 127.0.0.1 -p " + port + " -b 127.0.0.2 " + args);
             Assert.True(SpinWait.SpinUntil(() => Listens(port), 10000));

@@ -14,7 +14,7 @@ namespace TalriLix.Tests
 {
     public sealed class ServiceStubFixture : IDisposable
     {
-        static readonly string Dll = typeof(ServiceStubFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        internal static readonly string Dll = typeof(ServiceStubFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "ServiceStub").Value;
 
         public readonly int Port;
@@ -26,14 +26,14 @@ namespace TalriLix.Tests
 
         /// <summary>
         /// Waits up to 30 s for the port: another test run may hold it (port 80) for a while. Not
-        /// public: xunit wants one public constructor in a fixture.
+        /// public: xunit wants one public constructor in a fixture. dataFile: another data file.
         /// </summary>
-        internal ServiceStubFixture(int port)
+        internal ServiceStubFixture(int port, string dataFile = null)
         {
             Port = port;
             for (DateTime end = DateTime.Now.AddSeconds(30); ; Thread.Sleep(200))
             {
-                process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "\"" + Dll + "\" " + port)
+                process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "\"" + Dll + "\" " + port + (dataFile == null ? "" : " \"" + dataFile + "\""))
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

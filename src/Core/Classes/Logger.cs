@@ -18,8 +18,16 @@ namespace BrireNex.Core.Classes
         {
             message.ToLog();
             EventHandler<MessageEventArgs> handler = UserLogMessage;
-            if (handler != null)
+            if (handler == null) return;
+            try
+            {
                 handler(sender, new MessageEventArgs { Message = message });
+            }
+            catch (Exception ex)
+            {
+                // like the log file, the user's log must never break the caller
+                "User log message not shown: {0}".ToLog(ex.Message);
+            }
         }
     }
 }

@@ -123,6 +123,28 @@ namespace BrireNex.SSCCore.Classes
         }
 
         /// <summary>
+        /// The best proxy of the tree (by ProxyRecordBaseAutochangeComparer) to replace the current
+        /// one under the politic: any proxy, or one in the same city, region or country. Null for
+        /// the politic None or when no other proxy fits.
+        /// </summary>
+        public ProxyRecordBase FindAutochangeProxy(ProxyRecordBase current, AutochangePolitics politic)
+        {
+            if (politic == AutochangePolitics.None) return null;
+
+            lock (countries)
+            {
+                return countries.SelectMany(c => c.Items).SelectMany(r => r.Items)
+                    .Where(r => r != current && (current == null || politic == AutochangePolitics.Anybody
+                        || (r.CountryCode == current.CountryCode
+                            && (politic == AutochangePolitics.SameCountry
+                                || (r.RegionName == current.RegionName
+                                    && (politic == AutochangePolitics.SameRegion || r.City == current.City))))))
+                    .OrderBy(r => r, new ProxyRecordBaseAutochangeComparer())
+                    .FirstOrDefault();
+            }
+        }
+
+        /// <summary>
         /// Takes every service record out of the tree (own proxies stay), so that a new list
         /// replaces the previous one, and reduces the tree.
         /// </summary>

@@ -1,0 +1,102 @@
+/*
+ * The main model's jobs below the window: obtaining an own proxy and a service proxy into a
+ * profile (then a relay through its gate), and the automatic change's choice for each politic.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BrireNex;
+using BrireNex.Core.Classes;
+using BrireNex.Core.Types;
+using BrireNex.Models;
+using BrireNex.SSCCore.Classes;
+using BrireNex.ViewModels;
+using Xunit;
+
+namespace TalriLix.Tests
+{
+    [Collection("ProxyRecordStorage")]
+    public class MainViewModelTests
+    {
+        static readonly MainViewModel model = new MainViewModel();
+
+        static ProfileUiBundle NewBundle(string name)
+        {
+            Profile p = ProfileStorage.DefaultInstance().BuildProfileWithDefaults();
+            p.Name = name;
+            p.GatePort = NetFixture.FreePort();
+            ProfileStorage.DefaultInstance().AddProfile(p);
+            return model.ProfileBundles.Single(b => b.Profile == p);
+        }
+
+        [Fact]
+        public void Obtain_OwnAndServiceProxies_IntoProfile_ThenGateRelaysThroughThem()
+        {
+            int socksPort = NetFixture.FreePort();
+            Process socks = ProfileTests.Microsocks(socksPort, "");
+            TcpListener target = ProfileTests.Echo("127.0.0.3");
+            int targetPort = ((IPEndPoint)target.LocalEndpoint).Port;
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(Path.GetDirectoryName(ServiceStubFixture.Dll), "service-data.json")).Replace("\"redirectPort\": 1080", "\"redirectPort\": " + socksPort));
+            ServiceStubFixture stub = new ServiceStubFixture(NetFixture.FreePort(), data);
+            ProfileUiBundle own = NewBundle("Own"), service = NewBundle("Service");
+            try
+            {
+                model.doUiObtainCore(own, new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = socksPort, Type = PROXY_TYPE.PROXY_SOCKS5 }, false);
+                Assert.Equal("127.0.0.2", ProfileTests.ThroughGate(own.Profile.GatePort, "127.0.0.3", targetPort));
+
+                CommonStorage.sServiceDomain = CommonStorage.sServiceHostname = stub.Address;
+                model.Credentials.Login = "alice";
+                model.Credentials.Password = "alice-pass";
+                model.Login();
+                ProxyRecordBase record = null;
+                Assert.True(SpinWait.SpinUntil(() => (record = ProxyRecordStorage.DefaultInstance().Countries
+                    .SelectMany(c => c.Items).SelectMany(r => r.Items).FirstOrDefault(r => r.Id == 101)) != null, 15000));
+
+                model.doUiObtainCore(service, record, false);
+                Assert.True(SpinWait.SpinUntil(() => service.Profile.ProxyRecord == record, 15000));
+                Assert.Equal("203.0.113.11", record.IPAddress);
+                Assert.Equal("127.0.0.2", ProfileTests.ThroughGate(service.Profile.GatePort, "127.0.0.3", targetPort));
+            }
+            finally
+            {
+                ProfileStorage.DefaultInstance().RemoveProfile(own.Profile);
+                ProfileStorage.DefaultInstance().RemoveProfile(service.Profile);
+                stub.Dispose();
+                target.Stop();
+                socks.Kill();
+                socks.WaitForExit(5000);
+                File.Delete(data);
+            }
+        }
+
+        [Fact]
+        public void AutochangeChoice_FollowsThePolitic()
+        {
+            ProxyRecordStorage tree = ProxyRecordStorage.DefaultInstance();
+            tree.ClearServiceRecords();
+            ProxyRecordBase current = tree.AddServiceRecord("1#external#10.0.0.1#a#DE#Bavaria#Munich#50#01:00:00#0");
+            ProxyRecordBase sameCity = tree.AddServiceRecord("2#external#10.0.0.2#b#DE#Bavaria#Munich#50#00:10:00#0");
+            ProxyRecordBase sameRegion = tree.AddServiceRecord("3#external#10.0.0.3#c#DE#Bavaria#Nuremberg#50#00:20:00#0");
+            ProxyRecordBase sameCountry = tree.AddServiceRecord("4#external#10.0.0.4#d#DE#Berlin#Berlin#50#00:30:00#0");
+            ProxyRecordBase anywhere = tree.AddServiceRecord("5#external#10.0.0.5#e#FR#Ile-de-France#Paris#50#00:40:00#0");
+            try
+            {
+                Assert.Null(tree.FindAutochangeProxy(current, AutochangePolitics.None));
+                Assert.Same(anywhere, tree.FindAutochangeProxy(current, AutochangePolitics.Anybody));
+                Assert.Same(sameCountry, tree.FindAutochangeProxy(current, AutochangePolitics.SameCountry));
+                Assert.Same(sameRegion, tree.FindAutochangeProxy(current, AutochangePolitics.SameRegion));
+                Assert.Same(sameCity, tree.FindAutochangeProxy(current, AutochangePolitics.SameCity));
+                Assert.Null(tree.FindAutochangeProxy(anywhere, AutochangePolitics.SameCountry));
+            }
+            finally
+            {
+                tree.ClearServiceRecords();
+            }
+        }
+    }
+}
