@@ -44,8 +44,8 @@ namespace TalriLix.Tests
         }
 
         /// <summary>
-        /// A loopback server that answers each client's first byte with the client's address (the
-        /// client speaks first: the SOCKS5 connector drops data that comes with the proxy's reply).
+        /// A loopback server that greets each client with the client's address as soon as it
+        /// connects, so the greeting may come in the same read as the proxy's reply.
         /// </summary>
         internal static TcpListener Echo(string address)
         {
@@ -55,7 +55,7 @@ namespace TalriLix.Tests
             {
                 while (true)
                 {
-                    try { using (TcpClient c = l.AcceptTcpClient()) { c.GetStream().ReadByte(); c.GetStream().Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString())); } }
+                    try { using (TcpClient c = l.AcceptTcpClient()) { c.GetStream().Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString())); } }
                     catch (Exception) { return; }
                 }
             });
@@ -63,7 +63,7 @@ namespace TalriLix.Tests
         }
 
         /// <summary>
-        /// SOCKS5 CONNECT through the gate, then one byte; the target's answer, or null when the gate refuses.
+        /// SOCKS5 CONNECT through the gate; the target's greeting, or null when the gate refuses.
         /// </summary>
         internal static string ThroughGate(int gatePort, string ip, int port)
         {
@@ -76,7 +76,6 @@ namespace TalriLix.Tests
                 byte[] reply = new byte[12];
                 for (int n = 0, r = 1; n < 12 && r > 0; n += r) r = s.Read(reply, n, 12 - n);
                 if (reply[3] != 0) return null;
-                s.WriteByte(1);
                 return new StreamReader(s).ReadToEnd();
             }
         }

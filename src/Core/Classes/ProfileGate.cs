@@ -283,6 +283,12 @@ namespace BrireNex.Core.Classes
             try
             {
                 SendReply(prf, true);
+                // what the target sent with the proxy's reply goes first
+                if (prf.nServerDataLen > 0)
+                {
+                    prf.statistics.UpdateReceived(prf.nServerDataLen);
+                    prf.localSocket.Send(prf.serverBuffer, (int)prf.nServerDataLen, SocketFlags.None);
+                }
                 LogConnection(prf, prf.server == directRelay ? "opened directly" : "opened through the proxy");
                 prf.server.ActivateBothConnection(prf);
                 prf.localSocket.BeginReceive(prf.clientBuffer, 0, prf.clientBuffer.Length, SocketFlags.None, new AsyncCallback(OnDataFromClient), prf);

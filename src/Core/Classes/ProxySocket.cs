@@ -37,6 +37,17 @@ namespace BrireNex.Core.Classes
         }
 
         /// <summary>
+        /// Drops the proxy's reply of nReplyLen bytes from serverBuffer: what the target sent in the
+        /// same read stays at the start of the buffer for the client.
+        /// </summary>
+        public void DropReply(int nReplyLen)
+        {
+            int nRest = Math.Max(0, (int)nServerDataLen - nReplyLen);
+            Buffer.BlockCopy(serverBuffer, nReplyLen, serverBuffer, 0, nRest);
+            nServerDataLen = (uint)nRest;
+        }
+
+        /// <summary>
         /// Settings every proxy and relay socket gets: no Nagle delay and TCP keep-alive.
         /// </summary>
         public static void ApplyCommonSettingsOnSocket(Socket sock)

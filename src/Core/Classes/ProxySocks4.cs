@@ -66,6 +66,7 @@ namespace BrireNex.Core.Classes
         protected override void ParseRequestAnswer(ProfileSocket prfSocket)
         {
             CheckRequestAnswer(prfSocket);
+            prfSocket.DropReply(8);
             OnProxyConnected(prfSocket);
         }
 

@@ -132,6 +132,9 @@ namespace BrireNex.Core.Classes
         protected override void ParseRequestAnswer(ProfileSocket prfSocket)
         {
             CheckRequestAnswer(prfSocket);
+            // VER REP RSV ATYP, the bound address (IPv4, IPv6 or a name with its length) and port
+            byte atyp = prfSocket.serverBuffer[3];
+            prfSocket.DropReply(6 + (atyp == 1 ? 4 : atyp == 4 ? 16 : 1 + prfSocket.serverBuffer[4]));
             OnProxyConnected(prfSocket);
         }
 
