@@ -52,6 +52,7 @@ namespace BrireNex.ViewModels
             storage.ProfileGateCreationError += (s, e) => OnProfileGateCreationError(e);
             ProxyRecordStorage.DefaultInstance().PropertyChanged += (s, e) => OnPropertyChanged("ProxyTreeItems");
             ServiceWorker.DefaultInstance().ServerWarning += (s, e) => ShowMessage(e.Message);
+            UserInfoProvider.DefaultInstance().DataChanged += (s, e) => OnPropertyChanged("UserInfo");
 
             LoadCredentials();
             RebuildProfileBundles();
@@ -466,6 +467,25 @@ namespace BrireNex.ViewModels
             if (ShownPopup == "Login") ShownPopup = null;
             Credentials.OnLoginCompleted(query.EscortShowURL);
             LoadList();
+        }
+
+        ICommand logout;
+        /// <summary>
+        /// Signs out: the session ends and the service's proxies leave the tree.
+        /// </summary>
+        public ICommand Logout
+        {
+            get
+            {
+                return logout ?? (logout = new DelegateCommand(() =>
+                {
+                    ServiceWorker.DefaultInstance().ClearSession();
+                    IsLogedIn = false;
+                    ProxyRecordStorage.DefaultInstance().ClearServiceRecords();
+                    ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
+                    ShownPopup = null;
+                }));
+            }
         }
 
         ICommand refreshAfterChangedDomain;
