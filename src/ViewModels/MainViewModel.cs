@@ -52,6 +52,7 @@ namespace BrireNex.ViewModels
             storage.ProfileGateCreationError += (s, e) => OnProfileGateCreationError(e);
             ProxyRecordStorage.DefaultInstance().PropertyChanged += (s, e) => OnPropertyChanged("ProxyTreeItems");
             ServiceWorker.DefaultInstance().ServerWarning += (s, e) => ShowMessage(e.Message);
+            Credentials.LoadProxyListFailed += (s, e) => ShowMessage("The proxy list was not loaded: " + e.Message);
             UserInfoProvider.DefaultInstance().DataChanged += (s, e) => OnPropertyChanged("UserInfo");
 
             LoadCredentials();
@@ -168,9 +169,13 @@ namespace BrireNex.ViewModels
             }
         }
 
+        /// <summary>
+        /// Asks the user for another port for the profile, or to disable it (only with a window).
+        /// </summary>
         void OnProfileGateCreationError(ProfileEventArgs e)
         {
-            CommonStorage.MainDispatcher.BeginInvoke(new Action(() =>
+            if (BeginOnUiThread == null) return;
+            BeginOnUiThread(() =>
             {
                 SpecifyPortDialogViewModel model = new SpecifyPortDialogViewModel();
                 Views.SpecifyPortDialog dialog = new Views.SpecifyPortDialog { DataContext = model, Title = e.profile.Name + ": " + e.Data };
@@ -185,7 +190,7 @@ namespace BrireNex.ViewModels
                     dialog.Close();
                 };
                 dialog.ShowDialog();
-            }));
+            });
         }
 
         #endregion
@@ -448,7 +453,7 @@ namespace BrireNex.ViewModels
             IsLogedIn = query.bSuccess;
             if (!query.bSuccess)
             {
-                Logger.OnUserLogMessage(this, "Sign-in failed: " + query.error);
+                ShowMessage("Sign-in failed: " + query.error);
                 Credentials.OnLoginFailed();
                 return;
             }
@@ -695,9 +700,14 @@ namespace BrireNex.ViewModels
             OnPropertyChanged("IsFullBarNeeded");
         }
 
+        /// <summary>
+        /// Shows the message to the user; without a window it goes to the log only.
+        /// </summary>
         void ShowMessage(string message)
         {
-            CommonStorage.MainDispatcher.BeginInvoke(new Action(() => System.Windows.MessageBox.Show(message)));
+            Logger.OnUserLogMessage(this, message);
+            if (BeginOnUiThread != null)
+                BeginOnUiThread(() => System.Windows.MessageBox.Show(message));
         }
 
         #endregion
