@@ -415,17 +415,6 @@ namespace BrireNex.ViewModels
             }
         }
 
-        bool isLogedIn;
-        public bool IsLogedIn
-        {
-            get { return isLogedIn; }
-            set
-            {
-                isLogedIn = value;
-                OnPropertyChanged("IsLogedIn");
-            }
-        }
-
         ICommand toggleAccountLoginVisibility;
         public ICommand ToggleAccountLoginVisibility
         {
@@ -450,7 +439,6 @@ namespace BrireNex.ViewModels
         void OnLoginEnd(ServiceWorker.LoginQuery query)
         {
             IsLoginInProgress = false;
-            IsLogedIn = query.bSuccess;
             if (!query.bSuccess)
             {
                 ShowMessage("Sign-in failed: " + query.error);
@@ -485,7 +473,6 @@ namespace BrireNex.ViewModels
                 return logout ?? (logout = new DelegateCommand(() =>
                 {
                     ServiceWorker.DefaultInstance().ClearSession();
-                    IsLogedIn = false;
                     ProxyRecordStorage.DefaultInstance().ClearServiceRecords();
                     ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
                     ShownPopup = null;

@@ -490,7 +490,11 @@ namespace BrireNex.Core.Types
                 gates = new List<ProfileGate>(storage.Gates);
             }
 
-            gates.Add(storage.DefaultGate);
+            // the default gate is in Gates too once the default profile moved its port: flush it once
+            if (!gates.Contains(storage.DefaultGate))
+            {
+                gates.Add(storage.DefaultGate);
+            }
             foreach (ProfileGate g in gates)
             {
                 g.Statistics.Flush();
