@@ -137,6 +137,40 @@ namespace TalriLix.Tests
             }
         }
 
+        [Fact]
+        public void Gate_SlowClient_GetsEveryByteBeforeTheClose()
+        {
+            byte[] file = new byte[32 << 20];
+            new Random(1).NextBytes(file);
+            TcpListener target = new TcpListener(IPAddress.Loopback, 0);
+            target.Start();
+            Task sent = Task.Run(() => { using (TcpClient c = target.AcceptTcpClient()) c.GetStream().Write(file, 0, file.Length); });
+            int port = ((IPEndPoint)target.LocalEndpoint).Port;
+            DNSDistributor dns = new DNSDistributor();
+            ProfileGate gate = new ProfileGate(NetFixture.FreePort(), ref dns, "test");
+            gate.StartServer();
+            try
+            {
+                gate.Proxy = new ProxySocks5("127.0.0.1", f.Socks5Port, 0);
+                using (TcpClient c = new TcpClient("127.0.0.1", gate.GetServerPort))
+                {
+                    NetworkStream s = c.GetStream();
+                    s.Write(new byte[] { 5, 1, 0, 5, 1, 0, 1, 127, 0, 0, 1, (byte)(port >> 8), (byte)port });
+                    s.ReadExactly(new byte[12]);
+                    sent.Wait(3000);        // the client reads nothing until the target has sent all, or gives up waiting
+                    MemoryStream got = new MemoryStream();
+                    s.CopyTo(got);
+                    Assert.True(got.ToArray().AsSpan().SequenceEqual(file));
+                }
+                Assert.True(gate.Statistics.ReceivedInPeriod <= file.Length);
+            }
+            finally
+            {
+                gate.StopServer();
+                target.Stop();
+            }
+        }
+
         static (string content, int ping, PROXY_CHECK_RESULT result) Check(ProxyServer proxy)
         {
             var done = new TaskCompletionSource<(string, int, PROXY_CHECK_RESULT)>();

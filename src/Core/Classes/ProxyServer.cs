@@ -517,30 +517,32 @@ namespace BrireNex.Core.Classes
             }
         }
 
+        /// <summary>
+        /// The client has the data: count it and post the next receive from the proxy.
+        /// </summary>
         private void OnDataToClientSended(IAsyncResult ar)
         {
+            ProfileSocket prfSocket = ar.AsyncState as ProfileSocket;
+
             try
             {
-                Socket sock = ar.AsyncState as Socket;
-                if (sock != null) sock.EndSend(ar);
+                prfSocket.statistics.UpdateReceived((uint)prfSocket.localSocket.EndSend(ar));
+                prfSocket.remoteSocket.BeginReceive(prfSocket.serverBuffer, 0, prfSocket.serverBuffer.Length, SocketFlags.None, new AsyncCallback(OnDataFromProxy), prfSocket);
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                ProxyConnectionBroken(prfSocket);
+            }
         }
 
         /// <summary>
-        /// Copies the data out before the async send so the server buffer can be reused by the next
-        /// receive while the client send is still pending.
+        /// Sends the server buffer to the client; the buffer is reused only after the send is done.
         /// </summary>
         protected virtual void ApplyDataFromServer(ProfileSocket prfSocket)
         {
             try
             {
-                UInt32 uLen = prfSocket.nServerDataLen;
-                Byte[] buffCopy = new Byte[uLen];
-
-                Buffer.BlockCopy(prfSocket.serverBuffer, 0, buffCopy, 0, (int)uLen);
-                prfSocket.nServerDataLen = 0;
-                prfSocket.localSocket.BeginSend(buffCopy, 0, (int)uLen, SocketFlags.None, new AsyncCallback(OnDataToClientSended), prfSocket.localSocket);
+                prfSocket.localSocket.BeginSend(prfSocket.serverBuffer, 0, (int)prfSocket.nServerDataLen, SocketFlags.None, new AsyncCallback(OnDataToClientSended), prfSocket);
             }
             catch (Exception)
             {
@@ -549,8 +551,8 @@ namespace BrireNex.Core.Classes
         }
 
         /// <summary>
-        /// Relay loop: each completed receive forwards the data to the client and posts the next
-        /// receive on the same buffer.
+        /// Relay loop: each completed receive forwards the data to the client; the next receive on the
+        /// same buffer is posted when the client has it, so a slow client holds the proxy back.
         /// </summary>
         protected virtual void OnDataFromProxy(IAsyncResult ar)
         {
@@ -566,11 +568,8 @@ namespace BrireNex.Core.Classes
                     throw new Exception("Connection with proxy server closed or error occured!");
 
                 prfSocket.nServerDataLen = (uint)nResult;
-                prfSocket.statistics.UpdateReceived(prfSocket.nServerDataLen);
 
                 ApplyDataFromServer(prfSocket);
-
-                prfSocket.remoteSocket.BeginReceive(prfSocket.serverBuffer, 0, prfSocket.serverBuffer.Length, SocketFlags.None, new AsyncCallback(OnDataFromProxy), prfSocket);
             }
             catch (Exception)
             {
