@@ -464,7 +464,7 @@ namespace BrireNex.ViewModels
 
         ICommand logout;
         /// <summary>
-        /// Signs out: the session ends and the service's proxies leave the tree.
+        /// Signs out: the session ends, the service's proxies leave the tree and the account is shown inactive.
         /// </summary>
         public ICommand Logout
         {
@@ -475,6 +475,8 @@ namespace BrireNex.ViewModels
                     ServiceWorker.DefaultInstance().ClearSession();
                     ProxyRecordStorage.DefaultInstance().ClearServiceRecords();
                     ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
+                    UserInfoProvider.DefaultInstance().IsAccountActive = false;
+                    UserInfoProvider.DefaultInstance().OnDataChanged();
                     ShownPopup = null;
                 }));
             }
@@ -562,14 +564,35 @@ namespace BrireNex.ViewModels
                 LoadList();
         }
 
+        /// <summary>
+        /// Number of the newest list load; the callbacks of an older one change nothing.
+        /// </summary>
+        int nListLoad;
+        readonly object listLoadLock = new object();
+
         public void LoadList()
         {
             string filter = Settings.Default.TypeLoadCountries == 1 ? Settings.Default.SelectedCountries : string.Empty;
+            int nLoad;
+            lock (listLoadLock)
+            {
+                nLoad = ++nListLoad;
+            }
+            Action<Action> ifNewest = action =>
+            {
+                lock (listLoadLock)
+                {
+                    if (nLoad == nListLoad)
+                    {
+                        action();
+                    }
+                }
+            };
             try
             {
-                ServiceWorker.DefaultInstance().LoadList(filter, OnLoadListEnd,
-                    (q, count) => ProxyRecordStorage.DefaultInstance().ClearServiceRecords(),
-                    (q, line) => ProxyRecordStorage.DefaultInstance().AddServiceRecord(line));
+                ServiceWorker.DefaultInstance().LoadList(filter, q => ifNewest(() => OnLoadListEnd(q)),
+                    (q, count) => ifNewest(ProxyRecordStorage.DefaultInstance().ClearServiceRecords),
+                    (q, line) => ifNewest(() => ProxyRecordStorage.DefaultInstance().AddServiceRecord(line)));
             }
             catch (Exception ex)
             {

@@ -67,7 +67,7 @@ namespace ServiceStub
                 : request.Url.Query);
             switch (path)
             {
-                case "/login": return Login(q, request.Headers["Host"]);
+                case "/login": return Login(q, request.LocalEndPoint.ToString());
                 case "/list": return List(q);
                 case "/proxy": return Obtain(q);
                 case "/session": return Session(q);
@@ -89,7 +89,8 @@ namespace ServiceStub
         }
 
         /// <summary>
-        /// Sign-in (u, p): a new session id each time; the licence is always "Free".
+        /// Sign-in (u, p): a new session id each time; the licence is always "Free". The start page is
+        /// on host, the address that the request came in on.
         /// </summary>
         private static string Login(NameValueCollection q, string host)
         {

@@ -1,6 +1,7 @@
 /*
  * The main model's jobs below the window: obtaining an own proxy and a service proxy into a
- * profile (then a relay through its gate), and the automatic change's choice for each politic.
+ * profile (then a relay through its gate), the newest list load filling the tree, sign-out, and
+ * the automatic change's choice for each politic.
  */
 using System;
 using System.Diagnostics;
@@ -9,10 +10,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using BrireNex;
 using BrireNex.Core.Classes;
 using BrireNex.Core.Types;
 using BrireNex.Models;
+using BrireNex.Properties;
 using BrireNex.SSCCore.Classes;
 using BrireNex.ViewModels;
 using Xunit;
@@ -71,6 +74,61 @@ namespace TalriLix.Tests
                 socks.Kill();
                 socks.WaitForExit(5000);
                 File.Delete(data);
+            }
+        }
+
+        /// <summary>
+        /// Relays one service query to the stand-in, when the test says so.
+        /// </summary>
+        static void Forward(TcpClient client, int port)
+        {
+            using (client)
+            using (TcpClient service = new TcpClient("127.0.0.1", port))
+            {
+                Task.Run(() => { try { client.GetStream().CopyTo(service.GetStream()); } catch (Exception) { } });
+                service.GetStream().CopyTo(client.GetStream());
+            }
+        }
+
+        [Fact]
+        public void LoadList_TheNewestLoadFillsTheTree_ThenSignOut()
+        {
+            ServiceStubFixture stub = new ServiceStubFixture();
+            TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            Func<string> countries = () => string.Join(",", ProxyRecordStorage.DefaultInstance().Countries
+                .Where(c => c.Items.Any(r => r.Items.Any(p => !(p is ProxyRecordOwn)))).Select(c => c.CountryCode).OrderBy(c => c));
+            try
+            {
+                CommonStorage.sServiceDomain = CommonStorage.sServiceHostname = stub.Address;
+                model.Credentials.Login = "alice";
+                model.Credentials.Password = "alice-pass";
+                ProxyRecordStorage.DefaultInstance().ClearServiceRecords();
+                model.Login();
+                Assert.True(SpinWait.SpinUntil(() => countries() == "DE,FR,US", 15000));
+
+                // the older load's answer comes after the newer one's
+                CommonStorage.sServiceDomain = "127.0.0.1:" + ((IPEndPoint)relay.LocalEndpoint).Port;
+                Settings.Default.TypeLoadCountries = 1;
+                Settings.Default.SelectedCountries = "FR,";
+                model.LoadList();
+                TcpClient older = relay.AcceptTcpClient();
+                Settings.Default.SelectedCountries = "DE,";
+                model.LoadList();
+                Forward(relay.AcceptTcpClient(), stub.Port);
+                Assert.True(SpinWait.SpinUntil(() => countries() == "DE", 10000));
+                Forward(older, stub.Port);
+                Assert.False(SpinWait.SpinUntil(() => countries() != "DE", 2000));
+
+                model.Logout.Execute(null);
+                Assert.False(model.UserInfo.IsAccountActive);
+            }
+            finally
+            {
+                Settings.Default.TypeLoadCountries = 0;
+                Settings.Default.SelectedCountries = string.Empty;
+                relay.Stop();
+                stub.Dispose();
             }
         }
 

@@ -78,6 +78,13 @@ namespace TalriLix.Tests
         }
 
         [Fact]
+        public void Login_WithReservedCharacters_LoadsItsList()
+        {
+            Assert.True(Login("lena+tv&co@mail.test", "lena-pass").bSuccess);
+            Assert.NotEqual(string.Empty, List("FR"));
+        }
+
+        [Fact]
         public void LoadList_FillsTheTree()
         {
             Login();
@@ -200,8 +207,8 @@ namespace TalriLix.Tests
                 CommonStorage.ChangeServerDomain("m1.service.example");
                 Assert.Equal(("Mirror 1", 1, "m1.service.example", stub.Address, "127.0.0.1/check"),
                     (manager.SelectedServer.Title, changed, CommonStorage.sServiceHostname, CommonStorage.sServiceDomain, CommonStorage.GetProxyCheckUrl()));
-                // the stand-in builds the start page from the Host header it was sent
-                Assert.Equal("http://m1.service.example/start", Login().EscortShowURL);
+                // the start page is on the address the request came in on, not on the server's name
+                Assert.Equal("http://" + stub.Address + "/start", Login().EscortShowURL);
             }
             finally
             {

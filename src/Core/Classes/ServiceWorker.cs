@@ -609,7 +609,7 @@ namespace BrireNex.Core.Classes
         CommonStorage.sServiceFavoritesManager,
         string.Format(
           "u={0}&s={1}&c={2}&i={3}",
-          Username,
+          Username.ToEscapeSequence(),
           SessionId,
           isAdd == true ? "a" : "r",
           IDs.ToString()
@@ -655,7 +655,7 @@ namespace BrireNex.Core.Classes
         CommonStorage.sServiceDomain,
         CommonStorage.sServiceHostname,
         CommonStorage.sServiceBlocked,
-        string.Format("u={0}&s={1}&c={2}&i={3}", Username, SessionId, isAdd == true ? "a" : "r", IDs.ToString()),
+        string.Format("u={0}&s={1}&c={2}&i={3}", Username.ToEscapeSequence(), SessionId, isAdd == true ? "a" : "r", IDs.ToString()),
         InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST
       );
     }
@@ -787,7 +787,7 @@ namespace BrireNex.Core.Classes
         CommonStorage.sServiceGetProxyPath,
         string.Format(
           "u={0}&s={1}&i={2}&bfz={3}&used={4}&local={5}&v={6}",
-          Username,
+          Username.ToEscapeSequence(),
           SessionId,
           proxyRecord.Id,
           queryResult.ConnectionBufferSize,
@@ -843,7 +843,7 @@ namespace BrireNex.Core.Classes
         CommonStorage.sServiceGetSessionPath,
         string.Format(
           "u={0}&s={1}&i={2}&bfz={3}&rip={4}&rp={5}",
-          Username,
+          Username.ToEscapeSequence(),
           SessionId,
           proxyID,
           queryResult.ConnectionBufferSize,
@@ -878,7 +878,7 @@ namespace BrireNex.Core.Classes
         CommonStorage.sServiceHostname,
         CommonStorage.sServiceGetListPath,
         string.Format(
-          "u={0}&s={1}&c={2}", Username, SessionId, CountryFilter
+          "u={0}&s={1}&c={2}", Username.ToEscapeSequence(), SessionId, CountryFilter
         ),
         InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST
         );
@@ -918,7 +918,7 @@ namespace BrireNex.Core.Classes
           CommonStorage.sServiceHostname,
           CommonStorage.sServiceCheckEscortDbDNBL,
           string.Format(
-            "id={0}&s={1}&u={2}", proxyRecord.Id.ToString(), SessionId, Username
+            "id={0}&s={1}&u={2}", proxyRecord.Id.ToString(), SessionId, Username.ToEscapeSequence()
           ),
           InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST
           );
