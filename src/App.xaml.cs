@@ -1,7 +1,7 @@
 /*
  * The application: sets the main dispatcher, loads profiles, own proxies and leecher sites, shows
- * MainView with its MainViewModel, opens UnhandledExceptionWindow for an unhandled exception, and
- * saves everything and the settings on exit.
+ * MainView with its MainViewModel, opens UnhandledExceptionWindow as a dialog for an unhandled
+ * exception (the process ends when it closes), and saves everything and the settings on exit.
  */
 using System;
 using System.IO;
@@ -17,7 +17,7 @@ namespace BrireNex
     public partial class App : Application
     {
         /// <summary>
-        /// Data/profiles.xml beside the program, as ProxyStorage reads it.
+        /// Data/profiles.xml beside the program, as ProfileStorage reads it.
         /// </summary>
         public static readonly string ProfilesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "profiles.xml");
         public static readonly string OwnProxiesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "ownproxies.xml");
@@ -66,7 +66,7 @@ namespace BrireNex
         {
             "Unhandled exception: {0}".ToLog(ex);
             new UnhandledExceptionWindow("TalriLix", ex == null ? "Unknown error" : ex.Message,
-                ex == null ? string.Empty : ex.ToString(), MessageBoxImage.Error, this).Show();
+                ex == null ? string.Empty : ex.ToString(), MessageBoxImage.Error, this).ShowDialog();
         }
     }
 }

@@ -122,7 +122,10 @@ namespace BrireNex.ViewModels
             {
                 profileFilterText = value ?? string.Empty;
                 OnPropertyChanged("ProfileFilterText");
-                RebuildProfileBundles();
+                foreach (ProfileUiBundle bundle in profileBundles)
+                {
+                    bundle.Profile.OnPropertyChanged("Applications");     // each card refills itself by the filter
+                }
             }
         }
 

@@ -77,6 +77,43 @@ namespace TalriLix.Tests
             }
         }
 
+        [Fact]
+        public void ProfileFilter_RefiltersTheCards_AndClearingShowsAll()
+        {
+            Profile harbor = NewBundle("Harbor").Profile, ridge = NewBundle("Ridge").Profile;
+            AppCard[] cards =
+            {
+                new AppCard { Owner = harbor, AppName = "quillwriter" }, new AppCard { Owner = harbor, AppName = "tidemap" },
+                new AppCard { Owner = ridge, AppName = "tidecalc" }, new AppCard { Owner = ridge, AppName = "owlmail" },
+            };
+            Func<string> shown = () => string.Join(",", model.ProfileBundles.Where(b => b.Profile == harbor || b.Profile == ridge)
+                .SelectMany(b => b.Applications).Select(a => a.Application.AppName).OrderBy(n => n));
+            try
+            {
+                foreach (AppCard card in cards)
+                {
+                    card.AppPath = "/opt/" + card.AppName;
+                    AppStorage.DefaultInstance().AddApplication(card, true);
+                }
+                model.ProfileFilterText = "tide";
+                Assert.Equal("tidecalc,tidemap", shown());
+                model.ProfileFilterText = "zzz-no-such-app";
+                Assert.Equal(string.Empty, shown());
+                model.ProfileFilterText = string.Empty;
+                Assert.Equal("owlmail,quillwriter,tidecalc,tidemap", shown());
+            }
+            finally
+            {
+                model.ProfileFilterText = string.Empty;
+                foreach (AppCard card in cards)
+                {
+                    AppStorage.DefaultInstance().RemoveApplication(card);
+                }
+                ProfileStorage.DefaultInstance().RemoveProfile(harbor);
+                ProfileStorage.DefaultInstance().RemoveProfile(ridge);
+            }
+        }
+
         /// <summary>
         /// Relays one service query to the stand-in, when the test says so.
         /// </summary>

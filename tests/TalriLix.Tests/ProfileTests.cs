@@ -124,7 +124,13 @@ namespace TalriLix.Tests
                 AppCard app = Assert.Single(la.Applications);
                 Assert.True(app.AppPath == "/opt/a" && app.IsPaused);
                 Assert.Equal("/opt/d", Assert.Single(storage.DefaultProfile.Applications).AppPath);
-                Assert.Equal("B", Assert.Single(errors).profile.Name);
+                // B keeps the default gate, its failed gate is gone; the port dialog's confirm moves it to a started gate
+                Profile lb = Assert.Single(errors).profile;
+                Assert.Equal("B", lb.Name);
+                Assert.Same(ProxyStorage.DefaultInstance().DefaultGate, lb.Gate);
+                Assert.True(ProxyStorage.DefaultInstance().IsPortAvailable(portB));
+                lb.GatePort = NetFixture.FreePort();
+                Assert.True(Listens(lb.GatePort));
             }
             finally
             {

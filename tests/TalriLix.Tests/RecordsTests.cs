@@ -50,7 +50,7 @@ namespace TalriLix.Tests
         }
 
         [Fact]
-        public void ReduceTreeDropsEmptyRegionsAndCountries()
+        public void ReduceTreeDropsEmptyRegionsAndCountries_NotANewCountryWhoseRegionIsOnItsWay()
         {
             var tree = EmptyTree();
             var full = new Country { Name = "A", CountryCode = "AA" };
@@ -60,12 +60,15 @@ namespace TalriLix.Tests
             full.Items.Add(new Region { Name = "empty", HostCountry = full });
             var empty = new Country { Name = "B", CountryCode = "BB" };
             empty.Items.Add(new Region { Name = "empty", HostCountry = empty });
+            // pasted own proxies: OwnProxyStorage.GetOrCreateRegion adds the region later, on the dispatcher
+            var arriving = new Country { Name = "C", CountryCode = "CC" };
             tree.Countries.Add(full);
             tree.Countries.Add(empty);
+            tree.Countries.Add(arriving);
 
             tree.ReduceTree();
 
-            Assert.Same(full, Assert.Single(tree.Countries));
+            Assert.Equal(new[] { full, arriving }, tree.Countries);
             Assert.Same(kept, Assert.Single(full.Items));
         }
 

@@ -667,6 +667,12 @@ namespace BrireNex.Core.Classes
                         }
                         catch (Exception badgateException)
                         {
+                            ProxyStorage gates = ProxyStorage.DefaultInstance();
+                            if (pr.Gate != gates.DefaultGate) // the new gate did not start: it goes, the default gate stays
+                            {
+                                gates.RemoveGate(pr.Gate);
+                                pr.Gate = gates.DefaultGate;
+                            }
                             this.OnProfileGateCreationError(badgateException.Message, pr); // trigers exception
                         }
 

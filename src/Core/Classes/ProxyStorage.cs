@@ -98,8 +98,9 @@ namespace BrireNex.Core.Classes
         {
             DnsHost = new DNSDistributor();
 
-            // DefaultGate is kept apart and is not added to the gates collection, so Dispose,
-            // Clear and RemoveGate do not touch it.
+            // The first DefaultGate is kept apart and is not added to the gates collection, so
+            // Dispose, Clear and RemoveGate do not touch it. A gate that the default profile moves
+            // to (Profile.GatePort) comes from NewGate and so is in the collection.
             this.DefaultGate = new ProfileGate(DEF_GATE_PORT, ref this.DnsHost, "Default");
 
             unavailablePorts.Add(DEF_GATE_PORT);

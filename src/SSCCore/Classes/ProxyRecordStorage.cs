@@ -48,21 +48,27 @@ namespace BrireNex.SSCCore.Classes
         public List<Country> Countries { get { return countries; } }
 
         /// <summary>
-        /// Drops regions without records and then countries without regions.
+        /// Drops regions without records and then the countries that this leaves without regions;
+        /// a new country whose first region is still on its way stays.
         /// </summary>
         public void ReduceTree()
         {
             lock (countries)
             {
+                List<Country> emptied = new List<Country>();
                 foreach (var country in countries)
                 {
                     if (country.Items.RemoveAll(r => r.Items.Count == 0) > 0)
                     {
                         country.OnPropertyChanged("Items");
+                        if (country.Items.Count == 0)
+                        {
+                            emptied.Add(country);
+                        }
                     }
                 }
 
-                if (countries.RemoveAll(c => c.Items.Count == 0) > 0)
+                if (countries.RemoveAll(emptied.Contains) > 0)
                 {
                     OnPropertyChanged("Countries");
                 }
