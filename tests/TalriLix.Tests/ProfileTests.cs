@@ -1,6 +1,7 @@
 /*
  * Profiles: save and load, gate creation errors, removal, pause, gate moves, the default rule with an
- * installed proxy, autochange, CreateNewProfile and the profile editor. ProfileStorage and
+ * installed proxy, an application launched through its profile's proxy (and another's after a move),
+ * autochange, CreateNewProfile and the profile editor. ProfileStorage and
  * ProxyStorage are singletons (the default gate listens on 4999), so these tests share one class
  * and run one after another; each removes the profiles it adds.
  */
@@ -228,6 +229,46 @@ namespace TalriLix.Tests
                 local.Stop();
                 other.Stop();
                 foreach (Process s in socks) { s.Kill(); s.WaitForExit(5000); }
+            }
+        }
+
+        [Fact]
+        public void LaunchApp_FetchesThroughItsProfilesProxy_AndAfterAMoveThroughTheOther()
+        {
+            int portA = NetFixture.FreePort(), portB = NetFixture.FreePort();
+            Process[] socks = { Microsocks(portA, ""), Microsocks(portB, "-b 127.0.0.4") };
+            TcpListener target = Echo("127.0.0.3");
+            string script = Path.GetTempFileName(), output = script + ".out";
+            File.WriteAllText(script, "#!/bin/sh\ncurl -s --http0.9 http://127.0.0.3:" + ((IPEndPoint)target.LocalEndpoint).Port + "/ > " + output + ".part && mv " + output + ".part " + output + "\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Profile a = NewProfile("LA"), b = NewProfile("LB");
+            AppCard app = new AppCard { Owner = a, AppName = "fetch", AppPath = script };
+            Func<string> launch = () =>
+            {
+                File.Delete(output);
+                app.LaunchApp();
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(output), 10000));
+                return File.ReadAllText(output);
+            };
+            try
+            {
+                apps.AddApplication(app, true);
+                a.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = portA, Type = PROXY_TYPE.PROXY_SOCKS5 });
+                b.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = portB, Type = PROXY_TYPE.PROXY_SOCKS5 });
+                Assert.Equal("127.0.0.2", launch());
+
+                storage.MoveAppToProfile(a, b, app);
+                Assert.Equal("127.0.0.4", launch());
+            }
+            finally
+            {
+                apps.RemoveApplication(app);
+                storage.RemoveProfile(a);
+                storage.RemoveProfile(b);
+                target.Stop();
+                foreach (Process s in socks) { s.Kill(); s.WaitForExit(5000); }
+                File.Delete(script);
+                File.Delete(output);
             }
         }
 
