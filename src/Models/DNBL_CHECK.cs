@@ -58,12 +58,12 @@ namespace BrireNex.Models
 	}
 
 	/// <summary>
-	/// Pairs an overview text with a colour string, exposed as public fields.
+	/// Pairs an overview text with a colour string, exposed as properties so views can bind them.
 	/// </summary>
 	public class PROXY_LAST_USED
 	{
-		public String Overview;
-		public String Color;
+		public String Overview { get; set; }
+		public String Color { get; set; }
 
 		public PROXY_LAST_USED(String overview, String color)
 		{

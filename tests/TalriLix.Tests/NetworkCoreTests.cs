@@ -144,7 +144,8 @@ namespace TalriLix.Tests
             new Random(1).NextBytes(file);
             TcpListener target = new TcpListener(IPAddress.Loopback, 0);
             target.Start();
-            Task sent = Task.Run(() => { using (TcpClient c = target.AcceptTcpClient()) c.GetStream().Write(file, 0, file.Length); });
+            ManualResetEventSlim sent = new ManualResetEventSlim();
+            Task.Run(() => { using (TcpClient c = target.AcceptTcpClient()) c.GetStream().Write(file, 0, file.Length); sent.Set(); });
             int port = ((IPEndPoint)target.LocalEndpoint).Port;
             DNSDistributor dns = new DNSDistributor();
             ProfileGate gate = new ProfileGate(NetFixture.FreePort(), ref dns, "test");

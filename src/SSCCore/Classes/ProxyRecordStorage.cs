@@ -116,7 +116,7 @@ namespace BrireNex.SSCCore.Classes
 
             lock (countries)
             {
-                rec.HostCountry = GetOrCreateCountry(f[4]);
+                rec.HostCountry = OwnProxyStorage.GetOrCreateCountry(string.Empty, f[4]);
                 rec.CountryName = rec.HostCountry.Name;
                 rec.CountryCode = rec.HostCountry.CountryCode;
                 rec.HostRegion = GetOrCreateRegion(rec.HostCountry, f[5]);
@@ -168,24 +168,6 @@ namespace BrireNex.SSCCore.Classes
 
                 ReduceTree();
             }
-        }
-
-        /// <summary>
-        /// The country of the code (an unknown code gives the fallback country).
-        /// </summary>
-        Country GetOrCreateCountry(string code)
-        {
-            code = Classes.Countries.IsCountryCodeValid(code) ? code.ToUpperInvariant() : Classes.Countries.GetFallbackCode();
-
-            Country country = countries.FirstOrDefault(c => c.CountryCode == code);
-            if (country == null)
-            {
-                country = new Country { Name = Classes.Countries.GetNameByCode(code), CountryCode = code };
-                countries.Add(country);
-                OnPropertyChanged("Countries");
-            }
-
-            return country;
         }
 
         /// <summary>
