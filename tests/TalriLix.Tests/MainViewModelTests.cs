@@ -40,8 +40,8 @@ namespace TalriLix.Tests
         public void Obtain_OwnAndServiceProxies_IntoProfile_ThenGateRelaysThroughThem()
         {
             int socksPort = NetFixture.FreePort();
-            Process socks = ProfileTests.Microsocks(socksPort, "");
-            TcpListener target = ProfileTests.Echo("127.0.0.3");
+            Process socks = NetFixture.Microsocks(socksPort);
+            TcpListener target = NetFixture.Echo("127.0.0.3");
             int targetPort = ((IPEndPoint)target.LocalEndpoint).Port;
             string data = Path.GetTempFileName();
             File.WriteAllText(data, File.ReadAllText(Path.Combine(Path.GetDirectoryName(ServiceStubFixture.Dll), "service-data.json")).Replace("\"redirectPort\": 1080", "\"redirectPort\": " + socksPort));
@@ -50,7 +50,7 @@ namespace TalriLix.Tests
             try
             {
                 model.doUiObtainCore(own, new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = socksPort, Type = PROXY_TYPE.PROXY_SOCKS5 }, false);
-                Assert.Equal("127.0.0.2", ProfileTests.ThroughGate(own.Profile.GatePort, "127.0.0.3", targetPort));
+                Assert.Equal("127.0.0.2|ping", NetFixture.ThroughGate(own.Profile.GatePort, "127.0.0.3", targetPort));
 
                 CommonStorage.sServiceDomain = CommonStorage.sServiceHostname = stub.Address;
                 model.Credentials.Login = "alice";
@@ -63,7 +63,7 @@ namespace TalriLix.Tests
                 model.doUiObtainCore(service, record, false);
                 Assert.True(SpinWait.SpinUntil(() => service.Profile.ProxyRecord == record, 15000));
                 Assert.Equal("203.0.113.11", record.IPAddress);
-                Assert.Equal("127.0.0.2", ProfileTests.ThroughGate(service.Profile.GatePort, "127.0.0.3", targetPort));
+                Assert.Equal("127.0.0.2|ping", NetFixture.ThroughGate(service.Profile.GatePort, "127.0.0.3", targetPort));
             }
             finally
             {
@@ -178,7 +178,9 @@ namespace TalriLix.Tests
             ProxyRecordBase sameCity = tree.AddServiceRecord("2#external#10.0.0.2#b#DE#Bavaria#Munich#50#00:10:00#0");
             ProxyRecordBase sameRegion = tree.AddServiceRecord("3#external#10.0.0.3#c#DE#Bavaria#Nuremberg#50#00:20:00#0");
             ProxyRecordBase sameCountry = tree.AddServiceRecord("4#external#10.0.0.4#d#DE#Berlin#Berlin#50#00:30:00#0");
-            ProxyRecordBase anywhere = tree.AddServiceRecord("5#external#10.0.0.5#e#FR#Ile-de-France#Paris#50#00:40:00#0");
+            tree.AddServiceRecord("5#external#10.0.0.5#e#IT#Lazio#Rome#50#00:40:00#0");
+            // the longest uptime goes first, then the higher ping
+            ProxyRecordBase anywhere = tree.AddServiceRecord("6#external#10.0.0.6#f#FR#Ile-de-France#Paris#90#00:40:00#0");
             try
             {
                 Assert.Null(tree.FindAutochangeProxy(current, AutochangePolitics.None));

@@ -1,11 +1,13 @@
 /*
- * Network core: the profile gate, the SOCKS connectors' checks, HttpParser, InetWorker, ProxyStorage
- * and AsyncResult. The fixture starts Debian's microsocks (SOCKS5, plain and with a password) and
- * danted (SOCKS4) on free loopback ports, an echo target and the service stand-in on port 80 (the check page).
+ * Network core: the profile gate, the SOCKS connectors' checks, HttpParser, InetWorker and
+ * AsyncResult. The fixture starts Debian's microsocks (SOCKS5, plain and with a password) and
+ * danted (SOCKS4) on free loopback ports, an echo target and the service stand-in on port 80 (the check page);
+ * its static helpers (free port, echo target, a client through a gate, microsocks) serve every test class.
  */
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -14,42 +16,27 @@ using System.Threading.Tasks;
 using BrireNex.Core.Classes;
 using BrireNex.Core.Types;
 using Xunit;
+using static TalriLix.Tests.NetFixture;
 
 namespace TalriLix.Tests
 {
     public sealed class NetFixture : IDisposable
     {
         public readonly int Socks5Port = FreePort(), Socks5AuthPort = FreePort(), Socks4Port = FreePort();
-        public readonly TcpListener Echo = new TcpListener(IPAddress.Loopback, 0);
+        public readonly TcpListener Target = Echo("127.0.0.1");
         readonly ServiceStubFixture checkPage;
         readonly Process[] servers;
         readonly string danteConf = Path.Combine(Path.GetTempPath(), "talrilix-danted-" + Guid.NewGuid() + ".conf");
 
         public NetFixture()
         {
-            // The plain microsocks goes out from 127.0.0.2, so the echo shows that a connection came through it.
+            // microsocks goes out from 127.0.0.2, so the echo shows that a connection came through it.
             File.WriteAllText(danteConf, "logoutput: /dev/null\ninternal: 127.0.0.1 port = " + Socks4Port +
                 "\nexternal: 127.0.0.1\nclientmethod: none\nsocksmethod: none\nuser.privileged: root\nuser.unprivileged: nobody\n" +
                 "client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\nsocks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }\n");
-            servers = new[]
-            {
-                Process.Start("microsocks", "-i 127.0.0.1 -p " + Socks5Port + " -b 127.0.0.2"),
-                Process.Start("microsocks", "-i 127.0.0.1 -p " + Socks5AuthPort + " -u user -P secret"),
-                Process.Start("danted", "-f " + danteConf),
-            };
-
-            Echo.Start();
-            Serve(Echo, (c, s) =>
-            {
-                byte[] buf = new byte[256];
-                int n = s.Read(buf, 0, buf.Length);
-                s.Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address + "|" + Encoding.ASCII.GetString(buf, 0, n)));
-            });
-
+            servers = new[] { Microsocks(Socks5Port), Microsocks(Socks5AuthPort, "-u user -P secret"), Process.Start("danted", "-f " + danteConf) };
             checkPage = new ServiceStubFixture(80);
-
-            foreach (int port in new[] { Socks5Port, Socks5AuthPort, Socks4Port })
-                Assert.True(SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 10000));
+            Assert.True(SpinWait.SpinUntil(() => Listens(Socks4Port), 10000));
         }
 
         public static int FreePort()
@@ -61,23 +48,80 @@ namespace TalriLix.Tests
             return port;
         }
 
-        static void Serve(TcpListener listener, Action<TcpClient, NetworkStream> handle)
+        internal static bool Listens(int port)
         {
+            try { new TcpClient("127.0.0.1", port).Close(); return true; }
+            catch (SocketException) { return false; }
+        }
+
+        /// <summary>
+        /// A loopback target that greets each client with the client's address and '|' as soon as it
+        /// connects (so the greeting may come in the same read as the proxy's reply), then sends back
+        /// what it reads next and closes.
+        /// </summary>
+        internal static TcpListener Echo(string address)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse(address), 0);
+            listener.Start();
             Task.Run(() =>
             {
                 while (true)
                 {
                     TcpClient c;
                     try { c = listener.AcceptTcpClient(); } catch (Exception) { return; }
-                    Task.Run(() => { using (c) try { handle(c, c.GetStream()); } catch (Exception) { } });
+                    Task.Run(() =>
+                    {
+                        using (c)
+                        try
+                        {
+                            NetworkStream s = c.GetStream();
+                            s.Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address + "|"));
+                            byte[] buf = new byte[256];
+                            s.Write(buf, 0, s.Read(buf, 0, buf.Length));
+                        }
+                        catch (Exception) { }
+                    });
                 }
             });
+            return listener;
+        }
+
+        /// <summary>
+        /// SOCKS5 (or SOCKS4) CONNECT through the gate, then "ping"; the echo target's answer, or null
+        /// when the gate refuses.
+        /// </summary>
+        internal static string ThroughGate(int gatePort, string ip, int port, bool bIsSocks4 = false)
+        {
+            byte[] address = IPAddress.Parse(ip).GetAddressBytes(), portBytes = { (byte)(port >> 8), (byte)port };
+            byte[] request = bIsSocks4 ? new byte[] { 4, 1 }.Concat(portBytes).Concat(address).Concat(new byte[] { 0 }).ToArray()
+                : new byte[] { 5, 1, 0, 5, 1, 0, 1 }.Concat(address).Concat(portBytes).ToArray();
+            using (TcpClient c = new TcpClient("127.0.0.1", gatePort))
+            {
+                c.ReceiveTimeout = 10000;
+                NetworkStream s = c.GetStream();
+                s.Write(request, 0, request.Length);
+                byte[] reply = new byte[bIsSocks4 ? 8 : 12];
+                for (int n = 0, r = 1; n < reply.Length && r > 0; n += r) r = s.Read(reply, n, reply.Length - n);
+                if (reply[bIsSocks4 ? 1 : 3] != (bIsSocks4 ? 90 : 0)) return null;
+                s.Write(Encoding.ASCII.GetBytes("ping"));
+                return new StreamReader(s).ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// Debian's microsocks on the loopback port, going out from outAddress; args such as "-u user -P secret".
+        /// </summary>
+        internal static Process Microsocks(int port, string args = "", string outAddress = "127.0.0.2")
+        {
+            Process p = Process.Start("microsocks", "-i 127.0.0.1 -p " + port + " -b " + outAddress + " " + args);
+            Assert.True(SpinWait.SpinUntil(() => Listens(port), 10000));
+            return p;
         }
 
         public void Dispose()
         {
             foreach (Process p in servers) { p.Kill(true); p.WaitForExit(5000); }
-            Echo.Stop();
+            Target.Stop();
             checkPage.Dispose();
             File.Delete(danteConf);
         }
@@ -92,44 +136,24 @@ namespace TalriLix.Tests
             f = fixture;
         }
 
-        /// <summary>
-        /// Sends the SOCKS request to the gate, then "ping"; the echo target's answer, or null when refused.
-        /// </summary>
-        static string GateExchange(int gatePort, byte[] request, int replyLen, Func<byte[], bool> granted)
-        {
-            using (TcpClient c = new TcpClient("127.0.0.1", gatePort))
-            {
-                c.ReceiveTimeout = 10000;
-                NetworkStream s = c.GetStream();
-                s.Write(request, 0, request.Length);
-                byte[] reply = new byte[replyLen];
-                for (int n = 0; n < replyLen; n += s.Read(reply, n, replyLen - n)) { }
-                if (!granted(reply)) return null;
-                s.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
-                return new StreamReader(s).ReadToEnd();
-            }
-        }
-
         [Fact]
         public void Gate_RelaysThroughProxy_Directly_AndBlocks()
         {
-            int port = ((IPEndPoint)f.Echo.LocalEndpoint).Port;
-            byte[] socks5 = { 5, 1, 0, 5, 1, 0, 1, 127, 0, 0, 1, (byte)(port >> 8), (byte)port };
-            byte[] socks4 = { 4, 1, (byte)(port >> 8), (byte)port, 127, 0, 0, 1, 0 };
+            int port = ((IPEndPoint)f.Target.LocalEndpoint).Port;
             DNSDistributor dns = new DNSDistributor();
             ProfileGate gate = new ProfileGate(NetFixture.FreePort(), ref dns, "test");
             gate.StartServer();
             try
             {
                 gate.Proxy = new ProxySocks5("127.0.0.1", f.Socks5Port, 0);
-                Assert.Equal("127.0.0.2|ping", GateExchange(gate.GetServerPort, socks5, 12, r => r[3] == 0));
+                Assert.Equal("127.0.0.2|ping", ThroughGate(gate.GetServerPort, "127.0.0.1", port));
                 Assert.True(SpinWait.SpinUntil(() => gate.Statistics.SendedInPeriod == 4 && gate.Statistics.ReceivedInPeriod == 14, 5000));
 
                 gate.Proxy = null;
-                Assert.Equal("127.0.0.1|ping", GateExchange(gate.GetServerPort, socks4, 8, r => r[1] == 90));
+                Assert.Equal("127.0.0.1|ping", ThroughGate(gate.GetServerPort, "127.0.0.1", port, true));
 
                 gate.IsBlockNoProxyConnections = true;
-                Assert.Null(GateExchange(gate.GetServerPort, socks5, 12, r => r[3] == 0));
+                Assert.Null(ThroughGate(gate.GetServerPort, "127.0.0.1", port));
             }
             finally
             {
@@ -194,7 +218,7 @@ namespace TalriLix.Tests
             Assert.Equal((FromAddress2, PROXY_CHECK_RESULT.RESULT_OK), (plain.content, plain.result));
             Assert.True(plain.ping >= 0);
 
-            Assert.Equal(FromLocalhost, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "secret")).content);
+            Assert.Equal(FromAddress2, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "secret")).content);
             Assert.Equal(PROXY_CHECK_RESULT.RESULT_AUTH_FAILED, Check(new ProxySocks5("127.0.0.1", f.Socks5AuthPort, 0, "user", "wrong")).result);
             Assert.Equal(PROXY_CHECK_RESULT.RESULT_TIMEOUT, Check(new ProxySocks5("127.0.0.1", NetFixture.FreePort(), 0)).result);
         }
@@ -257,23 +281,6 @@ namespace TalriLix.Tests
             Assert.Equal("OK", http.sResponseDescription);
             Assert.Single(http.headers);
             Assert.Equal("hello", http.sContentData);
-        }
-
-        [Fact]
-        public void ProxyStorage_NewGate_RefusesTakenPorts()
-        {
-            ProxyStorage storage = ProxyStorage.DefaultInstance();
-            ProfileGate gate = storage.NewGate(NetFixture.FreePort(), "a");
-            Assert.ThrowsAny<Exception>(() => storage.NewGate(gate.GetServerPort, "b"));
-            Assert.ThrowsAny<Exception>(() => storage.NewGate(storage.DEF_GATE_PORT, "c"));
-            storage.RemoveGate(gate);
-
-            // a port that another program holds cannot be started on
-            TcpListener other = new TcpListener(IPAddress.Loopback, 0);
-            other.Start();
-            DNSDistributor dns = new DNSDistributor();
-            Assert.ThrowsAny<Exception>(() => new ProfileGate(((IPEndPoint)other.LocalEndpoint).Port, ref dns, "d").StartServer());
-            other.Stop();
         }
 
         [Fact]

@@ -12,14 +12,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using BrireNex.Core.Classes;
 using BrireNex.Core.Types;
 using BrireNex.Models;
 using BrireNex.ViewModels;
 using Xunit;
+using static TalriLix.Tests.NetFixture;
 
 namespace TalriLix.Tests
 {
@@ -35,56 +34,6 @@ namespace TalriLix.Tests
             p.Name = name;
             p.GatePort = NetFixture.FreePort();
             storage.AddProfile(p);
-            return p;
-        }
-
-        static bool Listens(int port)
-        {
-            try { new TcpClient("127.0.0.1", port).Close(); return true; }
-            catch (SocketException) { return false; }
-        }
-
-        /// <summary>
-        /// A loopback server that greets each client with the client's address as soon as it
-        /// connects, so the greeting may come in the same read as the proxy's reply.
-        /// </summary>
-        internal static TcpListener Echo(string address)
-        {
-            TcpListener l = new TcpListener(IPAddress.Parse(address), 0);
-            l.Start();
-            Task.Run(() =>
-            {
-                while (true)
-                {
-                    try { using (TcpClient c = l.AcceptTcpClient()) { c.GetStream().Write(Encoding.ASCII.GetBytes(((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString())); } }
-                    catch (Exception) { return; }
-                }
-            });
-            return l;
-        }
-
-        /// <summary>
-        /// SOCKS5 CONNECT through the gate; the target's greeting, or null when the gate refuses.
-        /// </summary>
-        internal static string ThroughGate(int gatePort, string ip, int port)
-        {
-            using (TcpClient c = new TcpClient("127.0.0.1", gatePort))
-            {
-                c.ReceiveTimeout = 10000;
-                NetworkStream s = c.GetStream();
-                byte[] request = new byte[] { 5, 1, 0, 5, 1, 0, 1 }.Concat(IPAddress.Parse(ip).GetAddressBytes()).Concat(new[] { (byte)(port >> 8), (byte)port }).ToArray();
-                s.Write(request, 0, request.Length);
-                byte[] reply = new byte[12];
-                for (int n = 0, r = 1; n < 12 && r > 0; n += r) r = s.Read(reply, n, 12 - n);
-                if (reply[3] != 0) return null;
-                return new StreamReader(s).ReadToEnd();
-            }
-        }
-
-        internal static Process Microsocks(int port, string args)
-        {
-            Process p = Process.Start("microsocks", "-i 127.0.0.1 -p " + port + " -b 127.0.0.2 " + args);
-            Assert.True(SpinWait.SpinUntil(() => Listens(port), 10000));
             return p;
         }
 
@@ -178,7 +127,7 @@ namespace TalriLix.Tests
         }
 
         [Fact]
-        public void NewGatePort_MovesTheGate_OrKeepsItAndRaisesErrorWhenTaken()
+        public void NewGatePort_MovesTheGate_OrKeepsItAndRaisesErrorWhenTakenOrReserved()
         {
             Profile p = NewProfile("G");
             int old = p.GatePort, port = NetFixture.FreePort();
@@ -196,11 +145,12 @@ namespace TalriLix.Tests
             EventHandler<ProfileEventArgs> onError = (s, e) => errors.Add(e);
             storage.ProfileGateCreationError += onError;
             p.GatePort = taken;
+            p.GatePort = ProxyStorage.DefaultInstance().DEF_GATE_PORT;     // reserved: NewGate refuses it
             storage.ProfileGateCreationError -= onError;
             other.Stop();
 
             Assert.Equal(port, p.GatePort);
-            Assert.Same(p, Assert.Single(errors).profile);
+            Assert.Equal(new[] { p, p }, errors.Select(e => e.profile));
             Assert.True(ProxyStorage.DefaultInstance().IsPortAvailable(taken));
             storage.RemoveProfile(p);
         }
@@ -209,7 +159,7 @@ namespace TalriLix.Tests
         public void DefaultRule_Sends127001Direct_OtherTargetsThroughInstalledProxy()
         {
             int plain = NetFixture.FreePort(), auth = NetFixture.FreePort();
-            Process[] socks = { Microsocks(plain, ""), Microsocks(auth, "-u user -P secret") };
+            Process[] socks = { Microsocks(plain), Microsocks(auth, "-u user -P secret") };
             TcpListener local = Echo("127.0.0.1"), other = Echo("127.0.0.3");
             Profile p = NewProfile("D");
             try
@@ -217,11 +167,11 @@ namespace TalriLix.Tests
                 int localPort = ((IPEndPoint)local.LocalEndpoint).Port, otherPort = ((IPEndPoint)other.LocalEndpoint).Port;
                 p.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = plain, Type = PROXY_TYPE.PROXY_SOCKS5 });
                 Assert.True(p.IsProxyInstalled);
-                Assert.Equal("127.0.0.1", ThroughGate(p.GatePort, "127.0.0.1", localPort));
-                Assert.Equal("127.0.0.2", ThroughGate(p.GatePort, "127.0.0.3", otherPort));
+                Assert.Equal("127.0.0.1|ping", ThroughGate(p.GatePort, "127.0.0.1", localPort));
+                Assert.Equal("127.0.0.2|ping", ThroughGate(p.GatePort, "127.0.0.3", otherPort));
 
                 p.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = auth, Type = PROXY_TYPE.PROXY_SOCKS5, WithAuth = true, Username = "user", Password = "secret" });
-                Assert.Equal("127.0.0.2", ThroughGate(p.GatePort, "127.0.0.3", otherPort));
+                Assert.Equal("127.0.0.2|ping", ThroughGate(p.GatePort, "127.0.0.3", otherPort));
             }
             finally
             {
@@ -236,7 +186,7 @@ namespace TalriLix.Tests
         public void LaunchApp_FetchesThroughItsProfilesProxy_AndAfterAMoveThroughTheOther()
         {
             int portA = NetFixture.FreePort(), portB = NetFixture.FreePort();
-            Process[] socks = { Microsocks(portA, ""), Microsocks(portB, "-b 127.0.0.4") };
+            Process[] socks = { Microsocks(portA), Microsocks(portB, "", "127.0.0.4") };
             TcpListener target = Echo("127.0.0.3");
             string script = Path.GetTempFileName(), output = script + ".out";
             File.WriteAllText(script, "#!/bin/sh\ncurl -s --http0.9 http://127.0.0.3:" + ((IPEndPoint)target.LocalEndpoint).Port + "/ > " + output + ".part && mv " + output + ".part " + output + "\n");
@@ -255,10 +205,10 @@ namespace TalriLix.Tests
                 apps.AddApplication(app, true);
                 a.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = portA, Type = PROXY_TYPE.PROXY_SOCKS5 });
                 b.InstallProxy(new ProxyRecordOwn { IPAddress = "127.0.0.1", Port = portB, Type = PROXY_TYPE.PROXY_SOCKS5 });
-                Assert.Equal("127.0.0.2", launch());
+                Assert.StartsWith("127.0.0.2|", launch());
 
                 storage.MoveAppToProfile(a, b, app);
-                Assert.Equal("127.0.0.4", launch());
+                Assert.StartsWith("127.0.0.4|", launch());
             }
             finally
             {

@@ -1,6 +1,5 @@
-// Own proxy storage (PRS.cs): saving the list and the autochange order.
+// Own proxy storage (PRS.cs): saving the list.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -44,19 +43,6 @@ namespace TalriLix.Tests
                 lock (stg.Proxies) stg.Proxies.Clear();
                 File.Delete(file);
             }
-        }
-
-        [Fact]
-        public void AutochangeComparerPutsLongerUptimeThenHigherPingFirst()
-        {
-            var shortFast = new ProxyRecordInternal { Uptime = "10:00:00", Ping = 100 };
-            var longest = new ProxyRecordInternal { Uptime = "12:00:00", Ping = 50 };
-            var shortSlow = new ProxyRecordInternal { Uptime = "10:00:00", Ping = 300 };
-            var list = new List<ProxyRecordBase> { shortFast, longest, null, shortSlow };
-
-            list.Sort(new ProxyRecordBaseAutochangeComparer());
-
-            Assert.Equal(new ProxyRecordBase[] { null, longest, shortSlow, shortFast }, list);
         }
     }
 }

@@ -1,7 +1,9 @@
 /*
- * The proxy service through ServiceWorker against the stand-in (ServiceStubFixture): sign-in, the
- * list into the tree, obtain, sessions, DNBL, favourites and block list, private statistics, abort
- * and the server change. ServiceWorker is one instance, so these tests run one after another.
+ * The proxy service through ServiceWorker against the stand-in (ServiceStubFixture): sign-in, a
+ * login with reserved characters, obtain of an external proxy, a refused session, DNBL, favourites
+ * and block list, private statistics, abort and the server change (the main model's tests take the
+ * list, an internal obtain and its session). ServiceWorker is one instance, so these tests run one
+ * after another.
  */
 using System;
 using System.Collections.Generic;
@@ -85,47 +87,21 @@ namespace TalriLix.Tests
         }
 
         [Fact]
-        public void LoadList_FillsTheTree()
+        public void ObtainProxy_External()
         {
             Login();
-            var tree = ProxyRecordStorage.DefaultInstance();
-            int count = -1;
-            Assert.True(Wait<ServiceWorker.ProxyListLoadQuery>(done => sw.LoadList("DE,FR", q => done(q),
-                (q, n) => { count = n; tree.ClearServiceRecords(); }, (q, line) => tree.AddServiceRecord(line))).bSuccess);
-
-            var records = tree.Countries.SelectMany(c => c.Items).SelectMany(r => r.Items).Where(r => !(r is ProxyRecordOwn)).ToList();
-            Assert.Equal(3, count);
-            Assert.Equal(new uint[] { 201, 202, 301 }, records.Select(r => r.Id).OrderBy(i => i));
-            var berlin = Assert.IsType<ProxyRecordInternal>(records.Single(r => r.Id == 201));
-            Assert.Equal(("Germany", "Berlin", "ber1.de.example.net", 45), (berlin.HostCountry.Name, berlin.HostRegion.Name, berlin.HostName, berlin.Ping));
-            Assert.IsType<ProxyRecordExternal>(records.Single(r => r.Id == 301));
-        }
-
-        [Fact]
-        public void ObtainProxy_InternalAndExternal()
-        {
-            Login();
-            var inner = new ProxyRecordInternal { Id = 101 };
-            var q = Obtain(inner);
+            var outer = new ProxyRecordExternal { Id = 103 };
+            var q = Obtain(outer);
             Assert.True(q.bSuccess);
             // alice starts with 20 left and none today
-            Assert.Equal(("203.0.113.11", "127.0.0.1", 1080, 20, 2, 0), (inner.IPAddress, q.RedirectServerIP, q.RedirectServerPort, q.SocksLeft + q.SocksTodayGeted, q.sessions.Count, inner.DNBLCheck.resultIndex));
-
-            var outer = new ProxyRecordExternal { Id = 103 };
-            q = Obtain(outer);
-            Assert.True(q.bSuccess);
             Assert.Equal(("198.51.100.13", 1080, 20, 2, ProxyLastTimeUsed.Today), (outer.IPAddress, outer.SocksPort, q.SocksLeft + q.SocksTodayGeted, outer.DNBLCheck.resultIndex, outer.LastUsed));
         }
 
         [Fact]
-        public void ObtainBackconnectSession_ForInternalProxiesOnly()
+        public void ObtainBackconnectSession_RefusalCarriesTheServiceMessage()
         {
             Login();
-            var q = Wait<ServiceWorker.ProxyObtainSessionQuery>(done => sw.ObtainBackconnectSession(101, "127.0.0.1", 1080, r => done(r)));
-            Assert.True(q.bSuccess);
-            Assert.True(q.nNewSession > 0);
-
-            q = Wait<ServiceWorker.ProxyObtainSessionQuery>(done => sw.ObtainBackconnectSession(102, "127.0.0.1", 1081, r => done(r)));
+            var q = Wait<ServiceWorker.ProxyObtainSessionQuery>(done => sw.ObtainBackconnectSession(102, "127.0.0.1", 1081, r => done(r)));
             Assert.Equal((false, "Not a backconnect proxy 102"), (q.bSuccess, q.error));
         }
 
