@@ -37,6 +37,10 @@ namespace BrireNex.ViewModels
         ObservableCollection<ProfileUiBundle> profileBundles = new ObservableCollection<ProfileUiBundle>();
         ObservableCollection<CountryLoadFilterItem> countryFilterItems = new ObservableCollection<CountryLoadFilterItem>();
 
+        /// <summary>
+        /// Builds the panels' view models, listens to the storages and the service, loads the
+        /// saved credentials and builds the profile cards.
+        /// </summary>
         public MainViewModel()
         {
             WindowSettings = this;
@@ -49,7 +53,7 @@ namespace BrireNex.ViewModels
             ProfileStorage storage = ProfileStorage.DefaultInstance();
             storage.DataUpdated += (s, e) => RebuildProfileBundles();
             storage.ProfileProxyAutochangeNeeded += (s, e) => AutochangeProxy((Profile)s);
-            storage.ProfileGateCreationError += (s, e) => OnProfileGateCreationError(e);
+            storage.ProfileGateCreationError += (s, e) => ProfileStorage_ProfileGateCreationError(e);
             ProxyRecordStorage.DefaultInstance().PropertyChanged += (s, e) => OnPropertyChanged("ProxyTreeItems");
             ServiceWorker.DefaultInstance().ServerWarning += (s, e) => ShowMessage(e.Message);
             Credentials.LoadProxyListFailed += (s, e) => ShowMessage("The proxy list was not loaded: " + e.Message);
@@ -61,11 +65,29 @@ namespace BrireNex.ViewModels
 
         #region View models of the panels
 
+        /// <summary>
+        /// The own-proxy panel.
+        /// </summary>
         public OwnProxyViewModel OwnProxiesModel { get; private set; }
+        /// <summary>
+        /// The proxy leecher panel; what it finds goes to the own proxies.
+        /// </summary>
         public ProxyLeecherViewModel LeecherModel { get; private set; }
+        /// <summary>
+        /// The network statistics panel.
+        /// </summary>
         public NetStatisticsViewModel StatisticsModel { get; private set; }
+        /// <summary>
+        /// The profile manager panel.
+        /// </summary>
         public ProfileManagerViewModel ProfileManagerModel { get; private set; }
+        /// <summary>
+        /// The signed-in account's licence and proxy counts.
+        /// </summary>
         public UserInfoProvider UserInfo { get { return UserInfoProvider.DefaultInstance(); } }
+        /// <summary>
+        /// The account's login and password, and its sign-in and list-load events.
+        /// </summary>
         public Account Credentials { get { return AccountDataProvider.DefaultInstance().CredentialsData; } }
 
         #endregion
@@ -107,8 +129,14 @@ namespace BrireNex.ViewModels
         /// </summary>
         static void RunOnUi(Action action)
         {
-            if (BeginOnUiThread == null) action();
-            else BeginOnUiThread(action);
+            if (BeginOnUiThread == null)
+            {
+                action();
+            }
+            else
+            {
+                BeginOnUiThread(action);
+            }
         }
 
         string profileFilterText = string.Empty;
@@ -130,30 +158,61 @@ namespace BrireNex.ViewModels
         }
 
         ICommand clearProfileFilter;
+        /// <summary>
+        /// Empties the profile filter, so the cards show every application again.
+        /// </summary>
         public ICommand ClearProfileFilter
         {
-            get { return clearProfileFilter ?? (clearProfileFilter = new DelegateCommand(() => ProfileFilterText = string.Empty)); }
+            get
+            {
+                return clearProfileFilter ?? (clearProfileFilter = new DelegateCommand(() =>
+                {
+                    ProfileFilterText = string.Empty;
+                }));
+            }
         }
 
+        IDragSource proxyDragSource;
         /// <summary>
         /// Rows of the own-proxy grid drag their ProxyBundle onto a profile card.
         /// </summary>
-        IDragSource proxyDragSource;
         public IDragSource ProxyDragSource
         {
-            get { return proxyDragSource ?? (proxyDragSource = new DragSource<ProxyBundle>(b => System.Windows.DragDropEffects.Link, b => b)); }
+            get
+            {
+                return proxyDragSource ?? (proxyDragSource = new DragSource<ProxyBundle>(
+                    b => System.Windows.DragDropEffects.Link, b => b));
+            }
         }
 
         ICommand pauseAllProfiles;
+        /// <summary>
+        /// Pauses every profile.
+        /// </summary>
         public ICommand PauseAllProfiles
         {
-            get { return pauseAllProfiles ?? (pauseAllProfiles = new DelegateCommand(() => ProfileStorage.DefaultInstance().Profiles.ToList().ForEach(p => p.PauseProfile()))); }
+            get
+            {
+                return pauseAllProfiles ?? (pauseAllProfiles = new DelegateCommand(() =>
+                {
+                    ProfileStorage.DefaultInstance().Profiles.ToList().ForEach(p => p.PauseProfile());
+                }));
+            }
         }
 
         ICommand resumeAllProfiles;
+        /// <summary>
+        /// Resumes every profile.
+        /// </summary>
         public ICommand ResumeAllProfiles
         {
-            get { return resumeAllProfiles ?? (resumeAllProfiles = new DelegateCommand(() => ProfileStorage.DefaultInstance().Profiles.ToList().ForEach(p => p.ResumeProfile()))); }
+            get
+            {
+                return resumeAllProfiles ?? (resumeAllProfiles = new DelegateCommand(() =>
+                {
+                    ProfileStorage.DefaultInstance().Profiles.ToList().ForEach(p => p.ResumeProfile());
+                }));
+            }
         }
 
         ICommand removeNotExistingApplications;
@@ -175,9 +234,12 @@ namespace BrireNex.ViewModels
         /// <summary>
         /// Asks the user for another port for the profile, or to disable it (only with a window).
         /// </summary>
-        void OnProfileGateCreationError(ProfileEventArgs e)
+        void ProfileStorage_ProfileGateCreationError(ProfileEventArgs e)
         {
-            if (BeginOnUiThread == null) return;
+            if (BeginOnUiThread == null)
+            {
+                return;
+            }
             BeginOnUiThread(() =>
             {
                 SpecifyPortDialogViewModel model = new SpecifyPortDialogViewModel();
@@ -245,9 +307,13 @@ namespace BrireNex.ViewModels
                 ServiceWorker.DefaultInstance().ObtainBackconnectSession(record.Id, query.RedirectServerIP, query.RedirectServerPort, s =>
                 {
                     if (s.bSuccess)
+                    {
                         profile.InstallProxy(record, s.sRedirectServerIP, s.nRedirectServerPort);
+                    }
                     else
+                    {
                         Logger.OnUserLogMessage(profile, "Session not obtained: " + s.error);
+                    }
                 });
             }
             else if (record is ProxyRecordInternalDevice)
@@ -268,10 +334,15 @@ namespace BrireNex.ViewModels
             ProxyRecordBase next = ProxyRecordStorage.DefaultInstance().FindAutochangeProxy(profile.ProxyRecord, profile.ProxyAutochangePolitic);
             ProfileUiBundle bundle = profileBundles.FirstOrDefault(b => b.Profile == profile);
             if (next != null && bundle != null)
+            {
                 doUiObtainCore(bundle, next, true);
+            }
         }
 
         AbstractProxyLocation proxyTreeSelectedItem;
+        /// <summary>
+        /// The country or region selected in the tree; the cards' obtain buttons take from it.
+        /// </summary>
         public AbstractProxyLocation ProxyTreeSelectedItem
         {
             get { return proxyTreeSelectedItem; }
@@ -315,9 +386,18 @@ namespace BrireNex.ViewModels
         }
 
         ICommand clearProxyTreeFilter;
+        /// <summary>
+        /// Empties the tree filter, so the tree shows every country again.
+        /// </summary>
         public ICommand ClearProxyTreeFilter
         {
-            get { return clearProxyTreeFilter ?? (clearProxyTreeFilter = new DelegateCommand(() => ProxyTreeFilterText = string.Empty)); }
+            get
+            {
+                return clearProxyTreeFilter ?? (clearProxyTreeFilter = new DelegateCommand(() =>
+                {
+                    ProxyTreeFilterText = string.Empty;
+                }));
+            }
         }
 
         /// <summary>
@@ -343,12 +423,15 @@ namespace BrireNex.ViewModels
         {
             get
             {
-                return toggleFavorite ?? (toggleFavorite = new DelegateCommand<ProxyRecordBase>(r =>
+                return toggleFavorite ?? (toggleFavorite = new DelegateCommand<ProxyRecordBase>((r) =>
                 {
                     ServiceWorker.DefaultInstance().Favorites(r, !r.IsFavorite);
                     r.IsFavorite = !r.IsFavorite;
                     OnPropertyChanged("Favorites");
-                }, r => r != null && !(r is ProxyRecordOwn)));
+                }, (r) =>
+                {
+                    return r != null && !(r is ProxyRecordOwn);
+                }));
             }
         }
 
@@ -360,21 +443,32 @@ namespace BrireNex.ViewModels
         {
             get
             {
-                return blockProxy ?? (blockProxy = new DelegateCommand<ProxyRecordBase>(r =>
+                return blockProxy ?? (blockProxy = new DelegateCommand<ProxyRecordBase>((r) =>
                 {
                     ServiceWorker.DefaultInstance().Blocklist(r, true);
                     LoadList();
-                }, r => r != null && !(r is ProxyRecordOwn)));
+                }, (r) =>
+                {
+                    return r != null && !(r is ProxyRecordOwn);
+                }));
             }
         }
 
         ICommand checkProxyInDNBL;
+        /// <summary>
+        /// Asks the service whether the proxy given is listed in the DNBLs; the answer goes into the record.
+        /// </summary>
         public ICommand CheckProxyInDNBL
         {
             get
             {
-                return checkProxyInDNBL ?? (checkProxyInDNBL = new DelegateCommand<ProxyRecordBase>(
-                    r => ServiceWorker.DefaultInstance().CheckInDNBL(r, q => { }), r => r != null));
+                return checkProxyInDNBL ?? (checkProxyInDNBL = new DelegateCommand<ProxyRecordBase>((r) =>
+                {
+                    ServiceWorker.DefaultInstance().CheckInDNBL(r, q => { });
+                }, (r) =>
+                {
+                    return r != null;
+                }));
             }
         }
 
@@ -389,7 +483,9 @@ namespace BrireNex.ViewModels
             ProxyRecordBase best = regions.Where(r => r != null).SelectMany(r => r.Items)
                 .OrderBy(r => r, new ProxyRecordBaseAutochangeComparer()).FirstOrDefault();
             if (best != null)
+            {
                 doUiObtainCore(bundle, best, false);
+            }
         }
 
         #endregion
@@ -397,6 +493,9 @@ namespace BrireNex.ViewModels
         #region Sign-in
 
         bool isAutoLoginEnabled;
+        /// <summary>
+        /// Sign in at start with the saved credentials; kept with them in the credentials file.
+        /// </summary>
         public bool IsAutoLoginEnabled
         {
             get { return isAutoLoginEnabled; }
@@ -408,6 +507,9 @@ namespace BrireNex.ViewModels
         }
 
         bool isLoginInProgress;
+        /// <summary>
+        /// True while a sign-in waits for the service's answer; UiLogin is disabled meanwhile.
+        /// </summary>
         public bool IsLoginInProgress
         {
             get { return isLoginInProgress; }
@@ -419,15 +521,36 @@ namespace BrireNex.ViewModels
         }
 
         ICommand toggleAccountLoginVisibility;
+        /// <summary>
+        /// Shows the Login popup, or closes it when it is shown.
+        /// </summary>
         public ICommand ToggleAccountLoginVisibility
         {
-            get { return toggleAccountLoginVisibility ?? (toggleAccountLoginVisibility = new DelegateCommand(() => TogglePopup.Execute("Login"))); }
+            get
+            {
+                return toggleAccountLoginVisibility ?? (toggleAccountLoginVisibility = new DelegateCommand(() =>
+                {
+                    TogglePopup.Execute("Login");
+                }));
+            }
         }
 
         ICommand uiLogin;
+        /// <summary>
+        /// Signs in from the window; not while a sign-in is in progress.
+        /// </summary>
         public ICommand UiLogin
         {
-            get { return uiLogin ?? (uiLogin = new DelegateCommand(() => Login(), () => !IsLoginInProgress)); }
+            get
+            {
+                return uiLogin ?? (uiLogin = new DelegateCommand(() =>
+                {
+                    Login();
+                }, () =>
+                {
+                    return !IsLoginInProgress;
+                }));
+            }
         }
 
         /// <summary>
@@ -460,7 +583,10 @@ namespace BrireNex.ViewModels
             info.IsAccountActive = true;
             info.OnDataChanged();
 
-            if (ShownPopup == "Login") ShownPopup = null;
+            if (ShownPopup == "Login")
+            {
+                ShownPopup = null;
+            }
             Credentials.OnLoginCompleted(query.EscortShowURL);
             LoadList();
         }
@@ -497,7 +623,9 @@ namespace BrireNex.ViewModels
                 {
                     ServiceWorker.DefaultInstance().ClearSession();
                     if (!string.IsNullOrEmpty(Credentials.Login))
+                    {
                         Login();
+                    }
                 }));
             }
         }
@@ -553,6 +681,9 @@ namespace BrireNex.ViewModels
             }
         }
 
+        /// <summary>
+        /// The countries to tick for the custom filter, each with its count of proxies.
+        /// </summary>
         public IEnumerable<CountryLoadFilterItem> CountryFilterItems
         {
             get { return countryFilterItems; }
@@ -564,7 +695,9 @@ namespace BrireNex.ViewModels
         public void CustomFilterActivation()
         {
             if (ServiceWorker.DefaultInstance().IsLogedIn)
+            {
                 LoadList();
+            }
         }
 
         /// <summary>
@@ -573,6 +706,9 @@ namespace BrireNex.ViewModels
         int nListLoad;
         readonly object listLoadLock = new object();
 
+        /// <summary>
+        /// Loads the service's proxy list into the tree, with the countries the filter chooses.
+        /// </summary>
         public void LoadList()
         {
             string filter = Settings.Default.TypeLoadCountries == 1 ? Settings.Default.SelectedCountries : string.Empty;
@@ -624,10 +760,14 @@ namespace BrireNex.ViewModels
                 int amount = country.Items.Sum(r => r.Items.Count);
                 CountryLoadFilterItem item = countryFilterItems.FirstOrDefault(i => i.Code == country.CountryCode);
                 if (item != null)
+                {
                     item.Amount = amount;
+                }
                 else
+                {
                     countryFilterItems.Add(new CountryLoadFilterItem(country.CountryCode, country.Name,
                         Settings.Default.SelectedCountries.Split(',').Contains(country.CountryCode), amount));
+                }
             }
         }
 
@@ -650,9 +790,18 @@ namespace BrireNex.ViewModels
         }
 
         ICommand showPanel;
+        /// <summary>
+        /// Shows the panel named by the parameter.
+        /// </summary>
         public ICommand ShowPanel
         {
-            get { return showPanel ?? (showPanel = new DelegateCommand<string>(p => ShownPanel = p)); }
+            get
+            {
+                return showPanel ?? (showPanel = new DelegateCommand<string>((p) =>
+                {
+                    ShownPanel = p;
+                }));
+            }
         }
 
         string shownPopup;
@@ -670,9 +819,18 @@ namespace BrireNex.ViewModels
         }
 
         ICommand togglePopup;
+        /// <summary>
+        /// Shows the popup named by the parameter, or closes it when it is the one shown.
+        /// </summary>
         public ICommand TogglePopup
         {
-            get { return togglePopup ?? (togglePopup = new DelegateCommand<string>(p => ShownPopup = ShownPopup == p ? null : p)); }
+            get
+            {
+                return togglePopup ?? (togglePopup = new DelegateCommand<string>((p) =>
+                {
+                    ShownPopup = ShownPopup == p ? null : p;
+                }));
+            }
         }
 
         List<string> privateStatisticLines = new List<string>();
@@ -685,20 +843,29 @@ namespace BrireNex.ViewModels
         }
 
         ICommand showPrivateStatistics;
+        /// <summary>
+        /// Asks the service for the account's statistics and shows them in the Statistic popup.
+        /// </summary>
         public ICommand ShowPrivateStatistics
         {
             get
             {
                 return showPrivateStatistics ?? (showPrivateStatistics = new DelegateCommand(() =>
+                {
                     ServiceWorker.DefaultInstance().PrivateStatistics(result =>
                     {
-                        privateStatisticLines = result.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                        privateStatisticLines = result.Split(new[] { Environment.NewLine },
+                            StringSplitOptions.RemoveEmptyEntries).ToList();
                         OnPropertyChanged("PrivateStatisticLines");
                         ShownPopup = "Statistic";
-                    })));
+                    });
+                }));
             }
         }
 
+        /// <summary>
+        /// Whether the full bar is shown rather than the compact one; kept in the settings.
+        /// </summary>
         public bool IsFullBarNeeded
         {
             get { return Settings.Default.isFullBarNeeded; }
@@ -720,7 +887,9 @@ namespace BrireNex.ViewModels
         {
             Logger.OnUserLogMessage(this, message);
             if (BeginOnUiThread != null)
+            {
                 BeginOnUiThread(() => System.Windows.MessageBox.Show(message));
+            }
         }
 
         #endregion

@@ -28,7 +28,9 @@ namespace BrireNex.ViewModels
         {
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
+            {
                 handler(this, new PropertyChangedEventArgs(propertyName));
+            }
         }
 
         /// <summary>
@@ -38,7 +40,10 @@ namespace BrireNex.ViewModels
         {
             get
             {
-                return createNewProfile ?? (createNewProfile = new DelegateCommand(() => doCreateNewProfile()));
+                return createNewProfile ?? (createNewProfile = new DelegateCommand(() =>
+                {
+                    doCreateNewProfile();
+                }));
             }
         }
 
@@ -54,7 +59,9 @@ namespace BrireNex.ViewModels
             for (int port = FIRST_PROFILE_PORT; gate == null; port++)
             {
                 if (!gates.IsPortAvailable(port))
+                {
                     continue;
+                }
 
                 gate = gates.NewGate(port, "Profile " + n);
                 try
@@ -82,12 +89,16 @@ namespace BrireNex.ViewModels
         {
             get
             {
-                return toggleProfilePausedState ?? (toggleProfilePausedState = new DelegateCommand<Profile>(p =>
+                return toggleProfilePausedState ?? (toggleProfilePausedState = new DelegateCommand<Profile>((p) =>
                 {
                     if (p.IsProfilePaused)
+                    {
                         p.ResumeProfile();
+                    }
                     else
+                    {
                         p.PauseProfile();
+                    }
                 }));
             }
         }
