@@ -593,7 +593,8 @@ namespace BrireNex.ViewModels
 
         ICommand logout;
         /// <summary>
-        /// Signs out: the session ends, the service's proxies leave the tree and the account is shown inactive.
+        /// Signs out: the session ends, the service's proxies leave the tree and the account is shown
+        /// inactive.
         /// </summary>
         public ICommand Logout
         {
