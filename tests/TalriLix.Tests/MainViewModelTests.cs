@@ -4,6 +4,7 @@
  * the automatic change's choice for each politic.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -133,8 +134,15 @@ namespace TalriLix.Tests
             ServiceStubFixture stub = new ServiceStubFixture();
             TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
             relay.Start();
-            Func<string> countries = () => string.Join(",", ProxyRecordStorage.DefaultInstance().Countries
-                .Where(c => c.Items.Any(r => r.Items.Any(p => !(p is ProxyRecordOwn)))).Select(c => c.CountryCode).OrderBy(c => c));
+            List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
+            Func<string> countries = () =>
+            {
+                lock (tree)     // the loads change it on their own threads
+                {
+                    return string.Join(",", tree.Where(c => c.Items.Any(r => r.Items.Any(p => !(p is ProxyRecordOwn))))
+                        .Select(c => c.CountryCode).OrderBy(c => c));
+                }
+            };
             try
             {
                 CommonStorage.sServiceDomain = CommonStorage.sServiceHostname = stub.Address;
