@@ -437,7 +437,7 @@ namespace BrireNex.ViewModels
 
         ICommand blockProxy;
         /// <summary>
-        /// Puts the service proxy given on the block list; the list is loaded again without it.
+        /// Puts the service proxy given on the block list; once the service has answered, the list is loaded again without it.
         /// </summary>
         public ICommand BlockProxy
         {
@@ -445,8 +445,7 @@ namespace BrireNex.ViewModels
             {
                 return blockProxy ?? (blockProxy = new DelegateCommand<ProxyRecordBase>((r) =>
                 {
-                    ServiceWorker.DefaultInstance().Blocklist(r, true);
-                    LoadList();
+                    ServiceWorker.DefaultInstance().Blocklist(r, true, result => LoadList());
                 }, (r) =>
                 {
                     return r != null && !(r is ProxyRecordOwn);

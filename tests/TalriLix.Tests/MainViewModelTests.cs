@@ -1,13 +1,14 @@
 /*
  * The main model's jobs below the window: obtaining an own proxy and a service proxy into a
- * profile (then a relay through its gate), the newest list load filling the tree, sign-out, and
- * the automatic change's choice for each politic.
+ * profile (then a relay through its gate), the newest list load filling the tree, blocking a
+ * proxy, sign-out, and the automatic change's choice for each politic.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -58,8 +59,14 @@ namespace TalriLix.Tests
                 model.Credentials.Password = "alice-pass";
                 model.Login();
                 ProxyRecordBase record = null;
-                Assert.True(SpinWait.SpinUntil(() => (record = ProxyRecordStorage.DefaultInstance().Countries
-                    .SelectMany(c => c.Items).SelectMany(r => r.Items).FirstOrDefault(r => r.Id == 101)) != null, 15000));
+                List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    lock (tree)     // the load changes it on its own thread
+                    {
+                        return (record = tree.SelectMany(c => c.Items).SelectMany(r => r.Items).FirstOrDefault(r => r.Id == 101)) != null;
+                    }
+                }, 15000));
 
                 model.doUiObtainCore(service, record, false);
                 Assert.True(SpinWait.SpinUntil(() => service.Profile.ProxyRecord == record, 15000));
@@ -129,18 +136,18 @@ namespace TalriLix.Tests
         }
 
         [Fact]
-        public void LoadList_TheNewestLoadFillsTheTree_ThenSignOut()
+        public void LoadList_TheNewestLoadFillsTheTree_ThenBlockAndSignOut()
         {
             ServiceStubFixture stub = new ServiceStubFixture();
             TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
             relay.Start();
             List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
-            Func<string> countries = () =>
+            Func<string> ids = () =>
             {
                 lock (tree)     // the loads change it on their own threads
                 {
-                    return string.Join(",", tree.Where(c => c.Items.Any(r => r.Items.Any(p => !(p is ProxyRecordOwn))))
-                        .Select(c => c.CountryCode).OrderBy(c => c));
+                    return string.Join(",", tree.SelectMany(c => c.Items).SelectMany(r => r.Items)
+                        .Where(p => !(p is ProxyRecordOwn)).Select(p => p.Id).OrderBy(i => i));
                 }
             };
             try
@@ -150,7 +157,7 @@ namespace TalriLix.Tests
                 model.Credentials.Password = "alice-pass";
                 ProxyRecordStorage.DefaultInstance().ClearServiceRecords();
                 model.Login();
-                Assert.True(SpinWait.SpinUntil(() => countries() == "DE,FR,US", 15000));
+                Assert.True(SpinWait.SpinUntil(() => ids() == "101,102,103,201,202,301", 15000));
 
                 // the older load's answer comes after the newer one's
                 CommonStorage.sServiceDomain = "127.0.0.1:" + ((IPEndPoint)relay.LocalEndpoint).Port;
@@ -161,9 +168,33 @@ namespace TalriLix.Tests
                 Settings.Default.SelectedCountries = "DE,";
                 model.LoadList();
                 Forward(relay.AcceptTcpClient(), stub.Port);
-                Assert.True(SpinWait.SpinUntil(() => countries() == "DE", 10000));
+                Assert.True(SpinWait.SpinUntil(() => ids() == "201,202", 10000));
                 Forward(older, stub.Port);
-                Assert.False(SpinWait.SpinUntil(() => countries() != "DE", 2000));
+                Assert.False(SpinWait.SpinUntil(() => ids() != "201,202", 2000));
+
+                // the block's answer is held back until no other query comes; the reload follows it
+                model.BlockProxy.Execute(tree.Single(c => c.CountryCode == "DE").Items.SelectMany(r => r.Items).Single(p => p.Id == 201));
+                TcpClient block = null;
+                while (SpinWait.SpinUntil(() => relay.Pending(), 1000))
+                {
+                    TcpClient query = relay.AcceptTcpClient();
+                    byte[] head = new byte[20];
+                    query.Client.Receive(head, SocketFlags.Peek);
+                    if (Encoding.ASCII.GetString(head).Contains(CommonStorage.sServiceBlocked))
+                    {
+                        block = query;
+                    }
+                    else
+                    {
+                        Forward(query, stub.Port);
+                    }
+                }
+                Forward(block, stub.Port);
+                if (SpinWait.SpinUntil(() => relay.Pending(), 5000))
+                {
+                    Forward(relay.AcceptTcpClient(), stub.Port);
+                }
+                Assert.True(SpinWait.SpinUntil(() => ids() == "202", 10000));
 
                 model.Logout.Execute(null);
                 Assert.False(model.UserInfo.IsAccountActive);

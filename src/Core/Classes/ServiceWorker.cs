@@ -619,18 +619,19 @@ namespace BrireNex.Core.Classes
 
     }
 
-    public void Blocklist(ProxyRecordBase proxy, bool isAdd)
+    public void Blocklist(ProxyRecordBase proxy, bool isAdd, WorkerResult OnComplete = null)
     {
-      Blocklist(new List<ProxyRecordBase> { proxy }, isAdd);
+      Blocklist(new List<ProxyRecordBase> { proxy }, isAdd, OnComplete);
     }
 
-    public void Blocklist(List<ProxyRecordBase> proxy, bool isAdd)
+    public void Blocklist(List<ProxyRecordBase> proxy, bool isAdd, WorkerResult OnComplete = null)
     {
       if (SessionId == string.Empty)
       {
         return;
       }
-      QueryResult queryResult = new QueryResult();
+      // OnComplete, when given, runs once the service has answered the request or it has failed.
+      QueryResult queryResult = OnComplete == null ? new QueryResult() : new WorkerQuery(OnComplete);
       queryResult.inetWorker = new InetWorker(OnQuerySuccess, OnQueryFailed, OnLineReaded, queryResult);
 
       StringBuilder IDs = new StringBuilder();
