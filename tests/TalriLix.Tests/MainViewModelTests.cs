@@ -8,9 +8,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BrireNex;
@@ -38,6 +38,18 @@ namespace TalriLix.Tests
             return model.ProfileBundles.Single(b => b.Profile == p);
         }
 
+        /// <summary>
+        /// The records in the tree, read under its lock, as the loads change it on their own threads.
+        /// </summary>
+        static List<ProxyRecordBase> TreeRecords()
+        {
+            List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
+            lock (tree)
+            {
+                return tree.SelectMany(c => c.Items).SelectMany(r => r.Items).ToList();
+            }
+        }
+
         [Fact]
         public void Obtain_OwnAndServiceProxies_IntoProfile_ThenGateRelaysThroughThem()
         {
@@ -59,14 +71,7 @@ namespace TalriLix.Tests
                 model.Credentials.Password = "alice-pass";
                 model.Login();
                 ProxyRecordBase record = null;
-                List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
-                Assert.True(SpinWait.SpinUntil(() =>
-                {
-                    lock (tree)     // the load changes it on its own thread
-                    {
-                        return (record = tree.SelectMany(c => c.Items).SelectMany(r => r.Items).FirstOrDefault(r => r.Id == 101)) != null;
-                    }
-                }, 15000));
+                Assert.True(SpinWait.SpinUntil(() => (record = TreeRecords().FirstOrDefault(r => r.Id == 101)) != null, 15000));
 
                 model.doUiObtainCore(service, record, false);
                 Assert.True(SpinWait.SpinUntil(() => service.Profile.ProxyRecord == record, 15000));
@@ -141,15 +146,7 @@ namespace TalriLix.Tests
             ServiceStubFixture stub = new ServiceStubFixture();
             TcpListener relay = new TcpListener(IPAddress.Loopback, 0);
             relay.Start();
-            List<Country> tree = ProxyRecordStorage.DefaultInstance().Countries;
-            Func<string> ids = () =>
-            {
-                lock (tree)     // the loads change it on their own threads
-                {
-                    return string.Join(",", tree.SelectMany(c => c.Items).SelectMany(r => r.Items)
-                        .Where(p => !(p is ProxyRecordOwn)).Select(p => p.Id).OrderBy(i => i));
-                }
-            };
+            Func<string> ids = () => string.Join(",", TreeRecords().Where(p => !(p is ProxyRecordOwn)).Select(p => p.Id).OrderBy(i => i));
             try
             {
                 CommonStorage.sServiceDomain = CommonStorage.sServiceHostname = stub.Address;
@@ -173,7 +170,7 @@ namespace TalriLix.Tests
                 Assert.False(SpinWait.SpinUntil(() => ids() != "201,202", 2000));
 
                 // the block's answer is held back until no other query comes; the reload follows it
-                model.BlockProxy.Execute(tree.Single(c => c.CountryCode == "DE").Items.SelectMany(r => r.Items).Single(p => p.Id == 201));
+                model.BlockProxy.Execute(TreeRecords().Single(p => p.Id == 201 && !(p is ProxyRecordOwn)));
                 TcpClient block = null;
                 while (SpinWait.SpinUntil(() => relay.Pending(), 1000))
                 {
