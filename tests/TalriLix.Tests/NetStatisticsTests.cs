@@ -9,8 +9,13 @@ namespace TalriLix.Tests
         public void FlushTurnsAPeriodIntoSpeedsAndTotals()
         {
             var stats = new NetStatistics();
+            var changed = new System.Collections.Generic.List<string>();
+            stats.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             stats.UpdateStatistics(3000, 5000);
             stats.Flush();
+
+            Assert.Contains("DownloadSpeedString", changed);
+            Assert.Contains("UploadSpeedString", changed);
 
             Assert.Equal(1500, stats.DownloadSpeedInBytes);
             Assert.Equal(2500, stats.UploadSpeedInBytes);

@@ -196,6 +196,55 @@ namespace TalriLix.Tests
             }
         }
 
+        /// <summary>
+        /// A proxy that closes after the hello (0), the auth request (1) or the connect request (2):
+        /// the gate hears of it once, and never as connected.
+        /// </summary>
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void Gate_ProxyClosingInTheHandshake_IsReportedOnce(int step)
+        {
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient c = proxy.AcceptTcpClient())
+                {
+                    NetworkStream s = c.GetStream();
+                    byte[] buf = new byte[256];
+                    s.Read(buf, 0, buf.Length);
+                    if (step == 0) return;
+                    s.Write(new byte[] { 5, (byte)(step == 1 ? 2 : 0) });
+                    s.Read(buf, 0, buf.Length);
+                }
+            });
+            DNSDistributor dns = new DNSDistributor();
+            ProfileGate gate = new ProfileGate(NetFixture.FreePort(), ref dns, "test");
+            gate.StartServer();
+            ProxySocks5 socks = new ProxySocks5("127.0.0.1", ((IPEndPoint)proxy.LocalEndpoint).Port, 0, "user", "secret");
+            gate.Proxy = socks;
+            int calls = 0;
+            ProfileGate.ProxyEventConnectFailed failed = socks.OnProxyConnectFailed;
+            ProfileGate.ProxyEventConnectionClosed closed = socks.OnProxyConnectionClosed;
+            ProfileGate.ProxyEventConnected connected = socks.OnProxyConnected;
+            socks.OnProxyConnectFailed = prf => { Interlocked.Increment(ref calls); failed(prf); };
+            socks.OnProxyConnectionClosed = prf => { Interlocked.Increment(ref calls); closed(prf); };
+            socks.OnProxyConnected = prf => { calls += 100; connected(prf); };
+            try
+            {
+                Assert.Null(ThroughGate(gate.GetServerPort, "127.0.0.1", 1));
+                Thread.Sleep(300);
+                Assert.Equal(1, calls);
+            }
+            finally
+            {
+                gate.StopServer();
+                proxy.Stop();
+            }
+        }
+
         static (string content, int ping, PROXY_CHECK_RESULT result) Check(ProxyServer proxy)
         {
             var done = new TaskCompletionSource<(string, int, PROXY_CHECK_RESULT)>();

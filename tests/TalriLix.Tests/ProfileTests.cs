@@ -107,6 +107,19 @@ namespace TalriLix.Tests
             Assert.False(Listens(port));
             Assert.True(ProxyStorage.DefaultInstance().IsPortAvailable(port));
             apps.RemoveApplication(app);
+
+            // a profile left on the shared default gate (its own failed) goes without stopping that gate
+            ProxyStorage gates = ProxyStorage.DefaultInstance();
+            Profile shared = storage.BuildProfileWithDefaults();
+            storage.AddProfile(shared);
+            storage.RemoveProfile(shared);
+            Assert.True(Listens(gates.DefaultGate.GetServerPort));
+
+            // clearing the gates frees their ports
+            int cleared = NetFixture.FreePort();
+            gates.NewGate(cleared, "C");
+            gates.Clear();
+            Assert.True(gates.IsPortAvailable(cleared));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using BrireNex.Core.Classes;
 using BrireNex.Core.Types;
 using Xunit;
@@ -19,14 +20,22 @@ namespace TalriLix.Tests
             Assert.False(new IPv4Range("10.0.0.9", "10.0.0.1").isRangeValid);
             Assert.False(new IPv4Range("::1", "::2").isRangeValid);
             Assert.ThrowsAny<System.Exception>(() => new IPv4Range("10.0.0.9", "10.0.0.1").Range);
+
+            var crossing = new IPv4Range("10.0.0.250", "10.0.1.2");
+            Assert.Equal(9, crossing.Range.Length);
+            Assert.Equal("10.0.1.2", crossing.Range.Last().ToString());
+            Assert.Equal("10.0.0.250-10.0.1.2", crossing.ToString());
+            // the whole space is more than an array holds: it throws at once instead of looping
+            Assert.True(Task.Run(() => Assert.ThrowsAny<System.Exception>(() => new IPv4Range("0.0.0.0", "255.255.255.255").Range)).Wait(10000));
         }
 
         [Fact]
-        public void PortRangeListsItsPortsWithoutTheEnd()
+        public void PortRangeListsItsPortsWithTheEnd()
         {
             var range = new PortRange("1000", "1005");
-            Assert.Equal(5, range.Length);
-            Assert.Equal(new ushort[] { 1000, 1001, 1002, 1003, 1004 }, range.GetRange());
+            Assert.Equal(6, range.Length);
+            Assert.Equal(new ushort[] { 1000, 1001, 1002, 1003, 1004, 1005 }, range.GetRange());
+            Assert.Equal(65535, new PortRange().GetRange().Last());
         }
 
         [Fact]

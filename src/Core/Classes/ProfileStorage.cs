@@ -120,7 +120,15 @@ namespace BrireNex.Core.Classes
                 Profile buf = this.DefaultProfile;
                 // Clear keeps the default profile. After this call the collection holds exactly
                 // one item, the same default profile object, with its gate still running. Its
-                // applications are not removed here.
+                // applications are not removed here. The dropped profiles' own gates are stopped
+                // and their ports freed.
+                ProxyStorage gates = ProxyStorage.DefaultInstance();
+                foreach (Profile dropped in this.profiles.Where(p => p.Gate != gates.DefaultGate))
+                {
+                    dropped.Gate.StopServer();
+                    gates.RemoveGate(dropped.Gate);
+                }
+
                 this.profiles.Clear();
                 this.profiles.Add(buf);
             }
@@ -650,9 +658,10 @@ namespace BrireNex.Core.Classes
                 // others still load.
                 foreach (var profile in doc.Elements("profile").Select(p => p))
                 {
+                    Profile pr = null;
                     try
                     {
-                        Profile pr = this.BuildProfileWithDefaults(); // create new profile object with default values
+                        pr = this.BuildProfileWithDefaults(); // create new profile object with default values
 
                         pr.Name = profile.Attribute("Name").Value; // set loaded name
                         pr.IsActive = bool.Parse(profile.Attribute("IsActive").Value); // is active profile = loaded value
@@ -809,7 +818,12 @@ namespace BrireNex.Core.Classes
                     }
                     catch 
                     {
-                       // no logging
+                        // no logging; a gate already started for the skipped profile is stopped
+                        if (pr != null && pr.Gate != ProxyStorage.DefaultInstance().DefaultGate)
+                        {
+                            pr.Gate.StopServer();
+                            ProxyStorage.DefaultInstance().RemoveGate(pr.Gate);
+                        }
                     } // sometimes there can be a problem with profile port, or profile name - empty profile names not allowed
                 }
   

@@ -89,9 +89,9 @@ namespace BrireNex.Core.Classes
             {
                 if (reserveSockets.Count > 0)
                 {
-                    // Index advances after a removal, so the element that slides into the removed
-                    // slot is skipped on this pass.
-                    for (int indx = 0; indx < reserveSockets.Count && resSock == null; indx++)
+                    // The index stays at 0: each inspected socket is removed, so the next one slides
+                    // into its slot.
+                    for (int indx = 0; indx < reserveSockets.Count && resSock == null; )
                     {
                         try
                         {
@@ -112,6 +112,7 @@ namespace BrireNex.Core.Classes
                             }
                         }
 
+                        if (resSock == null) reserveSockets[indx].Close();     // a dead socket is closed
                         reserveSockets.Remove(reserveSockets[indx]);
                     }
                 }
@@ -138,6 +139,7 @@ namespace BrireNex.Core.Classes
             }
             catch (Exception)
             {
+                resSocket.Close();
             }
 
             lock (reserveSockets)
@@ -150,8 +152,8 @@ namespace BrireNex.Core.Classes
 
         /// <summary>
         /// Starts enough async connects to bring pool plus pending up to nProxyReserveConnections.
-        /// Example: target 5, pool 2, pending 1 passes the check and starts 3 more, so pending
-        /// becomes 4.
+        /// Example: target 5, pool 2, pending 1 passes the check and starts 2 more, so pending
+        /// becomes 3.
         /// </summary>
         protected virtual void CheckReserveConnections()
         {
@@ -162,7 +164,7 @@ namespace BrireNex.Core.Classes
                     if (reserveSockets.Count < nProxyReserveConnections && 
                         nProxyReservePreparing < (nProxyReserveConnections - reserveSockets.Count)) 
                     {
-                        for(int indx = reserveSockets.Count; indx < nProxyReserveConnections; indx++) 
+                        for(int indx = reserveSockets.Count + nProxyReservePreparing; indx < nProxyReserveConnections; indx++) 
                         {
                             Socket resSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                             ProxySocket.ApplyCommonSettingsOnSocket(resSocket);
@@ -598,7 +600,10 @@ namespace BrireNex.Core.Classes
             {
                 int nResult = prfSocket.remoteSocket.EndReceive(ar);
                 if (nResult <= 0)
+                {
                     ProxyConnectionBroken(prfSocket);
+                    return;
+                }
 
                 prfSocket.nServerDataLen = (uint)nResult;
 
@@ -625,7 +630,10 @@ namespace BrireNex.Core.Classes
             {
                 int nResult = prfSocket.remoteSocket.EndReceive(ar);
                 if (nResult <= 0)
+                {
                     OnProxyConnectFailed(prfSocket);
+                    return;
+                }
 
                 prfSocket.nServerDataLen = (uint)nResult;
 
@@ -684,7 +692,10 @@ namespace BrireNex.Core.Classes
             {
                 int nResult = prfSocket.remoteSocket.EndReceive(ar);
                 if (nResult <= 0)
+                {
                     OnProxyConnectFailed(prfSocket);
+                    return;
+                }
 
                 prfSocket.nServerDataLen = (uint)nResult;
 

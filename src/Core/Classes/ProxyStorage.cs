@@ -172,8 +172,10 @@ namespace BrireNex.Core.Classes
         {
             lock (gates)
             {
+                foreach (ProfileGate g in gates) unavailablePorts.Remove(g.GetServerPort);   // their ports are free again
                 gates.Clear();
             }
+            OnStorageCleaned();
         }
 
         public void RemoveGate(ProfileGate gate)

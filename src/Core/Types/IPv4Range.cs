@@ -1,7 +1,7 @@
 /*
  * An IPv4-only range built on IPRange. It maps each four-byte address to an unsigned integer, most
  * significant octet first, so a range can be expanded by counting from start to end. isRangeValid
- * checks that both ends are IPv4 and that no octet of Start is larger than the same octet of End.
+ * checks that both ends are IPv4 and that Start, as that integer, is not above End.
  * Range and ToString throw when that check fails.
  */
 using System;
@@ -140,8 +140,10 @@ namespace BrireNex.Core.Types
         {
             uint Min = (uint)CompressByteArray(RangeFirst.GetAddressBytes());
             uint Max = (uint)CompressByteArray(RangeLast.GetAddressBytes()) - Min;
-            IPAddress[] retval = new IPAddress[Max+1];
-            for (uint x = 0; x <= Max; x++)
+            // Counted in long, so the whole address space neither wraps the length to zero nor
+            // loops forever: its 2^32 addresses are more than an array holds, and that throws.
+            IPAddress[] retval = new IPAddress[(long)Max+1];
+            for (long x = 0; x <= Max; x++)
             {
                 try
                 {
@@ -192,7 +194,7 @@ namespace BrireNex.Core.Types
                     {
                         return false;
                     }
-                    if ((ip1[0] > ip2[0]) || (ip1[1] > ip2[1]) || (ip1[2] > ip2[2]) || (ip1[3] > ip2[3]))
+                    if (IntegerStart > IntegerEnd)
                     {
                         return false;
                     }

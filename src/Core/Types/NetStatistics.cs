@@ -158,8 +158,9 @@ namespace BrireNex.Core.Types
             set
             {
                 // Stores the raw count, then picks the unit. Up to 1024 bytes the count is shown
-                // as is; above that it is divided by 1024, 1048576 or 1073741824 and rounded to
-                // two places. For example, 2,500,000 is above 1048576, so it shows as 2.38 MB.
+                // as is; above that it is divided by 1024, 1048576, 1073741824 or 1099511627776 and
+                // rounded to two places. For example, 2,500,000 is above 1048576, so it shows as
+                // 2.38 MB.
                 // Each upper bound is inclusive, so exactly 1024 still shows as 1024 B.
                 ntotalBytesReceived = value;
                 // calculate in needed type
@@ -184,6 +185,12 @@ namespace BrireNex.Core.Types
                 {
                     TotalDownloadUnit = DATA_AMOUNT_UNIT_GIGABYTES;
                     TotalDownloaded = Math.Round(nTotalBytesReceived / 1073741824, 2);
+                }
+
+                if (nTotalBytesReceived > 1099511627776)
+                {
+                    TotalDownloadUnit = DATA_AMOUNT_UNIT_TERABYTES;
+                    TotalDownloaded = Math.Round(nTotalBytesReceived / 1099511627776, 2);
                 }
                 // Raised last, after TotalDownloadUnit and TotalDownloaded have each raised their
                 // own notification.
@@ -284,6 +291,12 @@ namespace BrireNex.Core.Types
                 {
                     TotalUploadUnit = DATA_AMOUNT_UNIT_GIGABYTES;
                     TotalUploaded = Math.Round(nTotalBytesSended / 1073741824, 2);
+                }
+
+                if (nTotalBytesSended > 1099511627776)
+                {
+                    TotalUploadUnit = DATA_AMOUNT_UNIT_TERABYTES;
+                    TotalUploaded = Math.Round(nTotalBytesSended / 1099511627776, 2);
                 }
                 OnPropertyChanged("nTotalBytesSended");
             }
@@ -400,9 +413,9 @@ namespace BrireNex.Core.Types
             get
             {
                 // Recomputed on every read. Up to 1024 the value is shown as whole bytes; up to
-                // 1048576 it is shown in KB/S, and up to 1073741824 in MB/S, each rounded to two
-                // places. For example, 1500 is above 1024, so it becomes 1500 / 1024 = 1.4648,
-                // rounded to 1.46 KB/S. The text is also kept in downloadSpeedString.
+                // 1048576 it is shown in KB/S, up to 1073741824 in MB/S and above in GB/S, each
+                // rounded to two places. For example, 1500 is above 1024, so it becomes 1500 / 1024
+                // = 1.4648, rounded to 1.46 KB/S. The text is also kept in downloadSpeedString.
                 double matchDownloadSpeedForString;
                 if (DownloadSpeedInBytes <= 1024)
                 {
@@ -420,7 +433,8 @@ namespace BrireNex.Core.Types
                 }
                 else
                 {
-                    downloadSpeedString = "0";
+                    matchDownloadSpeedForString = Math.Round((double)(DownloadSpeedInBytes / 1073741824), 2);
+                    downloadSpeedString = matchDownloadSpeedForString.ToString() + " " + SPEED_UNIT_GIGABYTES_PER_SECOND;
                 }
                 return downloadSpeedString;
             }
@@ -452,7 +466,8 @@ namespace BrireNex.Core.Types
                 }
                 else
                 {
-                    uploadSpeedString = "0";
+                    matchUploadSpeedForString = Math.Round((double)(UploadSpeedInBytes / 1073741824), 2);
+                    uploadSpeedString = matchUploadSpeedForString.ToString() + " " + SPEED_UNIT_GIGABYTES_PER_SECOND;
                 }
                 return uploadSpeedString;
             }
@@ -523,7 +538,8 @@ namespace BrireNex.Core.Types
                 nSendedInPeriod = nReceivedInPeriod = 0;
             }
             // Raised after the lock is released.
-            OnPropertyChanged("ProfileGateDownloadSpeed");
+            OnPropertyChanged("DownloadSpeedString");
+            OnPropertyChanged("UploadSpeedString");
             OnPropertyChanged("nTotalBytesReceived"); 
             OnPropertyChanged("nTotalBytesSended");
         }

@@ -31,9 +31,9 @@ namespace BrireNex.Core.Types
         {
             get
             {
-                // The subtraction is done in int, so it cannot wrap. The length does not count End
-                // itself: 1000 to 1005 gives 5.
-                return Math.Abs(Start - End);
+                // The subtraction is done in int, so it cannot wrap. The length counts both ends:
+                // 1000 to 1005 gives 6.
+                return Math.Abs(Start - End) + 1;
             }
         }
 
@@ -68,15 +68,15 @@ namespace BrireNex.Core.Types
         /// <returns>List of ports in this range</returns>
         public UInt16[] GetRange()
         {
-            // The array has Length slots, one per port from Start upward. For 1000 to 1005 it
-            // holds 1000 to 1004.
+            // The array has Length slots, one per port from the lower end upward. For 1000 to 1005
+            // it holds 1000 to 1005.
             UInt16[] retval = new UInt16[Length];
             Length.Times(delegate(int x)
             {
                 try
                 {
-                    // Slot x receives Start + x, cast back to UInt16.
-                    retval[x] = (UInt16)(Start + x);
+                    // Slot x receives the lower end + x, cast back to UInt16.
+                    retval[x] = (UInt16)(Math.Min(Start, End) + x);
                 }
                 catch (ArgumentOutOfRangeException ) 
                 {
