@@ -60,7 +60,7 @@ namespace TalriLix.Tests
             full.Items.Add(new Region { Name = "empty", HostCountry = full });
             var empty = new Country { Name = "B", CountryCode = "BB" };
             empty.Items.Add(new Region { Name = "empty", HostCountry = empty });
-            // pasted own proxies: OwnProxyStorage.GetOrCreateRegion adds the region later, on the dispatcher
+            // a country just made by GetOrCreateCountry, before its first region is added
             var arriving = new Country { Name = "C", CountryCode = "CC" };
             tree.Countries.Add(full);
             tree.Countries.Add(empty);
@@ -70,6 +70,27 @@ namespace TalriLix.Tests
 
             Assert.Equal(new[] { full, arriving }, tree.Countries);
             Assert.Same(kept, Assert.Single(full.Items));
+        }
+
+        [Fact]
+        public void OwnProxiesOfANewRegionShareIt()
+        {
+            EmptyTree();
+            Country de = OwnProxyStorage.GetOrCreateCountry(string.Empty, "DE");
+            Region saxony = OwnProxyStorage.GetOrCreateRegion(de, "Saxony");
+
+            Assert.Same(saxony, OwnProxyStorage.GetOrCreateRegion(de, "Saxony"));
+            Assert.Same(saxony, Assert.Single(de.Items));
+        }
+
+        [Fact]
+        public void RandomAutochangeComparerOrdersBothWays()
+        {
+            var comparer = new ProxyRecordBaseAutochangeRandomComparer();
+            ProxyRecordOwn x = new ProxyRecordOwn(), y = new ProxyRecordOwn();
+            var results = Enumerable.Range(0, 200).Select(i => comparer.Compare(x, y)).ToList();
+            Assert.Contains(-1, results);
+            Assert.Contains(1, results);
         }
 
         [Fact]

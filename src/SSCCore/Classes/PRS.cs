@@ -147,6 +147,8 @@ namespace BrireNex.SSCCore.Classes
         {
             lock (proxies)
             {
+                // records before Countries, in the order that Clear, the file load and Reload take them
+                lock (records)
                 lock (ProxyRecordStorage.DefaultInstance().Countries)
                 {
                     foreach (var proxy in proxies)
@@ -268,9 +270,9 @@ namespace BrireNex.SSCCore.Classes
                     }
 
                     ProxyRecordStorage.DefaultInstance().ReduceTree();
+                    records.Clear();
                 }
 
-                records.Clear();
                 OnDataUpdated();
             }
             )).Start();
@@ -452,8 +454,14 @@ namespace BrireNex.SSCCore.Classes
 
                 lock (records)
                 {
-                    // The existing records are cleared before parsing begins. If parsing stops
-                    // early, only the entries read so far remain.
+                    // The existing records are taken out of the tree and cleared before parsing
+                    // begins. If parsing stops early, only the entries read so far remain.
+                    foreach (var p in records)
+                    {
+                        RemoveAndCleanup(p);
+                    }
+
+                    ProxyRecordStorage.DefaultInstance().ReduceTree();
                     records.Clear();
 
                     foreach (var entry in RecIn)
@@ -576,18 +584,19 @@ namespace BrireNex.SSCCore.Classes
                 {
                     olc = null;
                 }
-            }
 
-            if (olc == null)
-            {
-                olc = new Country();
+                if (olc == null)
+                {
+                    olc = new Country();
 
-                olc.Name = CountryName;
-                olc.CountryCode = CountryCode;
+                    olc.Name = CountryName;
+                    olc.CountryCode = CountryCode;
 
-                // The new country is added and announced while the Countries lock is not held.
-                ProxyRecordStorage.DefaultInstance().Countries.Add(olc);
-                ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
+                    // The new country is added and announced under the same Countries lock as the
+                    // lookup, so two threads cannot both add it.
+                    ProxyRecordStorage.DefaultInstance().Countries.Add(olc);
+                    ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
+                }
             }
 
             return olc;
@@ -619,15 +628,13 @@ namespace BrireNex.SSCCore.Classes
 
                 try
                 {
-                    // The new region is added to Host.Items later, on the dispatcher, and is
-                    // returned before that has happened. Until the dispatcher runs, a lookup for
-                    // the same name does not see it.
-                    CommonStorage.MainDispatcher.BeginInvoke(new Action(() => 
-                        {
-                            Host.Items.Add(retval);
-                            Host.OnPropertyChanged("Items");
-                        }
-                    ));
+                    // The new region is added to Host.Items at once, under the tree's lock, so a
+                    // lookup for the same name finds it.
+                    lock (ProxyRecordStorage.DefaultInstance().Countries)
+                    {
+                        Host.Items.Add(retval);
+                    }
+                    Host.OnPropertyChanged("Items");
                 }
                 catch { }
             }
@@ -730,7 +737,7 @@ namespace BrireNex.SSCCore.Classes
                 if (y == null) return 1;
             }
 
-            return rnd.Next(1);
+            return rnd.Next(-1, 2);
         }
 
         #endregion

@@ -49,7 +49,7 @@ namespace BrireNex.SSCCore.Classes
 
         /// <summary>
         /// Drops regions without records and then the countries that this leaves without regions;
-        /// a new country whose first region is still on its way stays.
+        /// a new country whose first region is not added yet stays.
         /// </summary>
         public void ReduceTree()
         {
