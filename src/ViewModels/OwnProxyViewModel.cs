@@ -339,15 +339,17 @@ namespace BrireNex.ViewModels
             int idx = -1;
 
             if (nNextCheckIndex < check_items.Count() && !checkStopFlag) {
-                // The post-increment claims the index. Each index is meant to be checked by
-                // exactly one workflow.
-                idx = nNextCheckIndex++;
+                // Interlocked claims the index, so each index is checked by exactly one workflow
+                // even when callbacks ask at the same time.
+                idx = Interlocked.Increment(ref nNextCheckIndex) - 1;
             }
             else {
                 idx = -1;
             }
 
-            if (idx >= 0 && !checkStopFlag)
+            // Checked again because several workflows may pass the first test together and take
+            // indexes beyond the end.
+            if (idx >= 0 && idx < check_items.Count() && !checkStopFlag)
             {
                 var item = check_items.ElementAt(idx);
                 // 9999 stands for the ping until a real result is written.
@@ -705,10 +707,15 @@ namespace BrireNex.ViewModels
 
         void CheckBadsInner()
         {
-            if (isCheckRunning)
-                return;
+            // The test and the set are one step under the lock, so two commands started together
+            // cannot both begin a run.
+            lock (items)
+            {
+                if (isCheckRunning)
+                    return;
 
-            isCheckRunning = true;
+                isCheckRunning = true;
+            }
             nWorkflowsCount = 0;
             nNextCheckIndex = 0;
             try {
@@ -737,10 +744,10 @@ namespace BrireNex.ViewModels
                 // which between them work through all 100.
                 for (int i = 0; i < check_items.Count() && i < 30; ++i)
                 {
+                    // The counter grows atomically before each start, so a workflow that finishes
+                    // at once cannot bring it to zero while others are still to start.
+                    Interlocked.Increment(ref nWorkflowsCount);
                     CheckNextItem();
-                    // The counter grows after each start. A workflow that finishes at once
-                    // decrements it first, which is why the end test is <= 0 rather than == 0.
-                    ++nWorkflowsCount;
                 }
             } // items-lock
         }
@@ -775,9 +782,12 @@ namespace BrireNex.ViewModels
             // Waits a second before starting. The running test below then returns if a run is
             // already active.
             Thread.Sleep(1000);
-            if (isCheckRunning) return;
+            lock (items)
+            {
+                if (isCheckRunning) return;
 
-            isCheckRunning = true;
+                isCheckRunning = true;
+            }
             nWorkflowsCount = 0;
             nNextCheckIndex = 0;
             try
@@ -805,8 +815,8 @@ namespace BrireNex.ViewModels
             {
                 for (int i = 0; i < check_items.Count() && i < 30; ++i)
                 {
+                    Interlocked.Increment(ref nWorkflowsCount);
                     CheckNextItem();
-                    ++nWorkflowsCount;
                 }
             } // items-lock
         }
@@ -839,9 +849,12 @@ namespace BrireNex.ViewModels
 
         void CheckAllInner() {
             Thread.Sleep(1000);
-            if (isCheckRunning) return;
+            lock (items)
+            {
+                if (isCheckRunning) return;
 
-            isCheckRunning = true;
+                isCheckRunning = true;
+            }
             nWorkflowsCount = 0;
             nNextCheckIndex = 0;
             lock (items)
@@ -855,8 +868,8 @@ namespace BrireNex.ViewModels
                 checkStopFlag = false;
                 for (int i = 0; i < items.Count && i < 30; ++i)
                 {
+                    Interlocked.Increment(ref nWorkflowsCount);
                     CheckNextItem();
-                    ++nWorkflowsCount;
                 }
             } // items-lock
         }
