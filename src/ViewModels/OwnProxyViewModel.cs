@@ -744,8 +744,8 @@ namespace BrireNex.ViewModels
                 // which between them work through all 100.
                 for (int i = 0; i < check_items.Count() && i < 30; ++i)
                 {
-                    // The counter grows atomically before each start, so a workflow that finishes
-                    // at once cannot bring it to zero while others are still to start.
+                    // The counter grows atomically before each start, so it reaches zero only when
+                    // no check is running.
                     Interlocked.Increment(ref nWorkflowsCount);
                     CheckNextItem();
                 }

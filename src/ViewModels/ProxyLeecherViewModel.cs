@@ -501,11 +501,13 @@ namespace BrireNex.ViewModels
             Thread parseThread = new Thread(() =>
             {
                 // Starts at most three workers; each one moves on to the next site from its parse
-                // callback, so the count of running jobs stays at three or less.
+                // callback, so the count of running jobs stays at three or less. Each worker is
+                // counted atomically before it starts, so the count reaches zero only when no parse
+                // is running.
                 for (int i = 0; i < parseSource.Count && i < 3; i++)
                 {
+                    Interlocked.Increment(ref this.nParseJobsCount);
                     this.ParseNextSite();
-                    this.nParseJobsCount++;
                 }
             });
             parseThread.Start();
