@@ -414,13 +414,21 @@ namespace BrireNex.ViewModels
         void doCloseEditor()
         {
 
-            // Discards unsaved flag, pause and auto-change edits by reading them back from the
-            // profile. These casts assume the enum values equal the combo indexes used in the
-            // TargetProfile setter.
+            // Discards unsaved name, port, flag, DNS, interval, pause and auto-change edits by
+            // reading them back from the profile. These casts assume the enum values equal the
+            // combo indexes used in the TargetProfile setter.
+            TmpName = TargetProfile.Name;
+            OnPropertyChanged("TmpName");
+            _TmpPort = TargetProfile.GatePort;
+            OnPropertyChanged("ProfilePort");
             TmpIsBlockNoProxy = TargetProfile.IsBlockNoProxyConnections;
+            TmpIsOverrideDNS = TargetProfile.IsOverrideDns;
+            intervalTimer = TargetProfile.ProxyAutoChangeConditionValue;
+            OnPropertyChanged("IntervalTimer");
             IsSoksifingApp = !TargetProfile.IsProfilePaused;
             SelectedConditionIndex = (int)TargetProfile.ProxyAutoChangeCondition;
             SelectedPoliticIndex = (int)TargetProfile.ProxyAutochangePolitic;
+            OnPropertyChanged("SelectedPoliticIndex");
             IsEditMode = false;
             OnPropertyChanged("IsEditMode");
         }

@@ -301,6 +301,15 @@ namespace TalriLix.Tests
                 Assert.Equal(AutochangeCondition.ByDieAndTimerEvent, p.ProxyAutoChangeCondition);
                 Assert.Equal(AutochangePolitics.SameCountry, p.ProxyAutochangePolitic);
                 Assert.Equal(120, p.ProxyAutoChangeConditionValue);
+
+                // edits closed without saving are dropped, also from a later save
+                w.TmpName = "E9";
+                w.ProfilePort = NetFixture.FreePort().ToString();
+                w.TmpIsOverrideDNS = false;
+                w.IntervalTimer = "300";
+                w.CloseEditor.Execute(null);
+                w.SaveChanges.Execute(null);
+                Assert.True(w.TmpName == "E1" && p.Name == "E1" && p.GatePort == port && p.IsOverrideDns && p.ProxyAutoChangeConditionValue == 120);
             }
             finally
             {
