@@ -76,8 +76,8 @@ namespace BrireNex.Controls
             }
             set
             {
-                // Zero is accepted. Existing values are not trimmed, and OnRender only draws
-                // indexes below the new capacity.
+                // Zero is accepted. Existing values are trimmed by the next add; until then
+                // OnRender only draws indexes below the new capacity.
                 if (value < 0)
                     throw new ArgumentException("Value must be greater then zero", "Capacity");
 
@@ -100,8 +100,9 @@ namespace BrireNex.Controls
             if (val < 0) return;
 
             // Example: with capacity 20 and 20 stored values, the oldest is removed before the new
-            // one is added, so the count stays at 20.
-            if (downloadNodes.Count >= this.capacity)
+            // one is added, so the count stays at 20. After the capacity was lowered, every value
+            // past it goes at once.
+            while (downloadNodes.Count > 0 && downloadNodes.Count >= this.capacity)
                 downloadNodes.RemoveAt(0);
 
             downloadNodes.Add(val);
@@ -116,7 +117,7 @@ namespace BrireNex.Controls
         {
             if (val < 0) return;
 
-            if (uploadNodes.Count >= this.capacity)
+            while (uploadNodes.Count > 0 && uploadNodes.Count >= this.capacity)
                 uploadNodes.RemoveAt(0);
 
             uploadNodes.Add(val);
@@ -139,9 +140,9 @@ namespace BrireNex.Controls
             for (int i = start; i < peeks.Count(); i++)
                 downloadNodes.Add(peeks.ElementAt(i));
 
-            // An empty sequence makes Max throw InvalidOperationException. There is no
-            // InvalidateVisual here; the timer brings the next redraw.
-            dmax = downloadNodes.Max();
+            // An empty sequence gives a peak of 0. There is no InvalidateVisual here; the timer
+            // brings the next redraw.
+            dmax = downloadNodes.DefaultIfEmpty().Max();
         }
 
         public void InsertUploadNodesCollection(IEnumerable<double> peeks)
@@ -153,7 +154,7 @@ namespace BrireNex.Controls
             for (int i = start; i < peeks.Count(); i++)
                 uploadNodes.Add(peeks.ElementAt(i));
 
-            umax = uploadNodes.Max();
+            umax = uploadNodes.DefaultIfEmpty().Max();
         }
 
         /// <summary>
