@@ -268,9 +268,11 @@ namespace BrireNex.ViewModels
                 {
                     try
                     {
-                        // Unsubscribe from the previous profile before replacing it, so its
-                        // changes no longer refresh this view.
+                        // Unsubscribe from the previous profile and its application cards before
+                        // replacing it, so their changes no longer refresh this view.
                         selectedProfile.PropertyChanged -= SelectedProfile_PropertyChanged;
+                        foreach (AppCard app in selectedProfile.Applications)
+                            app.PropertyChanged -= app_PropertyChanged;
                     } catch {}
                 }
 
@@ -319,6 +321,10 @@ namespace BrireNex.ViewModels
 
                 foreach (AppCard card in SelectedProfile.Applications)
                 {
+                    // Every card is subscribed once, as in Applications, so a change of its
+                    // processes refreshes the list.
+                    card.PropertyChanged -= app_PropertyChanged;
+                    card.PropertyChanged += app_PropertyChanged;
                     // Processes of paused applications are left out.
                     if (!card.IsPaused)
                     {
