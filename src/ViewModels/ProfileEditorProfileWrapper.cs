@@ -533,7 +533,12 @@ namespace BrireNex.ViewModels
                     // box as extraction failures.
                     if (f == null)
                         throw new Win32Exception();
-                    f.ToBitmap().Save(stream, ImageFormat.Png);
+                    // The icon and its bitmap are disposed at once, so their GDI handles are freed.
+                    using (f)
+                    using (Bitmap bitmap = f.ToBitmap())
+                    {
+                        bitmap.Save(stream, ImageFormat.Png);
+                    }
                     stream.Close();
 
                     if (!Directory.Exists(destinationDir))
