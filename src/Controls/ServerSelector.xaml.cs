@@ -39,6 +39,7 @@ namespace BrireNex.Controls
 
                 if (PropertyChanged != null)
                     this.PropertyChanged(this, new PropertyChangedEventArgs("selectedItem"));
+                this.supressOSC = false;
         }
 
         public List<RegionServerModel> items { get; set; }
@@ -47,6 +48,10 @@ namespace BrireNex.Controls
 
         private void lstServers_SelectionChanged_1(object sender, SelectionChangedEventArgs e)
         {
+                // The combo box following a change from the manager is not a user pick.
+                if (this.supressOSC)
+                    return;
+
                 // Expects at least one added item and takes the first one as the chosen server.
                 RegionServerModel model = (RegionServerModel)e.AddedItems[0];
                 CommonStorage.serverManager.setSelectedServerById(model.Id);
