@@ -132,7 +132,9 @@ namespace BrireNex.Models
 		{
 			// Example: with "DE,FR", selecting US gives "US,DE,FR". Deselecting DE from "US,DE,FR"
 			// leaves "US,,FR", which the ",," step turns into "US,FR". Deselecting US from "US,FR"
-			// leaves ",FR", and the leading comma is then dropped, giving "FR".
+			// leaves ",FR", and the leading comma is then dropped, giving "FR". A trailing comma is
+			// dropped too: selecting US in an empty list gives "US", deselecting FR from "US,FR"
+			// gives "US".
 			var str = Settings.Default.SelectedCountries;
 
 			if(isSelected)
@@ -164,6 +166,11 @@ namespace BrireNex.Models
 				if (str.IndexOf(",") == 0)
 				{
 					str = str.Remove(0, 1);
+				}
+
+				if (str.EndsWith(","))
+				{
+					str = str.Remove(str.Length - 1);
 				}
 			}
 
