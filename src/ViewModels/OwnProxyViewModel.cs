@@ -265,9 +265,11 @@ namespace BrireNex.ViewModels
             ParseCheckAnswer(item, result);
 
             // Each finished check pulls the next item, so the number of parallel workflows stays
-            // constant until the queue runs out.
+            // constant until the queue runs out. A proxy counts as valid only when the answer
+            // parsed; a wrong answer leaves it OFFLINE.
             ++ProxiesChecked;
-            ++ProxiesValid;
+            if (((item.Proxy) as ProxyRecordOwn).Status == OwnProxyStatus.READY)
+                ++ProxiesValid;
             CheckNextItem();
         }
 
@@ -282,7 +284,8 @@ namespace BrireNex.ViewModels
             ParseCheckAnswer(item, result);
 
             ++ProxiesChecked;
-            ++ProxiesValid;
+            if (((item.Proxy) as ProxyRecordOwn).Status == OwnProxyStatus.READY)
+                ++ProxiesValid;
             CheckNextItem();
         }
 
@@ -973,12 +976,13 @@ namespace BrireNex.ViewModels
                 // One "ip:port" per line. Credentials are not copied.
                 text.AppendLine(p.IPAddress + ":" + p.Port.ToString());
             }
-            // Clipboard errors are swallowed, so a failed copy leaves the clipboard as it was
-            // without telling the user.
+            // A failed copy, for example while another program holds the clipboard, leaves the
+            // clipboard as it was, and the user is told.
             try {
                 Clipboard.SetText(text.ToString());
             }
             catch { 
+                MessageBox.Show("Unable to copy the proxies to the clipboard", "Attention", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
