@@ -122,11 +122,9 @@ namespace BrireNex.Core.Classes
                 // one item, the same default profile object, with its gate still running. Its
                 // applications are not removed here. The dropped profiles' own gates are stopped
                 // and their ports freed.
-                ProxyStorage gates = ProxyStorage.DefaultInstance();
-                foreach (Profile dropped in this.profiles.Where(p => p.Gate != gates.DefaultGate))
+                foreach (Profile dropped in this.profiles)
                 {
-                    dropped.Gate.StopServer();
-                    gates.RemoveGate(dropped.Gate);
+                    this.ReleaseOwnGate(dropped);
                 }
 
                 this.profiles.Clear();
@@ -256,11 +254,7 @@ namespace BrireNex.Core.Classes
                     // removed, so a merge never stops halfway.
                     try
                     {
-                        if (source.Gate != ProxyStorage.DefaultInstance().DefaultGate) // a profile whose gate failed shares the default one
-                        {
-                            source.Gate.StopServer();
-                            ProxyStorage.DefaultInstance().RemoveGate(source.Gate);
-                        }
+                        this.ReleaseOwnGate(source); // a profile whose gate failed shares the default one
                     }
                     catch (Exception badgateException)
                     {
@@ -275,6 +269,20 @@ namespace BrireNex.Core.Classes
             // This is raised outside the locks, so DataUpdated handlers run without holding the
             // profile or application collection.
             this.OnDataUpdated(); // adnd in the end - to applystyle
+        }
+
+        /// <summary>
+        ///     Stops the profile's own gate and frees its port; the shared default gate keeps running.
+        /// </summary>
+        /// <param name="profile">Profile whose gate goes.</param>
+        private void ReleaseOwnGate(Profile profile)
+        {
+            ProxyStorage gates = ProxyStorage.DefaultInstance();
+            if (profile.Gate != gates.DefaultGate)
+            {
+                profile.Gate.StopServer();
+                gates.RemoveGate(profile.Gate);
+            }
         }
 
         /// <summary>
@@ -819,10 +827,9 @@ namespace BrireNex.Core.Classes
                     catch 
                     {
                         // no logging; a gate already started for the skipped profile is stopped
-                        if (pr != null && pr.Gate != ProxyStorage.DefaultInstance().DefaultGate)
+                        if (pr != null)
                         {
-                            pr.Gate.StopServer();
-                            ProxyStorage.DefaultInstance().RemoveGate(pr.Gate);
+                            this.ReleaseOwnGate(pr);
                         }
                     } // sometimes there can be a problem with profile port, or profile name - empty profile names not allowed
                 }

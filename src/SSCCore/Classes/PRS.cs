@@ -164,11 +164,7 @@ namespace BrireNex.SSCCore.Classes
                         }
 
                         proxy.HostRegion.Items.Add(proxy);
-
-                        lock (records)
-                        {
-                            records.Add(proxy);
-                        }
+                        records.Add(proxy);
                     }
 
                     // The tree is reduced once after the whole batch rather than after each proxy.
