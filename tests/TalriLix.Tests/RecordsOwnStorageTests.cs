@@ -1,4 +1,4 @@
-// Own proxy storage (PRS.cs): saving the list.
+// Own proxy storage (OwnProxyStorage.cs): saving the list.
 using System;
 using System.IO;
 using System.Linq;
