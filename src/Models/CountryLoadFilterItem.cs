@@ -18,7 +18,7 @@ namespace BrireNex.Models
 	{
 		#region Fields (4)
 
-		private DelegateCommand _toggleSelectd;
+		private DelegateCommand _toggleSelected;
 
 		private Boolean isSelected;
 
@@ -102,7 +102,7 @@ namespace BrireNex.Models
 		{
 			get
 			{
-				return _toggleSelectd ?? (_toggleSelectd = new DelegateCommand(() => doToggleSelected()));
+				return _toggleSelected ?? (_toggleSelected = new DelegateCommand(() => doToggleSelected()));
 			}
 		}
 

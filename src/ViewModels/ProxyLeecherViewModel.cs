@@ -403,18 +403,18 @@ namespace BrireNex.ViewModels
                 return;
             }
                         
-            LeecherItem profile = null;
+            LeecherItem site = null;
             lock (this.selectedItems)
             {
-                profile = this.selectedItems.First();
+                site = this.selectedItems.First();
             }
             // The parser's settings view is opened on the main dispatcher, since this may run off
             // the UI thread.
             CommonStorage.MainDispatcher.BeginInvoke(new Action(() =>
             {
-                if (profile != null)
+                if (site != null)
                 {
-                    LeecherParserManager.DefaultInstance().GetParser(profile).GetShowSettingsDelegate()(profile.URL);
+                    LeecherParserManager.DefaultInstance().GetParser(site).GetShowSettingsDelegate()(site.URL);
                 }
             }));
         }
@@ -541,12 +541,12 @@ namespace BrireNex.ViewModels
             // indexes beyond the end.
             if (workIndex>=0 && !parseStopFlag && workIndex < parseSource.Count)
             {
-                LeecherItem profileItem = parseSource[workIndex];
-                LeecherParserManager.DefaultInstance().GetParser(profileItem).Parse(
-                    profileItem.URL, 
+                LeecherItem site = parseSource[workIndex];
+                LeecherParserManager.DefaultInstance().GetParser(site).Parse(
+                    site.URL, 
                     parser_ParseSucceeded, 
                     parser_ParseFailed, 
-                    parser_SatusChanged);
+                    parser_StatusChanged);
                 return;
             }
 
@@ -562,7 +562,7 @@ namespace BrireNex.ViewModels
             }
         }
 
-        void parser_SatusChanged(LeecherMessageCallbackArgs e)
+        void parser_StatusChanged(LeecherMessageCallbackArgs e)
         {
             ILeecherParserBase leecher = (ILeecherParserBase)e.sender;
             string msg = string.Empty;

@@ -533,7 +533,7 @@ namespace BrireNex.SSCCore.Classes
 
         public static Country GetOrCreateCountry(string CountryName, string CountryCode)
         {
-            Country olc;
+            Country country;
 
             bool right_cc = false;
             bool right_cn = false;
@@ -574,28 +574,28 @@ namespace BrireNex.SSCCore.Classes
                 {
                     // Countries are matched by code only. First throws when there is no match, and
                     // that case is turned into null so a new country is created.
-                    olc = ProxyRecordStorage.DefaultInstance().Countries.First(x => x.CountryCode == CountryCode);
+                    country = ProxyRecordStorage.DefaultInstance().Countries.First(x => x.CountryCode == CountryCode);
                 }
                 catch
                 {
-                    olc = null;
+                    country = null;
                 }
 
-                if (olc == null)
+                if (country == null)
                 {
-                    olc = new Country();
+                    country = new Country();
 
-                    olc.Name = CountryName;
-                    olc.CountryCode = CountryCode;
+                    country.Name = CountryName;
+                    country.CountryCode = CountryCode;
 
                     // The new country is added and announced under the same Countries lock as the
                     // lookup, so two threads cannot both add it.
-                    ProxyRecordStorage.DefaultInstance().Countries.Add(olc);
+                    ProxyRecordStorage.DefaultInstance().Countries.Add(country);
                     ProxyRecordStorage.DefaultInstance().OnPropertyChanged("Countries");
                 }
             }
 
-            return olc;
+            return country;
         }
 
         public static Region GetOrCreateRegion(Country Host, string RegionName)
