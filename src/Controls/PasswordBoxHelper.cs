@@ -67,7 +67,7 @@ namespace BrireNex.Controls
 
             // True only while PasswordChanged is copying typed text. In that case the box already
             // holds the value, so it is not assigned again.
-            if (!(bool)GetIsUpdating(passwordBox))
+            if (!GetIsUpdating(passwordBox))
             {
                 passwordBox.Password = (string)e.NewValue;
             }

@@ -271,7 +271,7 @@ namespace BrireNex.Controls
                         continue;
                     // Bars are bottom-aligned. The height is the value's share of max times dy,
                     // and the top sits at dy minus that height.
-                    node_h = (double)downloadNodes[i] / (double)max * dy;
+                    node_h = downloadNodes[i] / max * dy;
                     pos_y = dy - node_h;
                     
                     drawingContext.DrawRectangle(DownloadGraphBrush, null, new Rect(pos_x, pos_y, barw, node_h));
@@ -295,7 +295,7 @@ namespace BrireNex.Controls
                 {
                     if (i > uploadNodes.Count - 1)
                         continue;
-                    u_node_h = (double)uploadNodes[i] / (double)max * dy;
+                    u_node_h = uploadNodes[i] / max * dy;
                     u_pos_y = dy - u_node_h;
 
                     drawingContext.DrawRectangle(UploadGraphBrush, null, new Rect(u_pos_x, u_pos_y, barw, u_node_h));

@@ -170,11 +170,10 @@ namespace BrireNex.Models
 			var appsize = mainwindowinfo.LayoutRoot.DesiredSize;
 			// корректируем позицию так, чтобы запускное диалоговое окно оказалось внизу рабочего поля
 			var a = tl.Y + (appsize.Height - (height + currentHeight + 20));
-			var b = a;
 
 
 			info.Left = pt.X - info.Width / 2;
-			info.Top = b;
+			info.Top = a;
 
 			info.Show();
 		}
@@ -202,10 +201,9 @@ namespace BrireNex.Models
 				var appsize = mainwindowinfo.LayoutRoot.DesiredSize;
 				// корректируем позицию так, чтобы запускное диалоговое окно оказалось внизу рабочего поля
 				var a = tl.Y + (appsize.Height - (height + currentHeight + 0));
-				var b = a;
 
 				similar.Left = pt.X - similar.Width / 2;
-				similar.Top = b;
+				similar.Top = a;
 
 				similar.Show();
 			}

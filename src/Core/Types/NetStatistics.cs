@@ -423,17 +423,17 @@ namespace BrireNex.Core.Types
                 }
                 else if (DownloadSpeedInBytes > 1024 && DownloadSpeedInBytes <= 1048576)
                 {
-                    matchDownloadSpeedForString = Math.Round((double)(DownloadSpeedInBytes / 1024), 2);
+                    matchDownloadSpeedForString = Math.Round(DownloadSpeedInBytes / 1024, 2);
                     downloadSpeedString = matchDownloadSpeedForString.ToString() + " " + SPEED_UNIT_KILOBYTES_PER_SECOND;
                 }
                 else if (DownloadSpeedInBytes > 1048576 && DownloadSpeedInBytes <= 1073741824)
                 {
-                    matchDownloadSpeedForString = Math.Round((double)(DownloadSpeedInBytes / 1048576), 2);
+                    matchDownloadSpeedForString = Math.Round(DownloadSpeedInBytes / 1048576, 2);
                     downloadSpeedString = matchDownloadSpeedForString.ToString() + " " + SPEED_UNIT_MEGABYTES_PER_SECOND;
                 }
                 else
                 {
-                    matchDownloadSpeedForString = Math.Round((double)(DownloadSpeedInBytes / 1073741824), 2);
+                    matchDownloadSpeedForString = Math.Round(DownloadSpeedInBytes / 1073741824, 2);
                     downloadSpeedString = matchDownloadSpeedForString.ToString() + " " + SPEED_UNIT_GIGABYTES_PER_SECOND;
                 }
                 return downloadSpeedString;
@@ -456,17 +456,17 @@ namespace BrireNex.Core.Types
                 }
                 else if (UploadSpeedInBytes > 1024 && UploadSpeedInBytes <= 1048576)
                 {
-                    matchUploadSpeedForString = Math.Round((double)(UploadSpeedInBytes / 1024), 2);
+                    matchUploadSpeedForString = Math.Round(UploadSpeedInBytes / 1024, 2);
                     uploadSpeedString = matchUploadSpeedForString.ToString() + " " + SPEED_UNIT_KILOBYTES_PER_SECOND;
                 }
                 else if (UploadSpeedInBytes > 1048576 && UploadSpeedInBytes <= 1073741824)
                 {
-                    matchUploadSpeedForString = Math.Round((double)(UploadSpeedInBytes / 1048576), 2);
+                    matchUploadSpeedForString = Math.Round(UploadSpeedInBytes / 1048576, 2);
                     uploadSpeedString = matchUploadSpeedForString.ToString() + " " + SPEED_UNIT_MEGABYTES_PER_SECOND;
                 }
                 else
                 {
-                    matchUploadSpeedForString = Math.Round((double)(UploadSpeedInBytes / 1073741824), 2);
+                    matchUploadSpeedForString = Math.Round(UploadSpeedInBytes / 1073741824, 2);
                     uploadSpeedString = matchUploadSpeedForString.ToString() + " " + SPEED_UNIT_GIGABYTES_PER_SECOND;
                 }
                 return uploadSpeedString;

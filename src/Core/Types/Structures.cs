@@ -35,7 +35,7 @@ namespace BrireNex.Core.Types
 		public string ErrorDescription{ get{ return errorMessage;} }
 		public bool IsSuccess{ get{ return result; } }
 		
-		public AsyncResult():this( (object)null )
+		public AsyncResult():this( null )
 		{}
 		
 		public AsyncResult(object o)
