@@ -184,14 +184,13 @@ namespace BrireNex.Views
 
             // The custom country checklist is visible only when TypeLoadCountries is 1, the custom
             // mode.
-            this.customChekList.Visibility = Properties.Settings.Default.TypeLoadCountries == 1 ? Visibility.Visible : Visibility.Collapsed;
+            this.customCheckList.Visibility = Properties.Settings.Default.TypeLoadCountries == 1 ? Visibility.Visible : Visibility.Collapsed;
 
         }
 
         private void UpdateURLBrowser(string url)
         {
-            System.Uri Uri = new Uri(url);
-            webBrowser.Source = Uri;
+            webBrowser.Source = new Uri(url);
             StartInfo.Visibility = Visibility.Visible;
         }
 
@@ -483,7 +482,7 @@ namespace BrireNex.Views
 
         private void incoming_port_box_TextChanged(object sender, TextChangedEventArgs e)
         {
-            AllertDecission();
+            AlertDecision();
         }
 
         /// <summary>
@@ -491,14 +490,14 @@ namespace BrireNex.Views
         /// unparsable entry leaves port at 0. An out-of-range value such as 70000 stays as parsed
         /// and is still used in the comparison below.
         /// </summary>
-        private void AllertDecission()
+        private void AlertDecision()
         {
             int port = 0;
             try
             {
                 port = int.Parse(this.incoming_port_box.Text);
                 this.incoming_port_error.Visibility = Visibility.Hidden;
-                if (port < 0 || port > 65535) { throw new ArgumentException(); }
+                if (port < 0 || port > System.Net.IPEndPoint.MaxPort) { throw new ArgumentException(); }
             }
             catch
             {
@@ -526,7 +525,7 @@ namespace BrireNex.Views
         private bool initialIncomingConnectionState = Properties.Settings.Default.IsIncomingConnectionsAllowed;
         private void incoming_port_allow_Checked(object sender, RoutedEventArgs e)
         {
-            AllertDecission();
+            AlertDecision();
         }
 
         private void MainView_Loaded(object sender, RoutedEventArgs e)
@@ -574,7 +573,7 @@ namespace BrireNex.Views
             }
         }
 
-        private void hyperlickUrl_Click(object sender, RoutedEventArgs e)
+        private void hyperlinkUrl_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://talrilix.example");
         }
