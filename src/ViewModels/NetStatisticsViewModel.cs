@@ -179,7 +179,7 @@ namespace BrireNex.ViewModels
                 {
                     // counter is a byte, so this fires when it reaches 255, before it can wrap
                     // past 255 back to 0.
-                    if (counter >= 255)
+                    if (counter >= byte.MaxValue)
                     {
                         // Every 255 log writes the older half of the text is dropped. Because
                         // messages are prepended, Remove(Length / 2) keeps the first half, which

@@ -321,7 +321,7 @@ namespace BrireNex.ViewModels
             {
                 FailCheckResultSocks4((ProxyBundle)obj, _result_str, result_code);
             };
-            p.CheckProxy(item as ProxyBundle);
+            p.CheckProxy(item);
         }
 
         bool isProxyBad(ProxyRecordOwn p)
@@ -388,7 +388,7 @@ namespace BrireNex.ViewModels
                 {
                     FailCheckResultSocks5((ProxyBundle)obj, result_str, result_code);
                 };
-                p.CheckProxy(item as ProxyBundle);                
+                p.CheckProxy(item);                
             }
             else {
                 // The workflow that brings the counter to zero ends the run and reduces the region
@@ -539,11 +539,11 @@ namespace BrireNex.ViewModels
                 List<MenuItem> list = new List<MenuItem>();
                 foreach (Profile p in ProfileStorage.DefaultInstance().Profiles)
                 {
-                    MenuItem path = new MenuItem();
-                    path.Header = p.Name;
-                    path.Command = ObtainToProfile;
-                    path.CommandParameter = p;
-                    list.Add(path);
+                    MenuItem menuItem = new MenuItem();
+                    menuItem.Header = p.Name;
+                    menuItem.Command = ObtainToProfile;
+                    menuItem.CommandParameter = p;
+                    list.Add(menuItem);
                 }
                 return list;
             }
@@ -1136,15 +1136,15 @@ namespace BrireNex.ViewModels
 			helper.ParseDataReady += (s, e) => {
 				new Thread(() => {
 					var stack = helper.StackAddres;
-					var prl_to_add = new List<ProxyRecordOwn>();
+					var proxiesToAdd = new List<ProxyRecordOwn>();
 					foreach (BulkAddProxyHelper.StackData d in stack) {
 						CoreLangExtensions.ToLog("[+] Adding proxy: {0} Auth: {1}", d, d.withAuth);
-						prl_to_add.Add(new ProxyRecordOwn {
+						proxiesToAdd.Add(new ProxyRecordOwn {
 							AddingDate = DateTime.Now,
 							IPAddress = d.ip,
 							HttpPort = 0,
-							SocksPort = (int)d.port,
-							Port = (int)d.port,
+							SocksPort = d.port,
+							Port = d.port,
 							Username = d.username,
 							Password = d.password,
 							WithAuth = d.withAuth,
@@ -1153,7 +1153,7 @@ namespace BrireNex.ViewModels
 					}						
 					// One bulk call adds every parsed record, each stored as SOCKS5 until a check
 					// finds otherwise.
-					stg.BulkAddProxy(prl_to_add);
+					stg.BulkAddProxy(proxiesToAdd);
 					isStorageFilling = false;
 					// Runs after the flag is cleared, so duplicates created by this paste are
 					// removed straight away.

@@ -285,16 +285,16 @@ namespace BrireNex.ViewModels
         /// </summary>
         public int SelectedPoliticIndex { get; set; }
 
-        private int selectiedConditionIndex;
+        private int selectedConditionIndex;
         public int SelectedConditionIndex
         {
             get
             {
-                return selectiedConditionIndex;
+                return selectedConditionIndex;
             }
             set
             {
-                this.selectiedConditionIndex = value;
+                this.selectedConditionIndex = value;
                 // Condition index 0 means no automatic change, so a politic would have no effect.
                 // The politic is cleared and the view is notified.
                 if (value == 0)
@@ -355,7 +355,7 @@ namespace BrireNex.ViewModels
                     // 4999 and 70000 are both rejected. The throw routes every rejection into the
                     // catch, which sets IsPortInvalid. On rejection _TmpPort keeps its last valid
                     // value.
-                    if (a > 65535 || a < 5000 
+                    if (a > System.Net.IPEndPoint.MaxPort || a < 5000 
                         || (!ProxyStorage.DefaultInstance().IsPortAvailable(a)
                                 && a != TargetProfile.GatePort)
                         )
