@@ -45,10 +45,10 @@ namespace BrireNex.Classes
         /// <summary>
         /// The proxies of the last Parse, in the order of the text.
         /// </summary>
-        public IEnumerable<StackData> StackAddres { get { return stack; } }
+        public IEnumerable<StackData> StackAddresses { get { return stack; } }
 
         /// <summary>
-        /// Fills StackAddres from the text and raises ParseDataReady.
+        /// Fills StackAddresses from the text and raises ParseDataReady.
         /// </summary>
         public void Parse(string raw)
         {

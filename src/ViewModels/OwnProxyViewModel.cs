@@ -44,7 +44,7 @@ namespace BrireNex.ViewModels
         {
             OnPropertyChanged("IsContextMenuEnabled");
             OnPropertyChanged("IsSetProxyToMenuEnabled");
-            OnPropertyChanged("IsVisiblContextMenuOwnProxy");
+            OnPropertyChanged("IsVisibleContextMenuOwnProxy");
         }
 
         void OwnProxyViewModel_DataUpdated(object sender, EventArgs e)
@@ -549,7 +549,7 @@ namespace BrireNex.ViewModels
             }
         }
 
-        public Visibility IsVisiblContextMenuOwnProxy
+        public Visibility IsVisibleContextMenuOwnProxy
         {
             get
             {
@@ -1135,7 +1135,7 @@ namespace BrireNex.ViewModels
 			// another thread.
 			helper.ParseDataReady += (s, e) => {
 				new Thread(() => {
-					var stack = helper.StackAddres;
+					var stack = helper.StackAddresses;
 					var proxiesToAdd = new List<ProxyRecordOwn>();
 					foreach (BulkAddProxyHelper.StackData d in stack) {
 						CoreLangExtensions.ToLog("[+] Adding proxy: {0} Auth: {1}", d, d.withAuth);

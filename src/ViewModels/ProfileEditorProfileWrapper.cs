@@ -59,7 +59,7 @@ namespace BrireNex.ViewModels
                 _TmpName = _targetProfile.Name;
 
                 _TmpIsBlockNoProxy = _targetProfile.IsBlockNoProxyConnections;
-                isSoksifing = !TargetProfile.IsProfilePaused;
+                isSocksifying = !TargetProfile.IsProfilePaused;
                 _targetProfile.PropertyChanged += _targetProfile_PropertyChanged;
                 _TmpIsOverrideDNS = _targetProfile.IsOverrideDns;
                 
@@ -131,21 +131,21 @@ namespace BrireNex.ViewModels
                 case "State":
                     if (TargetProfile.IsProfilePaused)
                     {
-                        IsSoksifingApp = false;
+                        IsSocksifyingApp = false;
                     }
                     else
                     {
                         if (TargetProfile.State == "processing")
                         {
                             if (TargetProfile.Prev_state == "paused")
-                                IsSoksifingApp = false;
+                                IsSocksifyingApp = false;
                             else
-                                IsSoksifingApp = true;
+                                IsSocksifyingApp = true;
                         }
                         else
-                            IsSoksifingApp = true;
+                            IsSocksifyingApp = true;
                     }
-                    OnPropertyChanged("IsSoksifingApp");
+                    OnPropertyChanged("IsSocksifyingApp");
                     break;
                 case "ProxyAutochangePolitic":
                     OnPropertyChanged("ProxyAutochangePolitic");
@@ -159,7 +159,7 @@ namespace BrireNex.ViewModels
             }
             // This is raised for every property change, in addition to the notifications raised
             // above.
-            OnPropertyChanged("IsSoksifingApp");
+            OnPropertyChanged("IsSocksifyingApp");
         }
 
         #region Временные поля
@@ -372,17 +372,17 @@ namespace BrireNex.ViewModels
             }
         }
 
-        private bool isSoksifing;
-        public bool IsSoksifingApp
+        private bool isSocksifying;
+        public bool IsSocksifyingApp
         {
             get
             {
-                return isSoksifing;
+                return isSocksifying;
             }
             set
             {
-                isSoksifing = value;
-                OnPropertyChanged("IsSoksifingApp");
+                isSocksifying = value;
+                OnPropertyChanged("IsSocksifyingApp");
             }
         }
 
@@ -425,7 +425,7 @@ namespace BrireNex.ViewModels
             TmpIsOverrideDNS = TargetProfile.IsOverrideDns;
             intervalTimer = TargetProfile.ProxyAutoChangeConditionValue;
             OnPropertyChanged("IntervalTimer");
-            IsSoksifingApp = !TargetProfile.IsProfilePaused;
+            IsSocksifyingApp = !TargetProfile.IsProfilePaused;
             SelectedConditionIndex = (int)TargetProfile.ProxyAutoChangeCondition;
             SelectedPoliticIndex = (int)TargetProfile.ProxyAutochangePolitic;
             OnPropertyChanged("SelectedPoliticIndex");
@@ -450,7 +450,7 @@ namespace BrireNex.ViewModels
         void doUiPauseProfile()
         {
             // Pausing runs at once through the shared command and bypasses the edit-and-save flow.
-            // The State change then updates IsSoksifingApp.
+            // The State change then updates IsSocksifyingApp.
             ToggleProfilePausedState.Execute(TargetProfile);
         }
 
@@ -652,12 +652,12 @@ namespace BrireNex.ViewModels
                 TargetProfile.IsBlockNoProxyConnections = _TmpIsBlockNoProxy;
                 OnPropertyChanged("TmpIsBlockNoProxy");
             }
-            // IsSoksifingApp true means "should run". Equality with IsProfilePaused therefore
+            // IsSocksifyingApp true means "should run". Equality with IsProfilePaused therefore
             // means the requested state differs from the actual state, and the profile is resumed
             // or paused to match.
-            if (TargetProfile.IsProfilePaused == IsSoksifingApp)
+            if (TargetProfile.IsProfilePaused == IsSocksifyingApp)
             {
-                if (IsSoksifingApp == true)
+                if (IsSocksifyingApp == true)
                 {
                     TargetProfile.ResumeProfile();
                 }

@@ -306,7 +306,7 @@ namespace TalriLix.Tests
                 w.SelectedConditionIndex = 2;
                 w.SelectedPoliticIndex = 4;
                 w.IntervalTimer = "120";
-                w.IsSoksifingApp = false;
+                w.IsSocksifyingApp = false;
 
                 w.SaveChanges.Execute(null);
 

@@ -26,7 +26,7 @@ namespace TalriLix.Tests
 
             helper.Parse("1.2.3.4:8080\r\nnot a proxy\n5.6.7.8:1080:user:pa:ss\n1.2.3:80\n9.9.9.9:99999\n");
 
-            var list = helper.StackAddres.ToList();
+            var list = helper.StackAddresses.ToList();
             Assert.True(ready);
             Assert.Equal(2, list.Count);
             Assert.Equal("1.2.3.4", list[0].ip);
