@@ -482,9 +482,9 @@ namespace BrireNex.Core.Classes
                             profile.Add(new XAttribute("AutochangeCondition", this.profiles[i].ProxyAutoChangeCondition)); // add autochange ip politic polity
                             profile.Add(new XAttribute("AutochangeConditionValue", this.profiles[i].ProxyAutoChangeConditionValue)); // add autochange ip politic consition value
                         }
-                        catch (Exception apfsExc)
+                        catch (Exception exc)
                         {
-                            "Exception occured while creating element for profile: {0} / {1}".ToLog(this.profiles[i].Name, apfsExc.Message);
+                            "Exception occured while creating element for profile: {0} / {1}".ToLog(this.profiles[i].Name, exc.Message);
                         }
                         
                         XElement apps = new XElement("applications"); // create application list
@@ -521,9 +521,9 @@ namespace BrireNex.Core.Classes
                                 app.Add(new XAttribute("IsPaused", a.IsPaused));
                                 apps.Add(app);
                             }
-                            catch (Exception asExc)
+                            catch (Exception exc)
                             {
-                                "Exception occured while create element for application: {0}/{1}".ToLog(a.AppName, asExc.Message);
+                                "Exception occured while create element for application: {0}/{1}".ToLog(a.AppName, exc.Message);
                             }
                         }
 
@@ -565,9 +565,9 @@ namespace BrireNex.Core.Classes
                     defaultProfile.Add(new XAttribute("AutochangeCondition", this.DefaultProfile.ProxyAutoChangeCondition)); // add autochange ip politic polity
                     defaultProfile.Add(new XAttribute("AutochangeConditionValue", this.DefaultProfile.ProxyAutoChangeConditionValue)); // add autochange ip politic consition value
                 }
-                catch (Exception apfsExc)
+                catch (Exception exc)
                 {
-                    "Exception occured while creating element for default profile: {0}".ToLog(apfsExc.Message);
+                    "Exception occured while creating element for default profile: {0}".ToLog(exc.Message);
                 }
 
                 XElement defaultProfileApps = new XElement("applications"); // applist for default
@@ -602,9 +602,9 @@ namespace BrireNex.Core.Classes
                         defaultProfileApp.Add(new XAttribute("IsPaused", a.IsPaused));
                         defaultProfileApps.Add(defaultProfileApp);
                     }
-                    catch (Exception mdppExc)
+                    catch (Exception exc)
                     {
-                        "Exception occured while create element for application: {0}/{1}".ToLog(a.AppName, mdppExc.Message);
+                        "Exception occured while create element for application: {0}/{1}".ToLog(a.AppName, exc.Message);
                     }
                 }
 
@@ -946,9 +946,9 @@ namespace BrireNex.Core.Classes
                                 true);
                 }
             }
-            catch (Exception pslle)
+            catch (Exception exc)
             {
-                "Troubles while loading profiles from  {0} / {1}".ToLog(pslle.Message, pslle.Source);
+                "Troubles while loading profiles from  {0} / {1}".ToLog(exc.Message, exc.Source);
                 // Applications added before the failure are dropped, so no card keeps pointing at
                 // a profile that the fallback replaces.
                 AppStorage.DefaultInstance().Clear();

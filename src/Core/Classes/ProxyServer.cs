@@ -315,7 +315,7 @@ namespace BrireNex.Core.Classes
                 if (!checkResult.Wait(20))
                     throw new ProxyCheckException("Error occured while sending HTTP request trouch proxy: " + checkResult.ErrorDescription, PROXY_CHECK_RESULT.RESULT_SERVER_BUSY);
 
-                StringBuilder sHttpAswer = new StringBuilder();
+                StringBuilder sHttpAnswer = new StringBuilder();
 
                 do
                 {
@@ -330,11 +330,11 @@ namespace BrireNex.Core.Classes
                     // answer.
                     if (checkSocket.nServerDataLen == 0)    break;  //all data transfered
 
-                    sHttpAswer.Append(System.Text.Encoding.ASCII.GetString(checkSocket.serverBuffer, 0, (int)checkSocket.nServerDataLen));    
+                    sHttpAnswer.Append(System.Text.Encoding.ASCII.GetString(checkSocket.serverBuffer, 0, (int)checkSocket.nServerDataLen));    
                 } while (true);
 
 
-                HttpParser httpAnswer = new HttpParser(sHttpAswer.ToString());
+                HttpParser httpAnswer = new HttpParser(sHttpAnswer.ToString());
 
                 if (httpAnswer.nResponseCode != HttpParser.HTTP_RESPONSE_CODE.HTTP_OK)
                     throw new ProxyCheckException("Server return wrong status: " + httpAnswer.sResponseDescription, PROXY_CHECK_RESULT.RESULT_SERVER_ERR);
