@@ -40,8 +40,8 @@ namespace BrireNex
         /// </summary>
         public static Core.Classes.ServerManager serverManager = new Core.Classes.ServerManager();
 
-        public static string sAccounteSessionKey = string.Empty;
-        public static bool bIsLocalRedirectAvailible = false;
+        public static string sAccountSessionKey = string.Empty;
+        public static bool bIsLocalRedirectAvailable = false;
 
         /// <summary>
         /// "host/path" of the check page, without scheme: the host of the connect address without its

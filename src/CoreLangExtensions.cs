@@ -74,7 +74,7 @@ namespace BrireNex
                 collection.Add(item);
         }
 
-        public static void InserUniqueRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+        public static void InsertUniqueRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
         {
             foreach (T item in items)
                 collection.InsertUnique(item);

@@ -70,7 +70,7 @@ namespace TalriLix.Tests
             var ok = Login("bob", "bob-pass");
             Assert.True(ok.bSuccess);
             Assert.True(sw.IsLogedIn);
-            Assert.Equal(sw.SessionId, CommonStorage.sAccounteSessionKey);
+            Assert.Equal(sw.SessionId, CommonStorage.sAccountSessionKey);
             Assert.Equal(("2024-06-30", 1, 4, "Free", "Free"), (ok.LicenseExpired, ok.EscortDBProxiesRemained, ok.EscortDBTodayUsed, ok.License, ok.EscortDBLicense));
             Assert.Equal("http://" + stub.Address + "/start", ok.EscortShowURL);
 

@@ -145,7 +145,7 @@ namespace BrireNex.Core.Classes
         {
             lock (gates)
             {
-                this.gates.InserUniqueRange(Range);
+                this.gates.InsertUniqueRange(Range);
             }
         }
 

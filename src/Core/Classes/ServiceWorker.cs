@@ -747,7 +747,7 @@ namespace BrireNex.Core.Classes
       private set
       {
         ssid = value;
-        CommonStorage.sAccounteSessionKey = ssid;
+        CommonStorage.sAccountSessionKey = ssid;
       }
     }
 
@@ -793,7 +793,7 @@ namespace BrireNex.Core.Classes
           proxyRecord.Id,
           queryResult.ConnectionBufferSize,
           sUsedServers,
-          CommonStorage.bIsLocalRedirectAvailible && BrireNex.Properties.Settings.Default.IsIncomingConnectionsAllowed ? BrireNex.Properties.Settings.Default.IncomingConnectionPort.ToString() : "0",
+          CommonStorage.bIsLocalRedirectAvailable && BrireNex.Properties.Settings.Default.IsIncomingConnectionsAllowed ? BrireNex.Properties.Settings.Default.IncomingConnectionPort.ToString() : "0",
           CommonStorage.GetAppVersion()
         ),
         InetWorker.HTTP_QUERY_TYPE.HTTP_QUERY_POST
