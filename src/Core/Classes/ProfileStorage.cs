@@ -181,14 +181,12 @@ namespace BrireNex.Core.Classes
                 return null;
             }
 
-            Profile res = null;
-
             if (application.Owner != null)
             {
                 return application.Owner;
             }
 
-            return res;
+            return null;
         }
 
         /// <summary>
