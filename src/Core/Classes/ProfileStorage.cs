@@ -298,7 +298,7 @@ namespace BrireNex.Core.Classes
                 PortProcessingMethod = ProcessingMethod.ProcessFolowing,
                 Name = TextResources.Unnamed,
                 Addresses = { new IPv4Range("127.0.0.1", "127.0.0.1") },
-                Ports = { new PortRange(0, 65535) },
+                Ports = { new PortRange(0, UInt16.MaxValue) },
                 IsActive = true
             };
         }

@@ -395,7 +395,7 @@ namespace BrireNex.Core.Classes
           }
           else
           {
-            query.OnParseLine((data as ProxyListLoadQuery), line);
+            query.OnParseLine(query, line);
           }
           return;
         }
